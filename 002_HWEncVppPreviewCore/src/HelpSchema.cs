@@ -327,7 +327,7 @@ public sealed class HelpSchema
         // keeping a partial one.
         if (referenced.IsNameOnly || values.Any(value => !referenced.Values.Any(candidate => value.EndsWith('*') ? candidate.StartsWith(value[..^1], StringComparison.Ordinal) : candidate == value)))
             return null;
-        return new HelpCondition(name, match.Groups["operator"].Value == "=" ? HelpConditionKind.Is : HelpConditionKind.IsNot, Array.AsReadOnly(values));
+        return new HelpCondition(name, match.Groups["operator"].Value == "=" ? HelpConditionKind.Equals : HelpConditionKind.NotEquals, Array.AsReadOnly(values));
     }
 
     private static HelpValueSchema? ReadValue(Field field)

@@ -47,6 +47,9 @@ public static class PerfTrace
         }
     }
 
+    // 位置引数だけのevent。値は配列のまま書く。
+    public static void Write(string eventName, params object?[] data) => Write(eventName, (object?)data);
+
     public static void Flush()
     {
         lock (Sync)

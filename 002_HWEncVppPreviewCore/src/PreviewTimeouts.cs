@@ -48,20 +48,24 @@ internal sealed record PreviewTimeouts
     internal TimeSpan HelpCleanup { get; init; } = TimeSpan.FromSeconds(5);
 
     // nullはその項目の既定値へ。明示時は有限で正(allowZero時は0も可)のTimeSpanだけを要求する。
-    internal static TimeSpan Finite(TimeSpan? value, TimeSpan fallback, string parameterName, bool allowZero = false)
+    internal static TimeSpan Finite(TimeSpan? value, TimeSpan fallback, string parameterName, bool allowZero = false,
+        bool allowInfinite = false)
     {
         // A null argument takes the fallback, and the fallback is then checked by the same rule,
         // so a bad default also throws.
         var resolved = value ?? fallback;
+        if (allowInfinite && resolved == Timeout.InfiniteTimeSpan)
+            return resolved;
         // Negative always throws; zero throws unless allowZero is set. Because InfiniteTimeSpan is
-        // negative, Finite rejects it, and only Validate lets it through.
+        // negative, Finite rejects it unless allowInfinite is set; Validate always lets it through.
         if (resolved < TimeSpan.Zero || !allowZero && resolved == TimeSpan.Zero)
             throw new ArgumentOutOfRangeException(parameterName);
         return resolved;
     }
 
     // Infinite sentinelはそのまま通し、それ以外は有限値として検証する。
-    internal static TimeSpan Validate(TimeSpan value, string parameterName, bool allowZero = false)
-        => value == Timeout.InfiniteTimeSpan ? value : Finite(value, value, parameterName, allowZero);
+    internal static TimeSpan Validate(TimeSpan value, string parameterName, bool allowZero = false,
+        bool allowInfinite = false)
+        => value == Timeout.InfiniteTimeSpan ? value : Finite(value, value, parameterName, allowZero, allowInfinite);
 
 }

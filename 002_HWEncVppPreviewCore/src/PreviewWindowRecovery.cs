@@ -6,6 +6,8 @@ public static class PreviewWindowRecovery
     /// Attempt is zero-based: expansion runs for attempts 0 and 1 only.
     /// </summary>
     public const int MaximumRetries = 2;
+    // Before側は一度だけ再試行するので、許される最も広い段を使う。
+    public const int StagedBefore = MaximumRetries - 1;
     // 空windowに対する後方seek再試行の上限回数。
     public const int MaximumEmptyRetries = 5;
     private const double GuardSeconds = 0.5;

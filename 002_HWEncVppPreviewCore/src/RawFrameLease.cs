@@ -178,7 +178,7 @@ internal sealed class OwnedPreviewEnvelope : IDisposable
         // Reference distinctness keeps a frame that appears both as FrameReady and in the
         // completion or segment list from being leased twice; value-equal but separate frame
         // objects are each leased.
-        var raw = frames.Distinct(ReferenceEqualityComparer.Instance).ToArray();
+        var raw = frames.Distinct<Y4mFrame>(ReferenceEqualityComparer.Instance).ToArray();
         if (_hasFiniteWindow)
         {
             _finiteWindow = RawFrameWindow.Capture(raw,
@@ -258,7 +258,7 @@ internal sealed class OwnedNavigationLease : IDisposable
         References = references;
         // Frames shared by several references are leased only once, by reference identity.
         _raw = RawFrameSetLease.Capture(references.SelectMany(x => x.Segment.Frames)
-            .Distinct(ReferenceEqualityComparer.Instance), kind);
+            .Distinct<Y4mFrame>(ReferenceEqualityComparer.Instance), kind);
     }
     public void Dispose() { Interlocked.Exchange(ref _raw, null)?.Dispose(); }
 }

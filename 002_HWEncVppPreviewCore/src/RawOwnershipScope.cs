@@ -176,7 +176,7 @@ internal sealed class RawOwnershipScope
         Width = h.Width, Height = h.Height, FpsNum = h.FpsNum, FpsDen = h.FpsDen,
         Interlace = h.Interlace, SarNum = h.SarNum, SarDen = h.SarDen,
         Chroma = h.Chroma, BitDepth = h.BitDepth, ColorSpaceTag = h.ColorSpaceTag,
-        ExtTags = new(new Dictionary<string, string>(h.ExtTags))
+        ExtTags = new ReadOnlyDictionary<string, string>(new Dictionary<string, string>(h.ExtTags))
     };
 
     internal sealed record OwnerState(long FrameId, long RawRunId, long Bytes, long Tokens,
