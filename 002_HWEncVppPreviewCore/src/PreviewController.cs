@@ -1129,7 +1129,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 pending = _backendRuns
                     .Where(pair => pair.Value.Any(run => run.Task?.IsCompleted != true))
                     .Select(pair => pair.Key)
-                    .ToHashSet(ReferenceEqualityComparer.Instance);
+                    .ToHashSet<IPreviewBackend>(ReferenceEqualityComparer.Instance);
             }
             // Backends shut down in parallel; each abort and dispose runs on the thread pool so a
             // synchronous backend cannot stall the others or the deadline.
@@ -2058,6 +2058,315 @@ public sealed partial class PreviewController : IAsyncDisposable
     }
 
     /// <summary>
+    /// Runs one finite (--frames) window, the twin of RunStreamAsync: after the debounce (and, for
+    /// background work, the foreground) it answers from cache or runs the encoder under the
+    /// execution gate, publishes the selected frame and the stored window, and replays untrusted,
+    /// empty or short windows. A started run is cancelled only through _active/_backgroundActive,
+    /// its caller's token or disposal; later submissions cancel what has not started.
+    /// </summary>
+    private async Task ScheduleAsync(PreviewRequest request, long version, CancellationTokenSource scheduled,
+        bool bypassCache, bool bypassDebounce, bool navigation, bool background, long editVersion,
+        CancellationToken cancellationToken, bool isReplay = false, ReversePrefetchState? prefetch = null,
+        int windowRecoveryAttempt = 0, int emptyRecoveryAttempt = 0)
+    {
+        var backend = background ? _backgroundBackend : _backend;
+        var execution = ExecutionFor(background);
+        var hasExecutionSlot = false;
+        CancellationTokenSource? active = null;
+        Task? replay = null;
+        void Publish(Action notification)
+        {
+            if (background)
+            {
+                NotifyBackground(version, editVersion, notification);
+            }
+            else
+            {
+                Notify(version, navigation, notification);
+            }
+        }
+        // No listener waits on a prefetch, so its failures are not reported.
+        void Fail(PreviewFailure failure)
+        {
+            if (prefetch is null)
+            {
+                Publish(() => Failed?.Invoke(failure));
+            }
+        }
+        try
+        {
+            await Task.Delay(bypassDebounce ? TimeSpan.Zero : _debounce, _clock, scheduled.Token).ConfigureAwait(false);
+            if (background && !request.AllowConcurrentBackground)
+            {
+                await WaitForForegroundAsync(scheduled.Token).ConfigureAwait(false);
+            }
+            await execution.WaitAsync(scheduled.Token).ConfigureAwait(false);
+            hasExecutionSlot = true;
+            // The cache is read inside the gate, so a request queued behind a run of the same
+            // window is answered by that run's stored frames.
+            if (!bypassCache)
+            {
+                PreviewSegmentSnapshot? cached = null;
+                if (!IsLegacySource(request) && _cache.TryGetAt(request, request.TargetSeconds, out var hit))
+                {
+                    cached = hit;
+                }
+                else if (_cache.TryGet(request, out var frames, out var stored) && frames.Count > 0)
+                {
+                    // Legacy windows are cached per exact request; their clock is rebuilt from the
+                    // first frame.
+                    cached = new PreviewSegmentSnapshot(0, stored, ClockFor(stored, frames[0]), frames,
+                        PreviewWarmupPolicy.SafeStartSeconds(stored, background), double.PositiveInfinity, false, false)
+                    {
+                        CanStitch = false,
+                    };
+                }
+                if (cached is not null)
+                {
+                    if (!background && cached.SegmentId > 0)
+                    {
+                        _cache.PinCurrent(cached.SegmentId, request.TargetSeconds);
+                    }
+                    if (PublishSegmentSelection(request, cached, version, navigation, background, editVersion,
+                        cancellationToken, true))
+                    {
+                        return;
+                    }
+                }
+            }
+            lock (_sync)
+            {
+                scheduled.Token.ThrowIfCancellationRequested();
+                active = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                if (background)
+                {
+                    _backgroundActive = active;
+                }
+                else
+                {
+                    _active = active;
+                }
+            }
+            var token = active.Token;
+            var dependsOnHistory = await backend.GetHistoryRequirementAsync(request, token).ConfigureAwait(false);
+            var physical = PhysicalAfterRequest(request with { DependsOnHistory = dependsOnHistory }, background);
+            using var budget = _finiteBudget.Open(_cache.CapacityBytes, request.RetainedByteLimit);
+            using var bag = new RawDisposableBag();
+            using var progress = new OutputWatchdog(_clock, _watchdog);
+            using var run = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var received = 0;
+            var stopped = false;
+            var sink = new SelectionSink(bag, request,
+                frame => Publish(() => EmitFrame(frame with { IsReplay = isReplay })), background, physical, budget)
+            {
+                Progress = progress.Touch,
+                HeaderObserved = header => RememberOutputHeader(physical, header),
+                ReplayRequired = reason =>
+                {
+                    // As with a forward prefetch, a prefetch with bad timestamps is only dropped.
+                    if (prefetch is null)
+                    {
+                        MarkLegacySource(request, reason);
+                    }
+                    run.Cancel();
+                },
+            };
+            sink.FrameObserved = frame =>
+            {
+                received++;
+                RememberOutputFrame(physical, frame);
+                // A continuous recovery window has no --frames, so it is stopped once it covers the
+                // tail.
+                if (physical.Continuous && sink.Segment?.SafeEndSeconds >= request.TargetSeconds + physical.PostMarginSeconds)
+                {
+                    stopped = true;
+                    run.Cancel();
+                }
+            };
+            var runTask = RunTrackedBackendAsync(backend, physical, sink, run.Token);
+            // On stalled output the backend is aborted and the run is still awaited, so the
+            // process has ended before the window is released.
+            if (await Task.WhenAny(runTask, progress.Expired).ConfigureAwait(false) == progress.Expired)
+            {
+                run.Cancel();
+                await backend.AbortAsync().ConfigureAwait(false);
+                PreviewRunResult? stoppedResult = null;
+                Exception? stoppedException = null;
+                try
+                {
+                    stoppedResult = await runTask.ConfigureAwait(false);
+                }
+                catch (Exception exception)
+                {
+                    stoppedException = exception;
+                }
+                Fail(new PreviewFailure(request, CoreText.OutputTimedOut)
+                {
+                    TimedOut = true,
+                    Diagnostic = LegacyFailureDiagnostic(request, stoppedException, stoppedResult),
+                });
+                return;
+            }
+            PreviewRunResult result;
+            try
+            {
+                result = await runTask.ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (run.IsCancellationRequested && !token.IsCancellationRequested)
+            {
+                result = new PreviewRunResult(-12, "", true);
+            }
+            if (sink.NeedsLegacyReplay)
+            {
+                replay = prefetch is null
+                    ? QueueLegacyReplay(request, version, navigation, background, editVersion, cancellationToken)
+                    : null;
+                return;
+            }
+            if (!stopped && (result.ExitCode != 0 || result.IsCancelled))
+            {
+                if (!result.IsCancelled && !token.IsCancellationRequested)
+                {
+                    Fail(new PreviewFailure(request, EncoderErrorDetails.Append(CoreText.EncoderExited(result.ExitCode),
+                        result.StandardError), result));
+                }
+                return;
+            }
+            // Fewer frames than --frames asked for means the input ended; an output start may drop
+            // frames, so it proves nothing.
+            sink.Finish(!stopped && (physical.Continuous
+                || (!result.OutputStartApplied && received < CommandBuilder.Plan(physical).FrameCount)));
+            var segment = sink.Segment;
+            if (!sink.HasSelection)
+            {
+                // An empty window seeks further back; a short one first drops the output start that
+                // cut its head, then widens its margins.
+                var shortfall = segment is null ? null : PreviewWindowShortfall.FromSegment(request, segment);
+                PreviewRequest? next = null;
+                var nextWindow = windowRecoveryAttempt;
+                var nextEmpty = emptyRecoveryAttempt;
+                if (segment is null
+                    && PreviewWindowRecovery.TryBacktrackEmpty(request, physical, emptyRecoveryAttempt, out var backtrack))
+                {
+                    next = backtrack with { Continuous = false };
+                    nextEmpty++;
+                }
+                else if (shortfall is { MissingHead: true } && result.OutputStartApplied && !physical.DisableOutputStart)
+                {
+                    next = request with { RecoveryPhysicalWindow = physical with { DisableOutputStart = true } };
+                }
+                else if (shortfall is not null
+                    && PreviewWindowRecovery.TryExpand(request, shortfall, windowRecoveryAttempt, out var expanded))
+                {
+                    next = expanded;
+                    nextWindow++;
+                }
+                lock (_sync)
+                {
+                    if (next is not null && prefetch is null && IsRequestedCurrent(version, background, editVersion)
+                        && !cancellationToken.IsCancellationRequested)
+                    {
+                        var nextScheduled = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        if (background)
+                        {
+                            _backgroundScheduled = nextScheduled;
+                        }
+                        else
+                        {
+                            // This run still counts as pending, so the idle signal stays unset.
+                            _scheduled = nextScheduled;
+                            _foregroundPending++;
+                        }
+                        var completion = NewSignal();
+                        _tasks.Add(completion.Task);
+                        _ = TrackAsync(ScheduleAsync(next, version, nextScheduled, true, true, navigation, background,
+                            editVersion, cancellationToken, isReplay, null, nextWindow, nextEmpty), completion);
+                        replay = completion.Task;
+                        return;
+                    }
+                }
+                Fail(new PreviewFailure(request, CoreText.FrameUnavailable, result) { WindowShortfall = shortfall });
+                return;
+            }
+            // Trusted windows join the stitched cache (a reverse prefetch must link to the cached
+            // range); a window the cache refuses keeps only the selection and its neighbours.
+            // Untrusted windows are cached per exact request.
+            PreviewSegmentSnapshot? storedSegment = null;
+            if (segment!.Clock.TrustedAbsolute)
+            {
+                storedSegment = _cache.StoreSegment(physical, segment.Frames, segment.Clock, segment.SafeStartSeconds,
+                    segment.SafeEndSeconds, segment.ReachedInputEnd, prefetch is not null, sink.FirstOutputInputSeconds,
+                    !background && prefetch is null);
+                if (storedSegment is null)
+                {
+                    sink.KeepSelectionOnly();
+                }
+            }
+            else
+            {
+                _cache.Store(request, segment.Frames, physical);
+            }
+            segment = storedSegment ?? sink.Segment!;
+            Publish(() => EmitCompletion(new PreviewCompletion(request, WithLegacyDiagnostic(request, result), false,
+                sink.TargetNotReached)
+            {
+                Frames = segment.Frames,
+                Segment = segment,
+                IsReplay = isReplay,
+                EarlyDisplayFallbackReason = sink.EarlyDisplayFallbackReason,
+            }));
+        }
+        catch (OperationCanceledException) when (scheduled.IsCancellationRequested
+            || active?.IsCancellationRequested == true)
+        {
+        }
+        catch (Exception exception)
+        {
+            Fail(new PreviewFailure(request, exception.Message, Exception: exception)
+            {
+                Diagnostic = LegacyFailureDiagnostic(request, exception),
+            });
+        }
+        finally
+        {
+            lock (_sync)
+            {
+                if (ReferenceEquals(_active, active))
+                {
+                    _active = null;
+                }
+                if (ReferenceEquals(_backgroundActive, active))
+                {
+                    _backgroundActive = null;
+                }
+                if (ReferenceEquals(_scheduled, scheduled))
+                {
+                    _scheduled = null;
+                }
+                if (ReferenceEquals(_backgroundScheduled, scheduled))
+                {
+                    _backgroundScheduled = null;
+                }
+                if (!background && --_foregroundPending == 0)
+                {
+                    _foregroundIdle.TrySetResult();
+                }
+            }
+            active?.Dispose();
+            scheduled.Dispose();
+            if (hasExecutionSlot)
+            {
+                execution.Release();
+            }
+            // A replay waits for this run's slot, so it is awaited only after the release.
+            if (replay is not null)
+            {
+                await replay.ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
     /// Runs one continuous backend session. Every exit path releases the execution slot, closes the
     /// segment, and clears the session, and replay paths release the slot before awaiting the
     /// replay to avoid deadlocking on it.
@@ -2266,7 +2575,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 if (!session.IsForwardPrefetch)
                 {
                     Notify(session.Version, session.Navigation, () =>
-                        Failed?.Invoke(new PreviewFailure(session.LatestRequest, exception.Message, exception: exception)
+                        Failed?.Invoke(new PreviewFailure(session.LatestRequest, exception.Message, Exception: exception)
                         {
                             Diagnostic = LegacyFailureDiagnostic(session.LatestRequest, exception),
                         }), currentOnly: true);
