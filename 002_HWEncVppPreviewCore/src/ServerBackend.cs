@@ -190,6 +190,100 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
         return await RunCoreAsync(request, sink, cancellationToken, scope).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Sends <c>{"op":"run","id":N,"argv":[...]}</c> and reads the run to its END. When the token
+    /// fires, <c>{"op":"cancel","id":N}</c> is sent and the run still ends normally at END; a server
+    /// that does not end it within the cancel timeout is dropped and the caller sees the
+    /// cancellation.
+    /// </summary>
+    private async Task<PreviewRunResult> RunCoreAsync(
+        PreviewRequest request,
+        IPreviewSink sink,
+        CancellationToken cancellationToken,
+        RawOwnershipScope? rawScope = null)
+    {
+        await _runGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        using var latest = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        try
+        {
+            lock (_sync)
+            {
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                _latest = latest;
+            }
+            var token = latest.Token;
+            var session = await GetSessionAsync(request.EncoderPath, sink, token).ConfigureAwait(false);
+            token.ThrowIfCancellationRequested();
+            var id = Interlocked.Increment(ref _nextId);
+            var argv = CommandBuilder.BuildServer(request);
+            var outputStart = OutputStartMicroseconds(request, session.SupportsOutputStart, session.SupportsWindowSeek);
+            var log = session.RegisterLog(id);
+            PreviewEnd end;
+            try
+            {
+                if (PerfTrace.Enabled) PerfTrace.Write("server.run_send", new { correlation_id = request.CorrelationId, request_id = id, pid = session.Process.Id, output_start = outputStart });
+                // output_start is sent only to a server whose READY offered it.
+                await session.SendAsync<object>(outputStart is { } start
+                    ? new { op = "run", id, argv, output_start = start }
+                    : new { op = "run", id, argv }).ConfigureAwait(false);
+                var rawRunId = rawScope?.NewRunId() ?? 0;
+                var read = Task.Run(() => ReadRequestAsync(session, id, request.CorrelationId, sink, token, rawScope, rawRunId));
+                session.LastRead = read;
+                using (token.Register(() => ProcessSupport.Observe(Task.Run(() => CancelRunAsync(session, id, read)))))
+                {
+                    end = await read.ConfigureAwait(false);
+                }
+            }
+            catch (Exception exception)
+            {
+                if (PerfTrace.Enabled) PerfTrace.Write("server.error", new { stage = "run", request_id = id, error = exception.ToString() });
+                await DropSessionAsync(session).ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+                var failed = await session.ReadLogAsync(log).ConfigureAwait(false);
+                throw new PreviewBackendException(EncoderErrorDetails.Append(CoreText.ServerRequestFailed, failed), failed, exception);
+            }
+            var text = await session.ReadLogAsync(log).ConfigureAwait(false);
+            session.CompletedRequests++;
+            if (_restartPolicy.ShouldRestart(session.CompletedRequests, end.Rc))
+            {
+                await DropSessionAsync(session).ConfigureAwait(false);
+            }
+            return new PreviewRunResult(end.Rc, text, token.IsCancellationRequested)
+            {
+                OutputStartApplied = outputStart is not null
+            };
+        }
+        finally
+        {
+            lock (_sync)
+            {
+                if (ReferenceEquals(_latest, latest)) _latest = null;
+            }
+            _runGate.Release();
+        }
+    }
+
+    private async Task CancelRunAsync(Session session, long id, Task read)
+    {
+        if (PerfTrace.Enabled) PerfTrace.Write("server.cancel", new { request_id = id, pid = session.Process.Id });
+        try
+        {
+            await session.SendAsync(new { op = "cancel", id }, _cancelTimeout).ConfigureAwait(false);
+            await read.WaitAsync(_cancelTimeout, _timeProvider).ConfigureAwait(false);
+            return;
+        }
+        catch (Exception) when (read.IsCompleted)
+        {
+            return;
+        }
+        catch (Exception exception)
+        {
+            if (PerfTrace.Enabled) PerfTrace.Write("server.cancel_failed", new { request_id = id, error = exception.Message });
+        }
+        // Stopping the process ends the read at end of stream.
+        await DropSessionAsync(session).ConfigureAwait(false);
+    }
+
     private static async Task<PreviewEnd> ReadRequestAsync(
         Session session,
         long id,
