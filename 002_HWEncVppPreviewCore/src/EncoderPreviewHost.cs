@@ -21,7 +21,7 @@ internal interface IEncoderPreviewHost
     void MetadataUnavailable(string message);
     void MetadataReady();
     void ShowInputInfo(InputInfo info);
-    void ShowExceptionError(string message, string diagnostics, Exception exception);
+    void ShowExceptionError(string message, string diagnostics, Exception? exception);
     void CancelInputEdit();
     bool IsBeforeBusy { get; set; }
     string LogText { get; set; }
@@ -31,7 +31,7 @@ internal interface IEncoderPreviewHost
     void ShowTime(double seconds);
     void ShowDuration(double? seconds);
     void ShowElapsed(double seconds);
-    void ShowPreviewFailure(PreviewFailureKind kind, string diagnostics, Exception exception);
+    void ShowPreviewFailure(PreviewFailureKind kind, string diagnostics, Exception? exception = null);
     void BeginShutdown();
     void ClearAfterImage();
     void RefreshColorInfo();

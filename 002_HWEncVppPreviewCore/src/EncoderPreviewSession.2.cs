@@ -208,7 +208,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     /// Display-only request: it carries the current generation and edit epoch and sets the
     /// DisplayOnly flag (the true argument). It lands in the display-refresh slots.
     /// </summary>
-    internal void RequestDisplayRefresh(Y4mFrame frame, bool before) =>
+    internal void RequestDisplayRefresh(Y4mFrame frame, bool before = false) =>
         EnqueueImage(new ImageWork(
             frame,
             Volatile.Read(in _generation),
@@ -225,6 +225,158 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             true,
             default,
             false));
+
+    internal Y4mFrame? DisplayedAfter => _displayedFrame;
+    internal Y4mFrame? DisplayedBefore => _beforeDisplayedFrame;
+
+    /// <summary>
+    /// Applies a converted image on the post target unless newer work or an edit superseded it.
+    /// build makes the host's image and returns the swap, which runs after the session has
+    /// recorded the displayed frame, so the host reads the new frame while swapping.
+    /// </summary>
+    internal void ApplyImage(ImageWork image, Func<Action>? build)
+    {
+        if (IsDisposed || image.EditEpoch != Volatile.Read(in _editEpoch)) return;
+        if (image.DisplayOnly)
+        {
+            // 表示中と同じframeだけを描き直す。
+            if (!ReferenceEquals(image.Before ? _beforeDisplayedFrame : _displayedFrame, image.Frame)) return;
+            build?.Invoke()();
+        }
+        else if (image.Before)
+        {
+            if (image.BeforeVersion != Volatile.Read(in _beforeImageGeneration)) return;
+            var swap = build?.Invoke();
+            SetRawFrame(ref _beforeDisplayedFrame, ref _beforeDisplayedRaw, image.Frame, "VmBeforeDisplayed");
+            _hasBeforeImage = true;
+            _beforeProvisional = image.IsProvisional;
+            _beforePresentation = image.Timing;
+            _beforePresentedGeneration = image.Generation;
+            if (image.FinishBeforeBusy) _host.IsBeforeBusy = false;
+            swap?.Invoke();
+        }
+        else
+        {
+            // 表示済みより古い世代・revision、またはreplayで無効になった画像は捨てる。
+            if (image.Generation < _lastDisplayedAfter ||
+                (image.Generation == _lastDisplayedAfter && image.DisplayRevision < _lastDisplayedRevision) ||
+                (image.RevisionContext is { } context && image.DisplayRevision != Volatile.Read(in context.DisplayRevision)))
+                return;
+            var swap = build?.Invoke();
+            SetRawFrame(ref _displayedFrame, ref _displayedRaw, image.Frame, "VmDisplayed");
+            _hasAfterImage = true;
+            _afterPresentation = image.Timing;
+            _afterPresentedGeneration = image.Generation;
+            _lastDisplayedAfter = image.Generation;
+            _lastDisplayedRevision = image.DisplayRevision;
+            swap?.Invoke();
+            UpdateNavigationStatus();
+        }
+        _viewRevision++;
+        _host.RefreshColorInfo();
+    }
+
+    private void PresentationFailed(ImageWork image, Exception exception)
+    {
+        if (IsDisposed || image.EditEpoch != Volatile.Read(in _editEpoch)) return;
+        if (image.Before) _host.IsBeforeBusy = false;
+        else if (IsCurrent(image.Generation)) _lastFailedAfter = image.Generation;
+        else return;
+        _host.ShowPreviewFailure(PreviewFailureKind.ImageDisplayFailed, "", exception);
+    }
+
+    internal void ClearAfterPresentation()
+    {
+        _hasAfterImage = false;
+        SetRawFrame(ref _displayedFrame, ref _displayedRaw, null, "VmDisplayed");
+        _viewRevision++;
+    }
+
+    internal void ClearBeforePresentation()
+    {
+        InvalidateBeforePresentation();
+        ReleaseBeforePresentationPixels();
+    }
+
+    /// <summary>
+    /// Bumping the Before image generation makes Before work already queued or converting stale.
+    /// </summary>
+    internal void InvalidateBeforePresentation()
+    {
+        Interlocked.Increment(ref _beforeImageGeneration);
+        _hasBeforeImage = false;
+        _beforeProvisional = false;
+        _viewRevision++;
+    }
+
+    internal void ReleaseBeforePresentationPixels() =>
+        SetRawFrame(ref _beforeDisplayedFrame, ref _beforeDisplayedRaw, null, "VmBeforeDisplayed");
+
+    /// <summary>
+    /// Queues a Before image. Its version is taken here, so any later invalidation, cancel or
+    /// newer Before frame makes it stale.
+    /// </summary>
+    private void DisplayBeforeFrame(Y4mFrame frame, long generation, bool finishBusy, RequestContext? context,
+        PreviewSegmentSnapshot? segment = null, bool provisional = false)
+    {
+        segment ??= context?.Segment ?? _beforeIntervalSegment;
+        var request = context?.Request ?? _beforeIntervalRequest ?? _beforeSelectionRequest!;
+        SelectBeforePresentationSegment(segment?.SegmentId, frame.FrameId);
+        _durationBeforeUnavailable = false;
+        EnqueueImage(new ImageWork(frame, generation, Volatile.Read(in _editEpoch), true,
+            Interlocked.Increment(ref _beforeImageGeneration), finishBusy, null, segment?.SegmentId,
+            segment?.Clock.TrustedAbsolute == true, context, 0, 0, false,
+            GetFrameTiming(frame, request, segment), provisional));
+    }
+
+    /// <summary>
+    /// Picks the Before frame at the request's target; the returned ownership keeps it alive until
+    /// the caller has queued it.
+    /// </summary>
+    private Y4mFrame? SelectBeforeFrame(PreviewRequest request, IReadOnlyList<Y4mFrame> frames,
+        out IDisposable? ownership)
+    {
+        ownership = null;
+        var index = _beforeIntervalSegment is { } segment
+            ? FrameSelector.Select(segment with { Frames = frames }, request.TargetSeconds, request.Fps)
+            : FrameSelector.Select(frames, ClockFor(request, frames)
+                .ToSelectionSeconds(request.TargetSeconds, frames, request.Fps), request.Fps);
+        if (index < 0 || !RawFrameLease.TryCapture(frames[index], "VmBeforeSelection", out var lease)) return null;
+        ownership = lease;
+        return frames[index];
+    }
+
+    private EncoderPreviewFrameTiming GetFrameTiming(Y4mFrame frame, PreviewRequest request,
+        PreviewSegmentSnapshot? segment)
+    {
+        var frames = segment?.Frames ?? [frame];
+        var index = 0;
+        while (index < frames.Count - 1 && !ReferenceEquals(frames[index], frame)) index++;
+        var clock = segment?.Clock ?? ClockFor(request, frames);
+        return new(clock.ToInputSeconds(frame, index, request.Fps), frame.Xts, frame.Xdur,
+            FrameSelector.Duration(frame, request.Fps));
+    }
+
+    /// <summary>
+    /// The Before view has nothing to show for the current target; a later Before frame clears it.
+    /// </summary>
+    private void BeforeUnavailableForDuration() => _durationBeforeUnavailable = true;
+
+    /// <summary>
+    /// Keeps the latest Before diagnostic and shows it with the log; it replaces an older one.
+    /// </summary>
+    private void CaptureBeforeFallbackDiagnostic(string? diagnostics)
+    {
+        _beforeFallbackDiagnostic = diagnostics?.Trim() ?? "";
+        _host.LogText = AppendBeforeFallbackDiagnostic(_host.LogText);
+    }
+
+    internal string AppendBeforeFallbackDiagnostic(string? text)
+    {
+        var before = _beforeFallbackDiagnostic;
+        if (before.Length == 0 || text?.Contains(before, StringComparison.Ordinal) == true) return text ?? "";
+        return string.IsNullOrWhiteSpace(text) ? before : text.TrimEnd() + Environment.NewLine + before;
+    }
 
     private void ReleaseImageWork()
     {
@@ -304,7 +456,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         var anchor = _navigationAnchor;
         // The using scope keeps the anchor frame alive across ClearInterval, which would otherwise
         // release it.
-        using var anchorSnapshot = anchor is null ? null : RetainRawFrames([anchor.Frame], "VmAnchor");
+        using var anchorSnapshot = anchor is null ? null : RawFrameSetLease.Capture([anchor.Frame], "VmAnchor");
         ClearInterval();
         SetRawAnchor(ref _navigationAnchor, ref _anchorRaw, anchor);
         ClearBeforeInterval();
@@ -419,7 +571,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 // Without a trusted absolute clock, the target is mapped into segment selection
                 // time first. Each neighbour is kept only if its input time lies in the safe
                 // range.
-                var anchor = NeighborAnchorIndex(normalized.Frames,
+                var anchor = FrameSelector.Select(normalized.Frames,
                     normalized.Clock.ToSelectionSeconds(request.TargetSeconds, normalized.Frames, request.Fps),
                     request.Fps);
                 if (anchor >= 0 && PreviewSafeRange.Contains(
@@ -684,7 +836,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 if (selection >= firstCenter - displayTolerance &&
                     selection <= lastCenter + displayTolerance)
                 {
-                    var anchor = NeighborAnchorIndex(_intervalFrames, selection, request.Fps);
+                    var anchor = FrameSelector.Select(_intervalFrames, selection, request.Fps);
                     var next = anchor + direction;
                     if (anchor >= 0 && next >= 0 && next < _intervalFrames.Count)
                     {
@@ -745,7 +897,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
 
         // The frame may already have been released, and displaying it requires holding a
         // reference.
-        if (!TryRetainSelection(frame, "VmStepSelection", out var selection))
+        if (!RawFrameLease.TryCapture(frame, "VmStepSelection", out var selection))
         {
             return false;
         }
@@ -982,239 +1134,15 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
 
         _host.IsBusy = true;
         _host.ErrorText = null;
-        _host.Progress = navigation ? PreviewProgress.Processing : PreviewProgress.Loading;
+        _host.Progress = navigation ? PreviewProgress.Processing : PreviewProgress.ProbingInput;
         // Configuration and time are captured synchronously, so later UI edits do not affect this
         // preparation.
         var configuration = _host.GetConfiguration(encoder, input);
         var seconds = CurrentSeconds;
-        _preparation = PrepareAndSubmitAsync();
+        _preparation = RunActivationAsync(configuration, cancellation, validateRestoredTime, seconds, editEpoch,
+            generation, navigation, reverse, bypassCache, requirePhysicalRefetch, bypassDebounce);
         Track(_preparation);
         return _preparation;
-
-        async Task PrepareAndSubmitAsync()
-        {
-            var previousGeometry = _inputInfo is null
-                ? null : PreviewRequirements.ExtractOutputGeometry(_inputInfo.OriginalArgs);
-            try
-            {
-                var requirements = PreviewRequirements.FromArgumentText(configuration.VppArgs);
-                var currentGeometryBeforeInfo = PreviewRequirements.ExtractOutputGeometry(
-                    configuration.VppArgs);
-                var geometryRequiresRefresh = PreviewRequirements.OutputGeometryChanged(
-                    previousGeometry, currentGeometryBeforeInfo);
-                _geometryRefreshRequired = _geometryRefreshRequired || geometryRequiresRefresh;
-                // Any of these conditions forces a fresh physical decode instead of reusing cached
-                // intervals.
-                var preparationBypassesCache = bypassCache || validateRestoredTime ||
-                    requirements.RequiresPhysicalPreview || geometryRequiresRefresh;
-                if (PerfTrace.Enabled)
-                {
-                    PerfTrace.Write(
-                        "prepare.begin",
-                        generation,
-                        input,
-                        encoder,
-                        StablePerfText(configuration.InputArgs),
-                        StablePerfText(configuration.VppArgs),
-                        CurrentSeconds,
-                        preparationBypassesCache);
-                }
-
-                try
-                {
-                    // Validation runs one preparation at a time. A gate failure is reported only
-                    // if this generation is still current and not cancelled.
-                    await _validationGate.WaitAsync(cancellation.Token).ConfigureAwait(false);
-                }
-                catch (Exception ex) when (!cancellation.IsCancellationRequested &&
-                    Volatile.Read(ref _generation) == generation)
-                {
-                    FailPending(generation, ex);
-                    return;
-                }
-
-                var request = CommandBuilder.BuildPreview(configuration, seconds);
-                var plan = CommandBuilder.Plan(request);
-                request = request with { CaptureOrigin = plan.StartSeconds };
-                ValidationCacheKey? cacheKey = null;
-                var validationHit = false;
-
-                try
-                {
-                    if (_inputInfo is null)
-                    {
-                        _extent = default;
-                    }
-
-                    var preparingInputInfo = _inputInfo is null;
-                    ValidationTracking tracking;
-                    lock (_taskLock)
-                    {
-                        tracking = _validationTracking;
-                        // An info probe from a superseded generation is not tracked in the shared
-                        // validation cache.
-                        if (preparingInputInfo && generation != Volatile.Read(ref _generation))
-                        {
-                            tracking = ValidationTracking.None;
-                        }
-                    }
-                    if (tracking != ValidationTracking.CountOnly)
-                    {
-                        cacheKey = tracking == ValidationTracking.Tracked
-                            ? _validationCoordinator.Prepare(request, input)
-                            : ValidationCoordinator.PrepareIsolated(request, input);
-                    }
-
-                    if (cacheKey != null)
-                    {
-                        (validationHit, _) = await _validationCoordinator.JoinAndStoreAsync(
-                            cacheKey,
-                            () => request,
-                            LoadValidationAsync,
-                            cancellation.Token).ConfigureAwait(false);
-                    }
-                    else
-                    {
-                        await LoadValidationAsync(request, cancellation.Token).ConfigureAwait(false);
-                    }
-                }
-                finally
-                {
-                    _validationGate.Release();
-                }
-
-                InputInfo currentInfo;
-                // First run for this input: probe it, then rebuild the request with the real
-                // geometry and clear the cache, since existing entries were made without this
-                // info.
-                if (_inputInfo is null)
-                {
-                    var info = CommandBuilder.ParseInfo(await _processRunner.RunAsync(
-                        encoder,
-                        _environment.RuntimeProcessEnvironment,
-                        _probeArguments(CommandBuilder.BuildInfo(input, request.InputArgs)),
-                        null,
-                        _userTasks,
-                        cancellation.Token));
-                    _inputInfo = info;
-                    currentInfo = info;
-                    _extent = new PreviewExtent(
-                        request.Width, request.Height, info.Width, info.Height, info.AspectNumerator, info.AspectDenominator);
-                    ApplyCapabilities();
-                    // The anamorphic policy is applied before and after the rebuild, because the
-                    // rebuilt request comes from fresh configuration.
-                    request = AnamorphicDisplayPolicy.Apply(request with { InputInfo = info }, _capabilities);
-                    configuration = _host.GetConfiguration(encoder, input) with
-                    {
-                        InputInfo = info,
-                        VppArgs = request.VppArgs
-                    };
-                    request = AnamorphicDisplayPolicy.Apply(
-                        CommandBuilder.BuildPreview(configuration, seconds), _capabilities);
-                    plan = CommandBuilder.Plan(request);
-                    request = request with { CaptureOrigin = plan.StartSeconds };
-                    Interlocked.Increment(ref _validationGeneration);
-                    _cache.Clear();
-                    _beforePrefetchReady = false;
-                    _beforePrefetchWaitStarted = _clock.GetTimestamp();
-                    BeginBeforePrefetchWait(generation);
-                    ApplyRebindAcknowledgements(Interlocked.Increment(ref _contentAcknowledgedEpoch));
-                    InputInfoChanged?.Invoke(info);
-                }
-                else
-                {
-                    currentInfo = _inputInfo;
-                }
-
-                request = AnamorphicDisplayPolicy.Apply(request, _capabilities);
-                var intervalReusable = !reverse && !preparationBypassesCache && !validationHit &&
-                    TryReuseInterval(request, seconds);
-                var reusable = intervalReusable || (!preparationBypassesCache &&
-                    TryReuseBeforeInterval(request, seconds, out _));
-                var logicalRequest = request;
-                var beforeRequest = request;
-                // When a fresh decode is needed, or the before side needs logical arguments, the
-                // request is rebuilt from the physical argument text.
-                if ((!preparationBypassesCache && !reusable) || requirements.RequiresLogicalBefore)
-                {
-                    var outputRequirements = PreviewRequirements.Resolve(
-                        request.VppArgs, _capabilities, currentInfo.TimestampOriginTrusted);
-                    configuration = _host.GetConfiguration(encoder, input) with
-                    {
-                        InputInfo = currentInfo,
-                        VppArgs = outputRequirements.PhysicalArgumentText
-                    };
-                    request = AnamorphicDisplayPolicy.Apply(
-                        CommandBuilder.BuildPreview(configuration, seconds), _capabilities);
-                    plan = CommandBuilder.Plan(request);
-                    request = request with { CaptureOrigin = plan.StartSeconds };
-                    beforeRequest = request;
-                    if (requirements.RequiresLogicalBefore)
-                    {
-                        // The before-side arguments fall back in steps: the full text when
-                        // timestamps are present, the text without pts when only an fps is
-                        // present, and otherwise the text without timestamps.
-                        var beforeConfiguration = configuration with
-                        {
-                            VppArgs = requirements.BeforeHasTimestamps
-                                ? requirements.BeforeArgumentText
-                                : requirements.BeforeHasFps
-                                    ? requirements.BeforeWithoutPts
-                                    : requirements.BeforeWithoutTimestamps,
-                            FpsModifier = requirements.BeforeHasFps ? "" : configuration.FpsModifier
-                        };
-                        beforeRequest = CommandBuilder.BuildPreview(beforeConfiguration, seconds) with
-                        {
-                            CaptureOrigin = plan.StartSeconds
-                        };
-                        beforeRequest = AnamorphicDisplayPolicy.Apply(beforeRequest, _capabilities) with
-                        {
-                            CapturePid = true
-                        };
-                        // The after request records the before postfilters, so both sides can be
-                        // compared.
-                        request = request with { LogicalAfterPostfilters = beforeRequest.Postfilters };
-                    }
-                    reusable = TryReuseInterval(request, seconds);
-                }
-
-                if (PerfTrace.Enabled)
-                {
-                    PerfTrace.Write(
-                        "prepare.end",
-                        generation,
-                        request.CorrelationId,
-                        CurrentSeconds,
-                        reusable,
-                        StablePerfText(request.VppArgs));
-                }
-
-                SubmitPrepared(
-                    request, beforeRequest, logicalRequest, reusable, reverse, neighborDirection,
-                    bypassCache, requirePhysicalRefetch, generation, editEpoch, allowConcurrentBefore);
-            }
-            catch (OperationCanceledException)
-            {
-            }
-            catch (Exception ex)
-            {
-                FailPending(generation, ex);
-            }
-            finally
-            {
-                // Runs even on cancel or failure, so the seek display and the token slot are
-                // always restored.
-                RestoreSeekDisplayAfterPreparationEnd(generation);
-                lock (_taskLock)
-                {
-                    if (ReferenceEquals(_preparationCancellation, cancellation))
-                    {
-                        _preparationCancellation = null;
-                    }
-                }
-                cancellation.Dispose();
-            }
-        }
     }
 
     /// <summary>
@@ -1303,7 +1231,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 NavigationNeighborsConnected(references[anchor], references[selection]))
             {
                 var reference = references[selection];
-                return CompleteNeighbor(reference.Frame, reference.InputSeconds, reference, context);
+                return CommitNeighborSelection(reference.Frame, context, request, reference.InputSeconds, reference);
             }
         }
         else
@@ -1325,7 +1253,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             }
 
             var clock = context.Segment?.Clock ?? IntervalClock(request, frames);
-            var selection = NeighborAnchorIndex(frames,
+            var selection = FrameSelector.Select(frames,
                 clock.ToSelectionSeconds(request.TargetSeconds, frames, request.Fps), request.Fps);
             var next = selection + context.NeighborDirection;
             if (selection >= 0 && next >= 0 && next < frames.Count)
@@ -1342,7 +1270,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                     return null;
                 }
 
-                return CompleteNeighbor(frame, seconds, null, context);
+                return CommitNeighborSelection(frame, context, request, seconds);
             }
         }
 
@@ -1362,8 +1290,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 _lastDisplayedRevision = -1;
             }
             _completedAfterStatus = context.NeighborDirection < 0
-                ? PreviewProgress.DecodeNoPreviousFrame
-                : PreviewProgress.DecodeIncomplete;
+                ? PreviewProgress.Start
+                : PreviewProgress.End;
         }
 
         return null;

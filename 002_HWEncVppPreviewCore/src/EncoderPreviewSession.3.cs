@@ -188,7 +188,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                     // Completion frames and segment frames are merged by reference identity, so a
                     // frame object in both lists is captured once.
                     var completionFrames = value.Frames.Concat(value.Segment?.Frames ?? [])
-                        .Distinct(ReferenceEqualityComparer.Instance)
+                        .Distinct<Y4mFrame>(ReferenceEqualityComparer.Instance)
                         .ToArray();
                     if (completionFrames.Length != 0)
                         completionWindow = OwnedUncachedWindow.Capture(completionFrames, "VmCompletionWindow");
@@ -324,9 +324,9 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             // Completion status is set only for plain requests or neighbor steps that resolved a
             // target time.
             if (interval is not null && (context.NeighborDirection == 0 || context.ResolvedTargetSeconds is not null))
-                _completedAfterStatus = value.TargetNotReached ? PreviewProgress.TargetNotReached :
-                    value.FromCache ? PreviewProgress.LoadedFromCache :
-                    PreviewProgress.CompletedFromBeginning;
+                _completedAfterStatus = value.TargetNotReached ? PreviewProgress.DoneTargetNotReached :
+                    value.FromCache ? PreviewProgress.DoneCache :
+                    PreviewProgress.Done;
             QueueBefore(interval ?? value.Request, context.Generation);
         }
         UpdateNavigationStatus();
@@ -358,8 +358,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 _host.IsBeforeBusy = false;
                 // Bumping the image generation discards Before image work already in flight.
                 Interlocked.Increment(ref _beforeImageGeneration);
-                ClearBeforeDisplayedRaw();
-                ClearBeforeImage();
+                ReleaseBeforePresentationPixels();
+                _host.ClearBeforeImage();
                 return;
             }
             if (context.Generation != Volatile.Read(in _generation)) return;
@@ -423,7 +423,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         if (pending is null) return false;
         // A new intent generation makes later results of the step in flight stale, so only this
         // wait's step can proceed.
-        var generation = BeginIntent(bypassHold: true);
+        var generation = BeginIntent(navigation: true);
         var waiting = new ReversePrefetchWait(generation, direction, pending);
         _reversePrefetchWait = waiting;
         _pendingNeighbor = new(generation, direction);
@@ -500,7 +500,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         try
         {
             // Synchronous forwarded-event finalization may invoke terminal hooks; run it off the UI thread.
-            var cancellations = Task.Run(CancelAll);
+            var cancellations = Task.Run(CancelOutstandingWork);
             // Handlers are removed only after cancellation has started, so any events raised
             // during that time are ignored by the disposed checks.
             Controller.OwnedSegmentUpdated -= OnOwnedSegmentUpdated;
@@ -538,9 +538,9 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             var cleanup = PostAsync(() =>
             {
                 HasDuration = false; DurationSeconds = 0; _host.ShowDuration(null);
-                _host.ClearAfterImage(); ClearBeforeImage(); _host.IsBeforeBusy = false; ReleaseImageWork();
+                _host.ClearAfterImage(); _host.ClearBeforeImage(); _host.IsBeforeBusy = false; ReleaseImageWork();
                 SetRawFrame(ref _displayedFrame, ref _displayedRaw, null, "VmDisplayed");
-                ClearBeforeDisplayedRaw();
+                ReleaseBeforePresentationPixels();
                 _host.RefreshColorInfo(); ClearInterval(); ClearBeforeInterval(); _cache.Clear();
                 Interlocked.Exchange(ref _pendingSegmentUpdate, null)?.Dispose();
                 if (_context is not null) _context.Segment = null;

@@ -137,7 +137,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
             Task[] tasks;
             lock (_taskLock) tasks = _tasks.ToArray();
             await Task.WhenAll(tasks).ConfigureAwait(false);
-            await WaitForBackendIdleAsync().ConfigureAwait(false);
+            await Controller.WaitForIdleAsync().ConfigureAwait(false);
             // The flag is reset before each posted check, so only a check that observes an empty
             // set on the UI post queue ends the loop.
             idle = false;
@@ -151,7 +151,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
 
     private void OnSegmentUpdatedWithWindow(PreviewSegmentUpdate update, OwnedUncachedWindow? source) {
         var context = ContextFor(update.Request);
-        if (IsDisposed || context is not { Kind: RequestKind.Interval }
+        if (IsDisposed || context is not { Kind: RequestKind.After }
             || context.Generation != Volatile.Read(ref _generation)) return;
         // Cached segments (positive id) are sent with no frames. The frames are fetched again from
         // the cache when the update is applied, so the post does not keep a second reference to
@@ -198,7 +198,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
         var context = ContextFor(update.Request);
         // Currency is checked again on the UI thread, because the generation or edit epoch may
         // have changed since the update was captured.
-        if (context is not { Kind: RequestKind.Interval } || !IsCurrent(context)
+        if (context is not { Kind: RequestKind.After } || !IsCurrent(context)
             || context.Generation != Volatile.Read(ref _generation)) return;
         RefreshRetainedSnapshots();
         if (update.Segment.SegmentId > 0) {
@@ -230,7 +230,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
                     && NavigationNeighborsConnected(navigationFrames[anchor], navigationFrames[index]);
             } else if (!update.Segment.Clock.TrustedAbsolute) {
                 var clock = update.Segment.Clock;
-                var anchor = NeighborAnchorIndex(_intervalFrames,
+                var anchor = FrameSelector.Select(_intervalFrames,
                     clock.ToSelectionSeconds(context.Request.TargetSeconds, _intervalFrames, context.Request.Fps),
                     context.Request.Fps);
                 var index = anchor + context.NeighborDirection;
@@ -446,7 +446,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
         double seconds, PreviewFrameReference? reference = null) {
         // The previous selection must be retained before anything changes. If it cannot be
         // retained, the step is queued again as a seek and nothing is committed.
-        if (!TryRetainSelection(frame, "VmNeighborSelection", out var previousLease)) {
+        if (!RawFrameLease.TryCapture(frame, "VmNeighborSelection", out var previousLease)) {
             if (IsCurrent(context.Generation)) QueuePreview(false, true, context.NeighborDirection,
                 context.Segment?.Clock.TrustedAbsolute == true, false, false,
                 EncoderPreviewSession.NavigationOperation.Seek, false);
@@ -492,5 +492,93 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
         TraceDisposeStage("preparation_cancel.end");
     }
 
-    internal sealed record BeforePhysicalWindow(RequestContext Context, PreviewRequest Request);
+    internal sealed partial record BeforePhysicalWindow(RequestContext Context, PreviewRequest Request);
+
+    /// <summary>
+    /// The interval holds are swapped with the new hold taken before the old one is released, so
+    /// frames that both share stay alive. A context shares its own segment hold when it can.
+    /// </summary>
+    private static void SetHold(ref IReadOnlyList<Y4mFrame> frames, ref RawSegmentHold? raw, RawSegmentHold? next) {
+        var previous = raw;
+        raw = next;
+        frames = next?.Frames ?? [];
+        previous?.Dispose();
+    }
+
+    private void SetIntervalFrames(IReadOnlyList<Y4mFrame> frames, RequestContext? context = null,
+        RawSegmentHold? source = null) =>
+        SetHold(ref _intervalFrames, ref _intervalRaw, context is not null && _intervalSegment is { } segment
+            ? context.AcquireIntervalHold(segment, frames, _intervalRaw, "VmInterval")
+            : AcquireRawSegment(_intervalSegment, frames, _intervalRaw, source, "VmInterval"));
+
+    private void SetIntervalFramesFromWindow(IReadOnlyList<Y4mFrame> frames, OwnedUncachedWindow window) =>
+        SetIntervalFrames(frames, null, window);
+
+    private void SetBeforeIntervalFrames(IReadOnlyList<Y4mFrame> frames, RequestContext? context = null,
+        RawSegmentHold? source = null) =>
+        SetHold(ref _beforeIntervalFrames, ref _beforeIntervalRaw, context is not null && _beforeIntervalSegment is { } segment
+            ? context.AcquireIntervalHold(segment, frames, _beforeIntervalRaw, "VmBeforeInterval")
+            : AcquireRawSegment(_beforeIntervalSegment, frames, _beforeIntervalRaw, source, "VmBeforeInterval"));
+
+    private void SetBeforeFramesFromWindow(IReadOnlyList<Y4mFrame> frames, OwnedUncachedWindow window) =>
+        SetBeforeIntervalFrames(frames, null, window);
+
+    /// <summary>
+    /// Adopts the window: its ownership moves to the Before interval.
+    /// </summary>
+    private void SetBeforeIntervalWindow(OwnedUncachedWindow window) =>
+        SetHold(ref _beforeIntervalFrames, ref _beforeIntervalRaw, window);
+
+    /// <summary>
+    /// Whether a Before execution covers the request's target: its physical window once the
+    /// backend reported it, its own request before that.
+    /// </summary>
+    private bool ContainsBeforeTarget(RequestContext context, PreviewRequest request) {
+        PreviewRequest window;
+        lock (_taskLock)
+            window = _beforePhysicalWindow is { } physical && ReferenceEquals(physical.Context, context)
+                ? physical.Request : context.Request;
+        var plan = CommandBuilder.Plan(window);
+        var start = plan.SeekSeconds ?? 0;
+        return SameBeforeInput(window, request)
+            && PreviewSafeRange.Contains(request.TargetSeconds, start, start + (plan.FrameCount - 1) / window.Fps);
+    }
+
+    /// <summary>
+    /// The frames cover the target from half a frame before the first to half a frame after the
+    /// last, the same slack FrameSelector gives.
+    /// </summary>
+    internal bool ContainsFrameTarget(PreviewRequest request, IReadOnlyList<Y4mFrame> frames, double target,
+        PreviewClockMap? clock) {
+        if (frames.Count == 0) return false;
+        clock ??= ClockFor(request, frames);
+        var first = clock.ToInputSeconds(frames[0], 0, request.Fps);
+        var last = clock.ToInputSeconds(frames[^1], frames.Count - 1, request.Fps);
+        return PreviewSafeRange.Contains(target, first - FrameSelector.Duration(frames[0], request.Fps) / 2,
+            last + FrameSelector.Duration(frames[^1], request.Fps) / 2);
+    }
+
+    private double FrameSeconds(PreviewRequest request, Y4mFrame frame, int index) =>
+        IntervalClock(request, _intervalFrames).ToInputSeconds(frame, index, request.Fps);
+
+    /// <summary>
+    /// A completion whose segment reached the input end fixes where the input ends: the duration
+    /// shrinks to it and a target past it moves back onto it. Returns true when the time moved.
+    /// </summary>
+    private bool ApplyReachedInputEnd(RequestContext context, PreviewCompletion value, PreviewSegmentSnapshot? segment) {
+        if (segment is not { ReachedInputEnd: true, Frames.Count: > 0 } || context.Generation != Volatile.Read(ref _generation))
+            return false;
+        var last = segment.Frames[^1];
+        var start = segment.Clock.ToInputSeconds(last, segment.Frames.Count - 1, value.Request.Fps);
+        var end = start + FrameSelector.Duration(last, value.Request.Fps);
+        _reachedInputEndSeconds = end;
+        if (!HasDuration || DurationSeconds > end) {
+            HasDuration = true;
+            DurationSeconds = end;
+            _host.ShowDuration(end);
+        }
+        if (CurrentSeconds <= end) return false;
+        SetTimeOnly(end);
+        return true;
+    }
 }

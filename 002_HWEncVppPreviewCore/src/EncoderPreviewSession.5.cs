@@ -85,7 +85,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         public ValueTask DisposeAsync() => inner.DisposeAsync();
     }
 
-    sealed class HeadlessHost : IEncoderPreviewHost
+    internal sealed class HeadlessHost : IEncoderPreviewHost
     {
         readonly Channel<Action> _operations = Channel.CreateUnbounded<Action>(
             new UnboundedChannelOptions { SingleReader = true });
@@ -203,16 +203,16 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         /// <summary>
         /// A failure also clears the busy flag, so the display does not stay in a running state.
         /// </summary>
-        public void ShowExceptionError(string message, string diagnostics, Exception exception)
+        public void ShowExceptionError(string message, string diagnostics, Exception? exception)
         {
             IsBusy = false;
             Progress = PreviewProgress.Error;
             ErrorText = message;
             LogText = diagnostics;
         }
-        public void ShowPreviewFailure(PreviewFailureKind kind, string diagnostics, Exception exception)
+        public void ShowPreviewFailure(PreviewFailureKind kind, string diagnostics, Exception? exception = null)
         {
-            ShowExceptionError(kind == PreviewFailureKind.NoFrames
+            ShowExceptionError(kind == PreviewFailureKind.NoDisplayableFrames
                 ? "表示できるフレームがありません。" : "フレームを表示できませんでした。",
                 diagnostics, exception);
         }
@@ -244,7 +244,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         bool DisplayOnly = false, EncoderPreviewFrameTiming Timing = default,
         bool IsProvisional = false) : IDisposable
     {
-        IDisposable? _raw = RetainRawFrames([Frame], "VmWork")!;
+        IDisposable? _raw = RawFrameSetLease.Capture([Frame], "VmWork");
         public Y4mFrame Frame { get; } = Frame;
         public long Generation { get; } = Generation;
         public long EditEpoch { get; } = EditEpoch;
@@ -462,6 +462,144 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         readonly object _segmentSync = new();
         PreviewSegmentSnapshot? _segment;
         RawSegmentHold? _segmentRaw;
+        public bool RetainMetadata { get; set; }
     }
     internal sealed partial record BeforePhysicalWindow;
+
+    /// <summary>
+    /// Registers a UI post that owns what it was given until it runs or is dropped. Before posts
+    /// are tracked, so idle and shutdown waits include them.
+    /// </summary>
+    private OwnedUiPost CaptureOwnershipPost(RequestContext context, IDisposable? ownership, Action callback)
+    {
+        var post = new OwnedUiPost(context, ownership, callback, this);
+        lock (_rawPostSync) _rawPosts.Add(post);
+        if (post.Completion is { } completion) Track(completion);
+        return post;
+    }
+
+    private OwnedUiPost CaptureRawPost(RequestContext context, IReadOnlyList<Y4mFrame> frames, Action callback) =>
+        CaptureOwnershipPost(context, RawFrameSetLease.Capture(frames, "VmRawPost"), callback);
+
+    private void PostRaw(RequestContext context, IReadOnlyList<Y4mFrame> frames, Action callback) =>
+        Post(CaptureRawPost(context, frames, callback));
+
+    private void PostOwnership(RequestContext context, IDisposable ownership, Action callback) =>
+        Post(CaptureOwnershipPost(context, ownership, callback));
+
+    private void Post(OwnedUiPost post)
+    {
+        // 投函に失敗した時は実行されないので、ここで所有を返す。
+        try { _post(post.Execute); }
+        catch { post.Dispose(); throw; }
+    }
+
+    private void DropRawPosts(Func<RequestContext, bool> predicate)
+    {
+        OwnedUiPost[] posts;
+        lock (_rawPostSync) posts = [.. _rawPosts.Where(post => predicate(post.Context))];
+        foreach (var post in posts) post.Drop();
+    }
+
+    /// <summary>
+    /// A context that is no longer registered and has no pending post gives up its segment, so
+    /// it keeps no raw frames alive.
+    /// </summary>
+    private void ReleaseDetachedContext(RequestContext context)
+    {
+        if (ReferenceEquals(Volatile.Read(ref _context), context) ||
+            ReferenceEquals(Volatile.Read(ref _beforeExecutionContext), context) ||
+            (_afterRequests.TryGetValue(context.Generation, out var registered) && ReferenceEquals(registered, context)))
+            return;
+        lock (_rawPostSync)
+            if (_rawPosts.Any(post => ReferenceEquals(post.Context, context))) return;
+        context.Segment = null;
+    }
+
+    private void OnOwnedFrameReady(OwnedPreviewEnvelope envelope)
+    {
+        if (envelope.FrameReady is { } value) OnFrameReady(value);
+    }
+
+    private void OnOwnedCompleted(OwnedPreviewEnvelope envelope)
+    {
+        using var window = ShareEnvelopeWindow(envelope);
+        if (envelope.Completed is { } value) OnCompletedWithWindow(value, window);
+    }
+
+    private void OnOwnedSegmentUpdated(OwnedPreviewEnvelope envelope)
+    {
+        using var window = ShareEnvelopeWindow(envelope);
+        if (envelope.SegmentUpdated is { } update) OnSegmentUpdatedWithWindow(update, window);
+    }
+
+    /// <summary>
+    /// The envelope is disposed when the handler returns; the handlers take their own shares.
+    /// </summary>
+    private static OwnedUncachedWindow? ShareEnvelopeWindow(OwnedPreviewEnvelope envelope) =>
+        envelope.ShareFiniteWindow() is { } window ? OwnedUncachedWindow.AdoptShared(window) : null;
+
+    /// <summary>
+    /// The new frame is retained before the old one is released, so setting the same frame again
+    /// never frees it.
+    /// </summary>
+    private static void SetRawFrame(ref Y4mFrame? frame, ref IDisposable? raw, Y4mFrame? value, string kind)
+    {
+        var previous = raw;
+        raw = value is null ? null : RawFrameLease.Capture(value, kind);
+        frame = value;
+        previous?.Dispose();
+    }
+
+    private static void SetRawAnchor(ref PreviewFrameReference? anchor, ref IDisposable? raw,
+        PreviewFrameReference? value)
+    {
+        var previous = raw;
+        raw = value is null ? null : RawFrameLease.Capture(value.Frame, "VmAnchor");
+        anchor = value;
+        previous?.Dispose();
+    }
+
+    private RawCacheRead? ReadCacheAt(PreviewRequest request, double target, string kind) =>
+        _cache.TryGetAtOwned(request, target, kind) is { } lease ? new RawCacheRead(lease.Segment!, lease) : null;
+
+    private RawCacheRead? ReadCacheExact(PreviewRequest request, string kind, out PreviewRequest? physical)
+    {
+        var lease = _cache.TryGetOwned(request, kind, out var found);
+        physical = lease is null ? null : found;
+        return lease is null ? null : new RawCacheRead(null!, lease, lease.Frames);
+    }
+
+    private RawCacheRead? ReadCacheSegment(long id, string kind) =>
+        _cache.GetSegmentOwned(id, kind) is { } lease ? new RawCacheRead(lease.Segment!, lease) : null;
+
+    /// <summary>
+    /// Headless state and views, published by the HeadlessHost worker after each operation that
+    /// changed the state. Each view holds its frames until it is disposed.
+    /// </summary>
+    public event Action<EncoderPreviewState>? StateChanged;
+    public event Action<EncoderPreviewView>? ViewChanged;
+
+    private EncoderPreviewState CaptureOperationState(HeadlessHost host) => new(
+        Volatile.Read(in _generation), _viewRevision, CurrentSeconds, HasDuration ? DurationSeconds : null,
+        _inputInfo, host.DisplayMode, host.Progress, host.IsBusy, host.IsBeforeBusy, host.ErrorText,
+        host.LogText, _durationBeforeUnavailable);
+
+    private EncoderPreviewView CaptureView(EncoderPreviewState state)
+    {
+        var after = _hasAfterImage && _displayedFrame is { } shown
+            ? new EncoderPreviewFrame(shown, _afterPresentation, _afterPresentedGeneration) : null;
+        var before = _hasBeforeImage && _beforeDisplayedFrame is { } source
+            ? new EncoderPreviewFrame(source, _beforePresentation, _beforePresentedGeneration, _beforeProvisional) : null;
+        return new(state, after, before,
+            RawFrameSetLease.Capture(new[] { after?.Frame, before?.Frame }.OfType<Y4mFrame>(), "VmView"));
+    }
+
+    /// <summary>
+    /// A headless session shuts down on its own worker; a hosted one on the caller's thread.
+    /// </summary>
+    private Task DispatchOperationShutdown(Func<Task> shutdown) =>
+        (_host as HeadlessHost)?.StartShutdown(shutdown) ?? shutdown();
+
+    private Task StopOperationDispatcherAsync() => (_host as HeadlessHost)?.StopAsync() ?? Task.CompletedTask;
 }

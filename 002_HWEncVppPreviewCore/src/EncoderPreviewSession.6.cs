@@ -178,8 +178,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     {
         try
         {
-            var duration = await ProbeDurationAsync(encoder, input, inputArgs, _capabilities,
-                cancellation.Token).ConfigureAwait(false);
+            var duration = await _probe.ProbeDurationAsync(encoder, input, inputArgs,
+                cancellation.Token, _capabilities).ConfigureAwait(false);
             await PostAsync(() =>
             {
                 // Probe results are ignored when stale or empty, or when a duration is already
@@ -212,4 +212,185 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             }
         }
     }
+
+    /// <summary>
+    /// Reads --version and --help once per encoder and hands the metadata to the host. A failure
+    /// leaves the capabilities empty and tells the host instead; the task never faults, so
+    /// activation can always wait for it.
+    /// </summary>
+    private async Task<EncoderPreviewMetadata?> LoadMetadataAsync(string encoder, CancellationToken token)
+    {
+        try
+        {
+            var version = await _readTextOverride(encoder, "--version", token).ConfigureAwait(false);
+            var help = await _readTextOverride(encoder, "--help", token).ConfigureAwait(false);
+            var index = new HelpIndex(help);
+            var metadata = new EncoderPreviewMetadata(version, help, index, CommandBuilder.CapabilitiesFromHelp(index));
+            await PostAsync(() =>
+            {
+                // 読み込み中にエンコーダが変わった結果は捨てる。
+                if (IsDisposed || _metadataEncoder != encoder) return;
+                _capabilities = metadata.Capabilities;
+                _host.ApplyMetadata(encoder, metadata);
+                _host.MetadataReady();
+            }).ConfigureAwait(false);
+            return metadata;
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return null; }
+        catch (Exception error)
+        {
+            await PostAsync(() =>
+            {
+                if (!IsDisposed && _metadataEncoder == encoder) _host.MetadataUnavailable(error.Message);
+            }).ConfigureAwait(false);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Runs the encoder with one argument and returns its standard output. A timeout or
+    /// cancellation kills the process within the help cleanup time; a nonzero exit fails.
+    /// </summary>
+    private async Task<string> ReadProcessTextAsync(string encoder, string argument, CancellationToken token)
+    {
+        using var process = ProcessSupport.Start(encoder, [argument], null);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync(token);
+        var error = process.StandardError.ReadToEndAsync(token);
+        try
+        {
+            await Task.WhenAll(output, error, process.WaitForExitAsync(token))
+                .WaitAsync(argument == "--help" ? _timeouts.CliHelp : _timeouts.Metadata, _clock, token)
+                .ConfigureAwait(false);
+        }
+        catch
+        {
+            await ProcessSupport.ReapBoundedAsync(process, _clock, _timeouts.HelpCleanup).ConfigureAwait(false);
+            throw;
+        }
+        if (process.ExitCode != 0)
+            throw new IOException(EncoderErrorDetails.Append(CoreText.EncoderInfoFailed(process.ExitCode), await error));
+        return await output;
+    }
+
+    /// <summary>
+    /// Probes a new input through the controller and starts the encoder warm-up beside it. A
+    /// restored time can only be checked against a duration, so one is read when the probe gave
+    /// none.
+    /// </summary>
+    private async Task<InputInfo> PrepareInputAsync(EncoderPreviewConfiguration configuration,
+        PreviewCapabilities capabilities, InputInfo? current, bool validateRestoredTime, CancellationToken token)
+    {
+        if (current is not null) return current;
+        if (Volatile.Read(ref _encoderInitialization) is not { Completion.IsCompleted: false })
+        {
+            var initialization = new CancellationTokenSource();
+            Volatile.Write(ref _encoderInitialization, new(initialization,
+                Controller.InitializeEncoderAsync(configuration.Encoder, initialization.Token)));
+        }
+        var info = (await Controller.ProbeInputAsync(_probe, configuration.Encoder, configuration.Input,
+            configuration.InputArgs, capabilities, token).ConfigureAwait(false))!;
+        if (validateRestoredTime && info.Duration is null)
+            info = info with
+            {
+                Duration = await _probe.ProbeDurationAsync(configuration.Encoder, configuration.Input,
+                    configuration.InputArgs, token, capabilities).ConfigureAwait(false)
+            };
+        return info;
+    }
+
+    /// <summary>
+    /// Publishes the input. A duration the probe did not give is read by the duration process,
+    /// once per encoder, input and input arguments.
+    /// </summary>
+    private void ApplyInputInfo(InputInfo info)
+    {
+        _inputInfo = info;
+        if (HasDuration) return;
+        if (info.Duration is { } duration)
+        {
+            HasDuration = true;
+            DurationSeconds = Math.Min(duration.TotalSeconds, _reachedInputEndSeconds ?? double.MaxValue);
+            _host.ShowDuration(DurationSeconds);
+            return;
+        }
+        var inputArgs = _host.GetInputArgs();
+        var identity = new DurationIdentity(_host.EncoderPath, _host.InputPath, string.Join('\n', inputArgs));
+        if (identity == _durationAttempt) return;
+        CancelDuration();
+        _durationAttempt = identity;
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        lock (_taskLock) _durationCancellation = cancellation;
+        Track(RunDurationProbeAsync(identity.Encoder, identity.Input, inputArgs,
+            Volatile.Read(ref _durationGeneration), identity, cancellation));
+    }
+
+    private void CancelDuration()
+    {
+        lock (_taskLock) _durationCancellation?.Cancel();
+        Interlocked.Increment(ref _durationGeneration);
+        _durationAttempt = null;
+        _reachedInputEndSeconds = null;
+    }
+
+    /// <summary>
+    /// A forward request asks for a continuous run, which the controller streams when the input
+    /// has an absolute clock; a reverse one stays a finite window, as a stream only reads forward.
+    /// </summary>
+    private static PreviewRequest CreateAfterRequest(EncoderPreviewConfiguration configuration, InputInfo info,
+        PreviewCapabilities capabilities, double seconds, long generation, bool reverse,
+        bool allowConcurrentBackground, double? durationSeconds) => new()
+    {
+        CorrelationId = generation,
+        EncoderPath = configuration.Encoder,
+        InputFile = configuration.Input,
+        InputArgs = configuration.InputArgs,
+        VppArgs = configuration.VppArgs,
+        TargetSeconds = seconds,
+        Fps = info.Fps,
+        Capabilities = capabilities,
+        TimestampOriginSeconds = info.TimestampOriginSeconds,
+        TimestampOriginTrusted = info.TimestampOriginTrusted,
+        InputDurationSeconds = durationSeconds,
+        AllowConcurrentBackground = allowConcurrentBackground,
+        Continuous = !reverse && capabilities.TimestampPassthrough && info.TimestampOriginSeconds is not null
+    };
+
+    /// <summary>
+    /// A required physical refetch bypasses the cache; going forward it may resume the active
+    /// stream, whose frames are decoded physically anyway.
+    /// </summary>
+    private void SubmitAfter(PreviewRequest request, bool bypassCache, bool requirePhysicalRefetch,
+        bool navigation, bool reverse, int neighborDirection, bool bypassDebounce)
+    {
+        if (PerfTrace.Enabled)
+            PerfTrace.Write("vm.submit.after", new { request.CorrelationId, request.TargetSeconds, navigation, reverse, neighborDirection });
+        Controller.Submit(request, bypassCache || requirePhysicalRefetch, bypassDebounce, navigation,
+            reuseActiveStream: requirePhysicalRefetch && !reverse);
+    }
+
+    private Task? CancelEncoderInitialization()
+    {
+        if (Interlocked.Exchange(ref _encoderInitialization, null) is not { } current) return null;
+        current.Cancellation.Cancel();
+        return current.Completion;
+    }
+
+    internal void CancelEncoderInitializationTracked()
+    {
+        if (CancelEncoderInitialization() is { } cancelled) Track(cancelled);
+    }
+
+    /// <summary>
+    /// The next activation reads the metadata again, even for the same encoder.
+    /// </summary>
+    internal void ClearMetadata()
+    {
+        _metadataEncoder = null;
+        _capabilities = new();
+    }
+
+    internal void Track(Func<Task> work) => Track(work());
+
+    private Task DisposeProbeAsync() => _borrowInputProbe ? Task.CompletedTask : _probe.DisposeAsync().AsTask();
 }

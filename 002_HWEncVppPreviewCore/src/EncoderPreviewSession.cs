@@ -28,7 +28,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     private readonly InputProbe _probe;
     private readonly bool _borrowInputProbe;
     private readonly Func<string, string, CancellationToken, Task<string>> _readTextOverride;
-    private EncoderInitialization _encoderInitialization;
+    private EncoderInitialization? _encoderInitialization;
     private CancellationTokenSource? _durationCancellation;
     private DurationIdentity? _durationAttempt;
     private long _durationGeneration;
@@ -80,7 +80,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     private RequestContext? _beforeExecutionContext;
     private bool _seekDragging;
     private readonly FrameCache _cache;
-    private readonly RawOwnershipScope _rawOwnershipScope;
+    private readonly RawOwnershipScope? _rawOwnershipScope;
     private readonly bool _usesOwnedRaw;
     private readonly Action<Action> _post;
     private readonly IEncoderPreviewHost _host;
@@ -96,6 +96,59 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     private PreviewFrameReference? _navigationAnchor;
     private double _navigationAnchorTarget;
     private const double EarlyBeforeTargetToleranceSeconds = 1.0 / 100_000_000.0;
+    private readonly object _taskLock = new();
+    private readonly HashSet<Task> _tasks = [];
+    private readonly CancellationTokenSource _lifetime = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, RequestContext> _afterRequests = new();
+    private Task _preparation = Task.CompletedTask;
+    private PreviewProgress _completedAfterStatus = PreviewProgress.Done;
+    private IReadOnlyList<Y4mFrame> _intervalFrames = [];
+    private IReadOnlyList<Y4mFrame> _beforeIntervalFrames = [];
+    private Task<EncoderPreviewMetadata?> _metadataTask = Task.FromResult<EncoderPreviewMetadata?>(null);
+    private string? _metadataEncoder;
+    private PreviewCapabilities _capabilities = new();
+    private readonly List<OwnedUiPost> _rawPosts = [];
+    private readonly object _rawPostSync = new();
+    private string _beforeFallbackDiagnostic = "";
+    internal PreviewController Controller { get; }
+
+    /// <summary>
+    /// Without a host the session runs on its own HeadlessHost, whose worker is also the post
+    /// target. Missing backends are created here so every run passes through ObservedBackend.
+    /// </summary>
+    internal EncoderPreviewSession(TimeProvider clock, PreviewTimeouts timeouts, IPreviewBackend? backend,
+        IPreviewBackend? backgroundBackend, FrameCache cache, RawOwnershipScope? rawOwnershipScope,
+        InputProbe? probe, TimeSpan? debounce, Func<string, string, CancellationToken, Task<string>>? readTextOverride,
+        IEncoderPreviewHost? host, Action<Action>? post, bool beforeEnabled)
+    {
+        _clock = clock;
+        _timeouts = timeouts;
+        _cache = cache;
+        _rawOwnershipScope = rawOwnershipScope;
+        _usesOwnedRaw = rawOwnershipScope is not null;
+        _borrowInputProbe = probe is not null;
+        _probe = probe ?? new InputProbe(timeouts, clock);
+        _readTextOverride = readTextOverride ?? ReadProcessTextAsync;
+        _beforeEnabled = beforeEnabled;
+        var headless = host as HeadlessHost ?? (host is null ? new HeadlessHost() : null);
+        _host = host ?? headless!;
+        _post = post ?? headless!.Post;
+        // 既定の2プロセス構成を保ち、backendを1つだけ渡された時は前景と共有させる。
+        Controller = new PreviewController(timeouts, clock,
+            new ObservedBackend(backend ?? new ServerBackend(timeouts, clock), this), cache, debounce,
+            backgroundBackend is null && backend is not null ? null
+                : new ObservedBackend(backgroundBackend ?? new ServerBackend(timeouts, clock), this),
+            rawOwnershipScope);
+        Controller.FrameReady += OnFrameReady;
+        Controller.Completed += OnCompleted;
+        Controller.SegmentUpdated += OnSegmentUpdated;
+        Controller.ReplayStarted += OnReplayStarted;
+        Controller.Failed += OnFailed;
+        Controller.OwnedFrameReady += OnOwnedFrameReady;
+        Controller.OwnedCompleted += OnOwnedCompleted;
+        Controller.OwnedSegmentUpdated += OnOwnedSegmentUpdated;
+        headless?.Start(this);
+    }
 
     internal void QueueEarlyBeforeFrame(
         RequestContext context,
@@ -111,7 +164,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             Volatile.Read(ref context.BeforeCompletionReceived) != 0) return;
         // The selected frame's ownership is retained before marshalling. The UI post then holds
         // its own reference even if the cache evicts the segment in the meantime.
-        if (!TryRetainSelection(value.Frame, "VmBeforeEarlyPost", out var itemOwnership))
+        if (!RawFrameLease.TryCapture(value.Frame, "VmBeforeEarlyPost", out var itemOwnership))
         {
             if (PerfTrace.Enabled)
                 PerfTrace.Write("vm.before.early.miss", new { context.Generation, value.Frame.FrameId, value.Frame.Xts, value.Request.TargetSeconds });
@@ -292,9 +345,9 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         // With updatePresentation false, the current Before image stays visible and busy stays
         // set. The completion rescue relies on this while it requeues immediately.
         if (!updatePresentation) return;
-        ClearBeforeDisplayedRaw();
+        ReleaseBeforePresentationPixels();
         _host.IsBeforeBusy = false;
-        ClearBeforeImage();
+        _host.ClearBeforeImage();
     }
     internal void ClearBeforeInterval()
     {
@@ -374,7 +427,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         if (PerfTrace.Enabled) PerfTrace.Write("vm.queue.before", new { generation, cachedTarget });
         // A recovery request keeps its expanded window but takes this generation's negative
         // correlation id.
-        var physical = recoveryRequest is null ? BeforeRequest(afterRequest, generation) : recoveryRequest.Value with { CorrelationId = -generation };
+        var physical = recoveryRequest is null ? BeforeRequest(afterRequest, generation) : recoveryRequest with { CorrelationId = -generation };
         if (cachedTarget is { } cached) physical = RetargetInterval(physical, cached);
         // The one-shot recovery and rescue markers are cleared once the input or target moves past
         // the tolerance. A new target then gets its own single retry.
@@ -483,10 +536,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                         return;
                     }
                     if (PerfTrace.Enabled) PerfTrace.Write("vm.before.execute", new { context.Generation });
-                    Controller.Submit(context.Request,
-                        allowNearHold: true, supersedePrevious: true,
-                        saveCache: false, scheduleCompletion: true, token,
-                        bypassLimitedLaneScheduling: false);
+                    Controller.Submit(context.Request, background: true, cancellationToken: token);
                     submitted = true;
                     Track(FinishBeforeAsync(context));
                 }).ConfigureAwait(false);
@@ -502,7 +552,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
                 if (!IsCurrent(context)) return;
                 _beforeFinished = true;
                 _host.IsBeforeBusy = false;
-                ClearBeforeImage();
+                _host.ClearBeforeImage();
                 BeforeUnavailableForDuration();
                 if (PerfTrace.Enabled) PerfTrace.Write("vm.before.error", new { exception.Message });
             }).ConfigureAwait(false);
