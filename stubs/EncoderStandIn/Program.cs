@@ -173,7 +173,7 @@ internal static class Filters
             var brightness = double.Parse(values["brightness"], CultureInfo.InvariantCulture);
             var contrast = double.Parse(values["contrast"], CultureInfo.InvariantCulture);
             for (int i = 0; i < width * height; i++)
-                frame[i] = (byte)Math.Clamp(Math.Round((frame[i] - 128) * contrast + 128 + brightness * 255), 0, 255);
+                frame[i] = (byte)Math.Clamp(Math.Round((frame[i] - 128) * contrast + 128 + brightness * 255, MidpointRounding.AwayFromZero), 0, 255);
         }
     }
 }
