@@ -78,7 +78,7 @@ public sealed class ServerBackendTests
         var sink = new Sink(_ =>
         {
             cancellation.Cancel();
-            Thread.Sleep(300);
+            Thread.Sleep(500);
         });
 
         var cancelled = await backend.RunAsync(Request(input) with { Continuous = true }, sink, cancellation.Token);
