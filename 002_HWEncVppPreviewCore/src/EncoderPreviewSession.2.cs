@@ -241,7 +241,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         {
             // 表示中と同じframeだけを描き直す。
             if (!ReferenceEquals(image.Before ? _beforeDisplayedFrame : _displayedFrame, image.Frame)) return;
-            build?.Invoke()();
+            build?.Invoke()?.Invoke();
         }
         else if (image.Before)
         {
@@ -273,7 +273,6 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             UpdateNavigationStatus();
         }
         _viewRevision++;
-        _host.RefreshColorInfo();
     }
 
     private void PresentationFailed(ImageWork image, Exception exception)
