@@ -10,7 +10,7 @@ internal static class EncoderDiscoveryEnvironment
     {
         var platform = OperatingSystem.IsWindows()
             ? EncoderPlatform.Windows
-            : OperatingSystem.IsLinux() ? EncoderPlatform.Linux : EncoderPlatform.Unknown;
+            : OperatingSystem.IsLinux() ? EncoderPlatform.Linux : EncoderPlatform.Other;
         // PATH is searched only on Linux; other platforms pass null.
         return EncoderDiscovery.Find(AppContext.BaseDirectory, platform,
             platform == EncoderPlatform.Linux ? Environment.GetEnvironmentVariable("PATH") : null,

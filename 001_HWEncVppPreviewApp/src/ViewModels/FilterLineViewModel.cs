@@ -78,7 +78,7 @@ public sealed class FilterLineViewModel : ViewModelBase
         var info = _schema is null ? null : FilterLineEditor.Read(_text, _schema);
         CategoryName = HelpCategories.DisplayName(info?.Option?.Category);
         Summary = info is null ? "" : FilterLineEditor.Summary(info);
-        IsFormAvailable = info is not null && info.Form != FilterLineForm.UnsupportedSyntax;
+        IsFormAvailable = info is not null && info.Form != FilterLineForm.Unavailable;
         FormUnavailableReason = info is null ? AppMessages.SchemaUnavailable : info.UnavailableReason ?? "";
 
         var option = info?.Option;
@@ -135,11 +135,11 @@ public sealed class FilterLineViewModel : ViewModelBase
     {
         if (condition is null || info?.Option is null) return true;
         bool assigned = info.Values.TryGetValue(condition.Parameter, out var assignedValue);
-        // An Exists condition only asks whether the parameter is written in the line, ignoring its
+        // A Present condition only asks whether the parameter is written in the line, ignoring its
         // default.
-        if (condition.Kind == HelpConditionKind.Exists) return assigned;
-        // An unassigned parameter falls back to its schema default; with neither, Value and
-        // non-Value conditions both fail.
+        if (condition.Kind == HelpConditionKind.Present) return assigned;
+        // An unassigned parameter falls back to its schema default; with neither, Equals and
+        // NotEquals conditions both fail.
         var effective = assigned ? assignedValue
             : info.Option.Parameters.FirstOrDefault(parameter =>
                 parameter.Name.Equals(condition.Parameter, StringComparison.OrdinalIgnoreCase))?.DefaultValue;
@@ -148,8 +148,8 @@ public sealed class FilterLineViewModel : ViewModelBase
         bool matches = condition.Values.Any(pattern => pattern.EndsWith('*')
             ? effective.StartsWith(pattern[..^1], StringComparison.OrdinalIgnoreCase)
             : effective.Equals(pattern, StringComparison.OrdinalIgnoreCase));
-        // Any kind other than Value is treated as a negated match.
-        return condition.Kind == HelpConditionKind.Value ? matches : !matches;
+        // Any kind other than Equals is treated as a negated match.
+        return condition.Kind == HelpConditionKind.Equals ? matches : !matches;
     }
 
     private void RefreshParameterGroups()

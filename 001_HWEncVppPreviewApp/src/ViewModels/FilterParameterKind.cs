@@ -1,5 +1,3 @@
-using HWEncVppPreview.Core.Model;
-
 namespace HWEncVppPreview.App.ViewModels;
 
 /// <summary>

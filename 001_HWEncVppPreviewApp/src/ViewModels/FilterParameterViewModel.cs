@@ -30,10 +30,10 @@ public sealed partial class FilterParameterViewModel : ViewModelBase
         bool numberType = valueKinds.Any(type => type is "int" or "float");
         Kind = !schema.IsNameOnly && schema.IsFromTo && schema.Values.Count > 0 ? FilterParameterKind.FromTo
             : schema.IsNameOnly || schema.IsStructured || schema.IsDerivedDefault ? FilterParameterKind.Text
-            : valueKinds.Contains("bool") ? valueKinds.Length == 1 ? FilterParameterKind.Boolean : FilterParameterKind.NumberOrChoice
-            : numberType && valueKinds.Any(type => type is not "int" and not "float") ? FilterParameterKind.NumberText
-            : numberType && Minimum is not null && Maximum is not null ? FilterParameterKind.Number
-            : numberType ? FilterParameterKind.UnboundedNumber
+            : valueKinds.Contains("bool") ? valueKinds.Length == 1 ? FilterParameterKind.Bool : FilterParameterKind.NumberOrChoice
+            : numberType && valueKinds.Any(type => type is not "int" and not "float") ? FilterParameterKind.NumberOrChoice
+            : numberType && Minimum is not null && Maximum is not null ? FilterParameterKind.Slider
+            : numberType ? FilterParameterKind.Number
             : schema.Values.Count > 0 ? FilterParameterKind.NumberOrChoice
             : valueKinds.Contains("path") ? FilterParameterKind.Path
             : FilterParameterKind.Text;
@@ -281,4 +281,10 @@ public sealed partial class FilterParameterViewModel : ViewModelBase
     private static double? ParseNumber(string? text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) &&
         double.IsFinite(value) ? value : null;
+
+    /// <summary>
+    /// A value counts as a number when it parses as a finite invariant-culture number, so words
+    /// such as "auto" select their choice instead.
+    /// </summary>
+    private static bool IsNumber(string? text) => ParseNumber(text) is not null;
 }

@@ -909,7 +909,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         => DurationText = seconds is double d ? FormatTime(d, milliseconds: false) : "";
     void IEncoderPreviewHost.ShowElapsed(double seconds) => ElapsedText = AppMessages.Elapsed(seconds);
     void IEncoderPreviewHost.ShowPreviewFailure(PreviewFailureKind kind, string diagnostics, Exception? exception)
-        => ShowExceptionError(kind == PreviewFailureKind.NoFrame ? AppMessages.NoDisplayableFrames : AppMessages.ImageDisplayFailed, diagnostics, exception);
+        => ShowExceptionError(kind == PreviewFailureKind.NoDisplayableFrames ? AppMessages.NoDisplayableFrames : AppMessages.ImageDisplayFailed, diagnostics, exception);
     void IEncoderPreviewHost.BeginShutdown()
     {
         // The pool is disposed at shutdown, and the global language handler is removed so the view

@@ -1,7 +1,5 @@
 using System;
 using Avalonia.Threading;
-using HWEncVppPreview.Core.Commands;
-using HWEncVppPreview.Core.Model;
 
 namespace HWEncVppPreview.App.ViewModels;
 

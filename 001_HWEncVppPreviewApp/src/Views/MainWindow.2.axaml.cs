@@ -146,7 +146,7 @@ public partial class MainWindow : Window
 
     private void AddLine_Click(object? sender, RoutedEventArgs e)
     {
-        Dispatcher.UIThread.Post(OpenCompletionOnNewLine, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(FocusSelectedFilterLine, DispatcherPriority.Background);
     }
 
     private void OpenCompletionIfEmpty(TextBox box)
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
                 () =>
                 {
                     var context = FilterCompletion.GetContext(box.Text ?? "", span.Start, schema);
-                    if (context?.Kind == CompletionKind.Value) ShowCompletion(box, context);
+                    if (context?.Kind == CompletionKind.ParameterValue) ShowCompletion(box, context);
                 });
         }
     }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -13,7 +14,7 @@ namespace HWEncVppPreview.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private static class ParameterTemplateBuilder
     {
         /// <summary>
         /// Builds one filter parameter row as a three-column grid: name (128 wide), editor (fills),
@@ -123,11 +124,10 @@ public partial class MainWindow : Window
             var choiceItems = new ItemsControl();
             segPanel.Children.Add(choiceItems);
             choiceItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChoiceOptions"));
-            // The item panel and item template come from separate builders that share the same
-            // service provider, so the choice buttons sit inside the segmented group next to the
-            // Number button.
-            choiceItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)Build_3(serviceProvider));
-            choiceItems.ItemTemplate = new FuncDataTemplate<ChoiceOptionViewModel>((_, _) => (Control?)Build_4(serviceProvider));
+            // The item panel and item template come from the segment builders, so the choice
+            // buttons sit inside the segmented group next to the Number button.
+            choiceItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)SegmentTemplates.BuildItemsPanel());
+            choiceItems.ItemTemplate = new FuncDataTemplate<ChoiceOptionViewModel>((_, _) => (Control?)SegmentTemplates.BuildSegmentButton());
 
             var numberButton = new Button();
             segPanel.Children.Add(numberButton);

@@ -8,11 +8,6 @@ namespace HWEncVppPreview.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     private static class SegmentTemplates
     {
         public static Control BuildItemsPanel()

@@ -14,9 +14,9 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Both template arguments are ignored. Every row is built fresh, and its bindings resolve
-    /// against the FilterItemViewModel set as DataContext.
+    /// against the FilterLineViewModel set as DataContext.
     /// </summary>
-    private static readonly FuncDataTemplate<FilterItemViewModel> FilterRowTemplate =
+    private static readonly FuncDataTemplate<FilterLineViewModel> FilterRowTemplate =
         new((_, _) => BuildFilterRow());
 
     /// <summary>

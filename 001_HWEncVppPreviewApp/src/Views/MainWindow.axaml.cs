@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -38,6 +40,15 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+
+        // The code-built templates. The parameter template finds the window through its provider,
+        // and must be a resource before the filter page is built.
+        Resources["ParameterTemplate"] = new FuncDataTemplate<FilterParameterViewModel>(
+            (_, _) => (Control)ParameterTemplateBuilder.Build_2(new RootObjectProvider(this)));
+        FilterList.ItemTemplate = FilterRowTemplate;
+        FilterLineList.ItemTemplate = new FuncDataTemplate<FilterLineViewModel>((_, _) => BuildFilterLineRow());
+        FilterPage.ContentTemplate = new FuncDataTemplate<FilterLineViewModel>((_, _) => BuildFilterPage());
+        CompletionList.ItemTemplate = new FuncDataTemplate<CompletionEntry>((_, _) => BuildCompletionEntryView());
 
         // The handler is attached on open and detached on close so the shared localizer does not
         // keep a closed window alive.
@@ -100,6 +111,16 @@ public partial class MainWindow : Window
 
         InitializeCompletion();
         InitializeForm();
+    }
+
+    /// <summary>
+    /// Answers the builders' question for the root object with this window.
+    /// </summary>
+    private sealed class RootObjectProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
     private void LanguageTextChanged(object? sender, PropertyChangedEventArgs e)
@@ -395,7 +416,7 @@ public partial class MainWindow : Window
             }
 
             // Values show no description, only the default marker when they are the default.
-            var description = context.Kind == CompletionKind.Value ? "" : item.Description;
+            var description = context.Kind == CompletionKind.ParameterValue ? "" : item.Description;
             entries.Add(new CompletionEntry
             {
                 Text = item.Text,
