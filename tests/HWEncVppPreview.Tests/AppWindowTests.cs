@@ -1,0 +1,210 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using HWEncVppPreview.App.Controls;
+using HWEncVppPreview.App.ViewModels;
+using HWEncVppPreview.App.Views;
+using AvaloniaApp = HWEncVppPreview.App.App;
+
+namespace HWEncVppPreview.Tests;
+
+/// <summary>
+/// The app started as the program starts it (App's desktop wiring, settings under HOME, the encoder
+/// found on PATH by the app's discovery), headless, with the encoder stand-in and a small .y4m.
+/// </summary>
+public sealed class AppWindowTests
+{
+    private const string Tweak = "--vpp-tweak brightness=0.3";
+    private static readonly HeadlessUnitTestSession Session = StartSession();
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<AvaloniaApp>()
+        .UseSkia().UseHarfBuzz().WithInterFont()
+        .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    private static HeadlessUnitTestSession StartSession()
+    {
+        Environment.SetEnvironmentVariable("PATH",
+            Path.GetDirectoryName(StandIn.Executable) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        return HeadlessUnitTestSession.StartNew(typeof(AppWindowTests));
+    }
+
+    [Fact]
+    public Task Opened_input_shows_its_frame_at_its_size() => Session.Dispatch(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        Assert.Equal(StandIn.Executable, model.EncoderPath);
+        await OpenAsync(window, model, TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48));
+
+        Assert.Equal(new PixelSize(64, 48), model.PreviewImage!.PixelSize);
+        Assert.Same(model.PreviewImage, Viewer(window, "MainViewer").Source);
+        Assert.StartsWith("64x48", model.InputInfoText);
+        Assert.NotEqual("", model.EncoderDescription);
+        await CloseAsync(window);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task Frame_step_and_time_box_change_time_and_frame() => Session.Dispatch(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        await OpenAsync(window, model, TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48));
+        var first = model.PreviewImage!;
+        var gray0 = Gray(first);
+
+        window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await Until(() => model.CurrentTimeText == "0:00:00.033" && model.PreviewImage != first && !model.IsBusy, "one frame on");
+        var second = model.PreviewImage!;
+        var step = Gray(second) - gray0;
+        Assert.True(step > 0);
+
+        var timeBox = window.FindControl<TextBox>("TimeBox")!;
+        timeBox.Focus();
+        timeBox.Text = "0:00:00.200";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => model.PreviewImage != second && !model.IsBusy, "the frame at 0.2 s");
+        Assert.Equal("0:00:00.200", model.CurrentTimeText);
+        // Frame 6 is 6 steps of 8 luma above frame 0.
+        Assert.InRange(Gray(model.PreviewImage!), gray0 + 6 * step - 3, gray0 + 6 * step + 3);
+        await CloseAsync(window);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task Compare_modes_draw_the_before_image() => Session.Dispatch(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        await OpenAsync(window, model, TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48));
+        var unfiltered = model.PreviewImage;
+        model.FilterLines.Add(new FilterLineViewModel { Text = Tweak });
+        await Until(() => model.PreviewImage != unfiltered && !model.IsBusy, "the filtered frame");
+
+        // Single: the after image, brightened by the filter.
+        var main = Viewer(window, "MainViewer");
+        var left = new Point(main.Bounds.Width * 0.3, main.Bounds.Height / 2);
+        var right = new Point(main.Bounds.Width * 0.7, main.Bounds.Height / 2);
+        var frame = Capture(window);
+        var (afterLeft, afterRight) = (Gray(frame, main, left), Gray(frame, main, right));
+
+        // Split: before left of the divider, after right of it.
+        model.SetCompareModeCommand.Execute(PreviewCompareMode.Split);
+        await Until(() => model.BeforeImage is not null && !model.IsBeforeBusy, "the before image");
+        frame = Capture(window);
+        Assert.True(Gray(frame, main, left) < afterLeft - 40);
+        Assert.InRange(Gray(frame, main, right), afterRight - 2, afterRight + 2);
+
+        // Side by side: before in the left pane, after in the right, same point of the picture.
+        model.SetCompareModeCommand.Execute(PreviewCompareMode.SideBySide);
+        await Until(() => model.BeforeImage is not null && !model.IsBeforeBusy, "the before image");
+        frame = Capture(window);
+        var before = Viewer(window, "BeforeViewer");
+        var after = Viewer(window, "AfterViewer");
+        Assert.False(main.IsEffectivelyVisible);
+        Assert.True(Gray(frame, before, before.Bounds.Center) < Gray(frame, after, after.Bounds.Center) - 40);
+
+        // Single while Space is held: the before image in place of the after.
+        model.SetCompareModeCommand.Execute(PreviewCompareMode.Single);
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, null);
+        await Until(() => model.BeforeImage is not null && !model.IsBeforeBusy, "the before image");
+        frame = Capture(window);
+        Assert.True(Gray(frame, main, right) < afterRight - 40);
+        window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, null);
+        await CloseAsync(window);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task Settings_saved_on_close_are_restored_on_the_next_start() => Session.Dispatch(async () =>
+    {
+        var home = TestMedia.NewDirectory();
+        var input = TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48);
+        var (window, model) = await StartAsync(home);
+        await OpenAsync(window, model, input);
+        model.FilterLines.Add(new FilterLineViewModel { Text = Tweak });
+        model.IsTextListMode = true;
+        var shown = model.PreviewImage;
+        model.CommitTimeTextCommand.Execute(model.CurrentTimeText = "0:00:00.200");
+        await Until(() => model.PreviewImage != shown && !model.IsBusy, "the frame at 0.2 s");
+        var gray = Gray(model.PreviewImage!);
+        await CloseAsync(window);
+        Assert.True(File.Exists(Path.Combine(home, ".config", "HWEncVppPreview", "settings.json")));
+
+        (window, model) = await StartAsync(home);
+        await Until(() => model.PreviewImage is not null && !model.IsBusy, "the restored frame");
+        Assert.Equal(input, model.InputPath);
+        Assert.Equal(Tweak, Assert.Single(model.FilterLines).Text);
+        Assert.True(model.IsTextListMode);
+        Assert.Equal("0:00:00.200", model.CurrentTimeText);
+        Assert.Equal(gray, Gray(model.PreviewImage!));
+        await CloseAsync(window);
+    }, CancellationToken.None);
+
+    /// <summary>
+    /// Runs App's own start with HOME at the given folder, and waits for the encoder's help.
+    /// </summary>
+    private static async Task<(MainWindow, MainWindowViewModel)> StartAsync(string home)
+    {
+        Environment.SetEnvironmentVariable("HOME", home);
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        Application.Current!.ApplicationLifetime = lifetime;
+        Application.Current.OnFrameworkInitializationCompleted();
+        var window = (MainWindow)lifetime.MainWindow!;
+        window.Show();
+        var model = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        await Until(() => model.HelpSchema is not null, "the encoder's help");
+        return (window, model);
+    }
+
+    private static async Task OpenAsync(MainWindow window, MainWindowViewModel model, string input)
+    {
+        window.FindControl<TextBox>("InputBox")!.Text = input;
+        await Until(() => model.PreviewImage is not null && !model.IsBusy, "the first frame");
+    }
+
+    private static async Task CloseAsync(Window window)
+    {
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Close();
+        await Until(() => closed.Task.IsCompleted, "the window to close");
+    }
+
+    private static async Task Until(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException("Waiting for " + what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    private static ZoomPanViewer Viewer(Window window, string name) => window.FindControl<ZoomPanViewer>(name)!;
+
+    private static WriteableBitmap Capture(Window window)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return (WriteableBitmap)window.CaptureRenderedFrame()!;
+    }
+
+    /// <summary>
+    /// Green channel of a BGRA pixel: of the preview image's middle, or of a window capture at a
+    /// point of a control.
+    /// </summary>
+    private static int Gray(Bitmap image) => Gray((WriteableBitmap)image, image.PixelSize.Width / 2, image.PixelSize.Height / 2);
+
+    private static int Gray(WriteableBitmap frame, Visual control, Point point) =>
+        control.TranslatePoint(point, (Visual)TopLevel.GetTopLevel(control)!) is { } at
+            ? Gray(frame, (int)at.X, (int)at.Y)
+            : throw new InvalidOperationException("The control is not in the window.");
+
+    private static int Gray(WriteableBitmap bitmap, int x, int y)
+    {
+        using var locked = bitmap.Lock();
+        return Marshal.ReadByte(locked.Address, y * locked.RowBytes + x * 4 + 1);
+    }
+}
