@@ -4,11 +4,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using HWEncVppPreview.App.Controls;
 using HWEncVppPreview.App.ViewModels;
 using HWEncVppPreview.App.Views;
+using Xunit;
 using AvaloniaApp = HWEncVppPreview.App.App;
 
 namespace HWEncVppPreview.Tests;

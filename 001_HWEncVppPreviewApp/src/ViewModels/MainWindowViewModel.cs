@@ -348,10 +348,10 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         // Removing the selected line moves the selection to the first remaining line, or to null.
         RemoveFilterLineCommand = new RelayCommand(p => { if (p is FilterLineViewModel vm) { FilterLines.Remove(vm); if (ReferenceEquals(SelectedFilterLine, vm)) SelectedFilterLine = FilterLines.FirstOrDefault(); } });
         StepFrameCommand = new RelayCommand(p => _session.StepFrame((int)Number(p)));
-        StepSecondsCommand = new RelayCommand(p => _session.SeekTo(CurrentSeconds + Number(p), false, false, EncoderPreviewSession.NavigationOperation.Step));
-        GoToStartCommand = new RelayCommand(() => _session.SeekTo(0, false, false, EncoderPreviewSession.NavigationOperation.Other));
+        StepSecondsCommand = new RelayCommand(p => _session.SeekTo(CurrentSeconds + Number(p), false, false, EncoderPreviewSession.NavigationOperation.Page));
+        GoToStartCommand = new RelayCommand(() => _session.SeekTo(0, false, false, EncoderPreviewSession.NavigationOperation.Seek));
         // Jumping to the end is ignored until the duration is known.
-        GoToEndCommand = new RelayCommand(() => { if (HasDuration) _session.SeekTo(DurationSeconds, false, false, EncoderPreviewSession.NavigationOperation.Other); });
+        GoToEndCommand = new RelayCommand(() => { if (HasDuration) _session.SeekTo(DurationSeconds, false, false, EncoderPreviewSession.NavigationOperation.Seek); });
         CommitTimeTextCommand = new RelayCommand(CommitTime);
         RefreshCommand = new RelayCommand(() => _session.Reload());
         SaveFiltersCommand = new RelayCommand(() => RunCommand(SaveFiltersAsync));
@@ -400,7 +400,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         // Marked initialized before queuing, because InputChanged and UpdateHelp ignore work until
         // this flag is set.
         _session.IsInitialized = true;
-        await _session.QueuePreview(prioritizeClickedFrame: false, navigationOperation: EncoderPreviewSession.NavigationOperation.Other, restoreSettings: restoreSettings);
+        await _session.QueuePreview(validateRestoredTime: restoreSettings);
     }
     /// <summary>Waits for the session preparation unless an input edit is still pending.</summary>
     public Task WaitForPreparationAsync()
@@ -439,7 +439,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         // notified.
         if (_isEncoderPathAutomatic != automatic) { _isEncoderPathAutomatic = automatic; OnPropertyChanged(nameof(IsEncoderPathAutomatic)); OnPropertyChanged(nameof(EncoderDescription)); }
         // A new encoder invalidates its metadata and help, which must be queried again.
-        if (SetProperty(ref _encoderPath, value)) { _session.CancelEncoderInitializationTracked(); EncoderDescription = ""; _session.ClearMetadata(); _helpIndex = new(""); HelpSchema = null; HelpText = ""; InputChanged(); }
+        if (SetProperty(ref _encoderPath, value, nameof(EncoderPath))) { _session.CancelEncoderInitializationTracked(); EncoderDescription = ""; _session.ClearMetadata(); _helpIndex = new(""); HelpSchema = null; HelpText = ""; InputChanged(); }
     }
 
     /// <summary>Gets or sets the input video path selected by the user.</summary>
@@ -573,7 +573,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         if (bypassDebounce)
         {
             CancelInputEdit();
-            _ = _session.QueuePreview(prioritizeClickedFrame: false, navigationOperation: EncoderPreviewSession.NavigationOperation.Other);
+            _ = _session.QueuePreview();
         }
         else ScheduleInputEdit();
     }
@@ -709,7 +709,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
         finally { _session.IsSuspended = false; }
         // One preview after the whole load, replacing the per-line changes that suspension
         // suppressed.
-        _ = _session.QueuePreview(prioritizeClickedFrame: false, navigationOperation: EncoderPreviewSession.NavigationOperation.Other);
+        _ = _session.QueuePreview();
     }
     private void RunCommand(Func<Task> command) => _session.Track(async () =>
     {
@@ -783,8 +783,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
                             _inputEditCancellation = null;
                     // The preview is queued on the UI thread, and its preparation is awaited
                     // outside the post.
-                    preparation = _session.QueuePreview(prioritizeClickedFrame: false,
-                        navigationOperation: EncoderPreviewSession.NavigationOperation.Other);
+                    preparation = _session.QueuePreview();
                 }).ConfigureAwait(false);
                 await preparation.ConfigureAwait(false);
             }
