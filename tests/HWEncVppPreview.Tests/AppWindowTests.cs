@@ -22,22 +22,34 @@ namespace HWEncVppPreview.Tests;
 public sealed class AppWindowTests
 {
     private const string Tweak = "--vpp-tweak brightness=0.3";
-    private static readonly HeadlessUnitTestSession Session = StartSession();
+    private static readonly ClassicDesktopStyleApplicationLifetime Lifetime =
+        new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+    private static readonly Task Started = StartUiThread();
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<AvaloniaApp>()
-        .UseSkia().UseHarfBuzz().WithInterFont()
-        .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-
-    private static HeadlessUnitTestSession StartSession()
+    /// <summary>
+    /// Sets the headless app up with a desktop lifetime, so App wires its window as the program
+    /// does, and runs its dispatcher on a thread of its own.
+    /// </summary>
+    private static Task StartUiThread()
     {
         Environment.SetEnvironmentVariable("PATH",
             Path.GetDirectoryName(StandIn.Executable) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        return HeadlessUnitTestSession.StartNew(typeof(AppWindowTests));
+        var started = new TaskCompletionSource();
+        new Thread(() =>
+        {
+            AppBuilder.Configure<AvaloniaApp>()
+                .UseSkia().UseHarfBuzz().WithInterFont()
+                .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .SetupWithLifetime(Lifetime);
+            started.SetResult();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true }.Start();
+        return started.Task;
     }
 
     [Fact]
-    public Task Opened_input_shows_its_frame_at_its_size() => Session.Dispatch(async () =>
+    public Task Opened_input_shows_its_frame_at_its_size() => Run(async () =>
     {
         var (window, model) = await StartAsync(TestMedia.NewDirectory());
         Assert.Equal(StandIn.Executable, model.EncoderPath);
@@ -48,16 +60,21 @@ public sealed class AppWindowTests
         Assert.StartsWith("64x48", model.InputInfoText);
         Assert.NotEqual("", model.EncoderDescription);
         await CloseAsync(window);
-    }, CancellationToken.None);
+    });
 
     [Fact]
-    public Task Frame_step_and_time_box_change_time_and_frame() => Session.Dispatch(async () =>
+    public Task Frame_step_and_time_box_change_time_and_frame() => Run(async () =>
     {
         var (window, model) = await StartAsync(TestMedia.NewDirectory());
         await OpenAsync(window, model, TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48));
         var first = model.PreviewImage!;
         var gray0 = Gray(first);
 
+        // A click on the picture, then → as a user steps.
+        var main = Viewer(window, "MainViewer");
+        var center = main.TranslatePoint(Middle(main), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
         window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
         await Until(() => model.CurrentTimeText == "0:00:00.033" && model.PreviewImage != first && !model.IsBusy, "one frame on");
         var second = model.PreviewImage!;
@@ -73,10 +90,10 @@ public sealed class AppWindowTests
         // Frame 6 is 6 steps of 8 luma above frame 0.
         Assert.InRange(Gray(model.PreviewImage!), gray0 + 6 * step - 3, gray0 + 6 * step + 3);
         await CloseAsync(window);
-    }, CancellationToken.None);
+    });
 
     [Fact]
-    public Task Compare_modes_draw_the_before_image() => Session.Dispatch(async () =>
+    public Task Compare_modes_draw_the_before_image() => Run(async () =>
     {
         var (window, model) = await StartAsync(TestMedia.NewDirectory());
         await OpenAsync(window, model, TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48));
@@ -105,7 +122,7 @@ public sealed class AppWindowTests
         var before = Viewer(window, "BeforeViewer");
         var after = Viewer(window, "AfterViewer");
         Assert.False(main.IsEffectivelyVisible);
-        Assert.True(Gray(frame, before, before.Bounds.Center) < Gray(frame, after, after.Bounds.Center) - 40);
+        Assert.True(Gray(frame, before, Middle(before)) < Gray(frame, after, Middle(after)) - 40);
 
         // Single while Space is held: the before image in place of the after.
         model.SetCompareModeCommand.Execute(PreviewCompareMode.Single);
@@ -115,10 +132,10 @@ public sealed class AppWindowTests
         Assert.True(Gray(frame, main, right) < afterRight - 40);
         window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, null);
         await CloseAsync(window);
-    }, CancellationToken.None);
+    });
 
     [Fact]
-    public Task Settings_saved_on_close_are_restored_on_the_next_start() => Session.Dispatch(async () =>
+    public Task Settings_saved_on_close_are_restored_on_the_next_start() => Run(async () =>
     {
         var home = TestMedia.NewDirectory();
         var input = TestMedia.WriteY4m(TestMedia.NewDirectory(), 30, 64, 48);
@@ -141,7 +158,16 @@ public sealed class AppWindowTests
         Assert.Equal("0:00:00.200", model.CurrentTimeText);
         Assert.Equal(gray, Gray(model.PreviewImage!));
         await CloseAsync(window);
-    }, CancellationToken.None);
+    });
+
+    /// <summary>
+    /// Runs the test on the UI thread and waits for all of it.
+    /// </summary>
+    private static async Task Run(Func<Task> test)
+    {
+        await Started;
+        await Dispatcher.UIThread.InvokeAsync(test);
+    }
 
     /// <summary>
     /// Runs App's own start with HOME at the given folder, and waits for the encoder's help.
@@ -149,10 +175,8 @@ public sealed class AppWindowTests
     private static async Task<(MainWindow, MainWindowViewModel)> StartAsync(string home)
     {
         Environment.SetEnvironmentVariable("HOME", home);
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        Application.Current!.ApplicationLifetime = lifetime;
-        Application.Current.OnFrameworkInitializationCompleted();
-        var window = (MainWindow)lifetime.MainWindow!;
+        Application.Current!.OnFrameworkInitializationCompleted();
+        var window = (MainWindow)Lifetime.MainWindow!;
         window.Show();
         var model = Assert.IsType<MainWindowViewModel>(window.DataContext);
         await Until(() => model.HelpSchema is not null, "the encoder's help");
@@ -186,6 +210,8 @@ public sealed class AppWindowTests
     }
 
     private static ZoomPanViewer Viewer(Window window, string name) => window.FindControl<ZoomPanViewer>(name)!;
+
+    private static Point Middle(Visual control) => new(control.Bounds.Width / 2, control.Bounds.Height / 2);
 
     private static WriteableBitmap Capture(Window window)
     {
