@@ -24,6 +24,8 @@ public partial class MainWindow : Window
         if (ViewModel?.SelectedFilterLine is not { } line)
             return;
 
+        // A line added just now has no row until the next layout pass.
+        UpdateLayout();
         var box = this.GetVisualDescendants().OfType<TextBox>()
             .FirstOrDefault(x => IsFilterLine(x) && x.DataContext == line);
         box?.Focus(NavigationMethod.Unspecified);
