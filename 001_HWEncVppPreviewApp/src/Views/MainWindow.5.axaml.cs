@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             // The "set" class marks a parameter whose value differs from the default, letting
             // styles highlight its name.
             nameText.BindClass("set", new Binding("IsSet"), null!);
-            nameText.Bind(TextBlock.TextProperty, new Binding("Key"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
             nameText.Bind(ToolTip.TipProperty, new Binding("Description"));
             nameText.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
             // grid. For example, with Step 0.5 and range 0..2, only 0, 0.5, 1, 1.5 and 2 can be
             // reached.
             slider.IsSnapToTickEnabled = true;
-            // One-way only: moving the slider does not write SliderValue back through this
-            // binding, and the text box beside it edits Value directly.
-            slider.Bind(Slider.ValueProperty, new Binding("SliderValue") { Mode = BindingMode.OneWay });
+            // One-way only: moving the slider does not write NumberValue back through this
+            // binding, and the text box beside it edits ValueText directly.
+            slider.Bind(Slider.ValueProperty, new Binding("NumberValue") { Mode = BindingMode.OneWay });
 
             var sliderText = new TextBox();
             sliderGrid.Children.Add(sliderText);
@@ -94,10 +94,10 @@ public partial class MainWindow : Window
             sliderText.Classes.Add("paramValue");
             sliderText.Classes.Add("number");
             sliderText.Margin = new Thickness(6, 0, 0, 0);
-            sliderText.Bind(TextBox.TextProperty, new Binding("Value"));
-            // The placeholder shows the default while Value is empty, so an unset parameter still
+            sliderText.Bind(TextBox.TextProperty, new Binding("ValueText"));
+            // The placeholder shows the default while ValueText is empty, so an unset parameter still
             // shows what will apply.
-            sliderText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultValue"));
+            sliderText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultText"));
 
             var numberText = new TextBox();
             editorPanel.Children.Add(numberText);
@@ -106,8 +106,8 @@ public partial class MainWindow : Window
             numberText.Classes.Add("number");
             numberText.Width = 140;
             numberText.HorizontalAlignment = HorizontalAlignment.Left;
-            numberText.Bind(TextBox.TextProperty, new Binding("Value"));
-            numberText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultValue"));
+            numberText.Bind(TextBox.TextProperty, new Binding("ValueText"));
+            numberText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultText"));
             numberText.Bind(Visual.IsVisibleProperty, KindIs(FilterParameterKind.Number));
 
             var numberOrChoicePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
             var choiceItems = new ItemsControl();
             segPanel.Children.Add(choiceItems);
-            choiceItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChoiceOptions"));
+            choiceItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Words"));
             // The item panel and item template come from the segment builders, so the choice
             // buttons sit inside the segmented group next to the Number button.
             choiceItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)SegmentTemplates.BuildItemsPanel());
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             segPanel.Children.Add(numberButton);
             numberButton.Classes.Add("seg");
             numberButton.BindClass("active", new Binding("IsNumberSelected"), null!);
-            numberButton.Bind(ContentControl.ContentProperty, Localized("Strings.Number"));
+            numberButton.Bind(ContentControl.ContentProperty, Localized("Text.Number"));
             numberButton.Bind(Button.CommandProperty, new Binding("SelectNumberCommand"));
             // The Click handler runs in addition to SelectNumberCommand, letting the window do
             // view-side work such as focusing the number box.
@@ -146,9 +146,9 @@ public partial class MainWindow : Window
             numberChoiceText.Classes.Add("number");
             numberChoiceText.Classes.Add("numberChoice");
             numberChoiceText.Width = 110;
-            // This box edits NumberValue rather than Value and is enabled only while the Number
+            // This box edits NumberText rather than ValueText and is enabled only while the Number
             // segment is active, so typing cannot change a value while a choice is selected.
-            numberChoiceText.Bind(TextBox.TextProperty, new Binding("NumberValue"));
+            numberChoiceText.Bind(TextBox.TextProperty, new Binding("NumberText"));
             numberChoiceText.Bind(TextBox.PlaceholderTextProperty, new Binding("NumberPlaceholder"));
             numberChoiceText.Bind(InputElement.IsEnabledProperty, new Binding("IsNumberSelected"));
             // Leaving the box notifies the window, which is where an entered number is handled
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
             choiceCombo.Classes.Add("param");
             choiceCombo.MinWidth = 180;
             choiceCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
-            choiceCombo.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChoice"));
+            choiceCombo.Bind(ComboBox.SelectedItemProperty, new Binding("ChoiceValue"));
             choiceCombo.Bind(Visual.IsVisibleProperty, KindIs(FilterParameterKind.Choice));
 
             // Two combos select a source and a target; their lists come from FromChoices and
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             fromCombo.Classes.Add("param");
             fromCombo.MinWidth = 120;
             fromCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("FromChoices"));
-            fromCombo.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedFrom"));
+            fromCombo.Bind(ComboBox.SelectedItemProperty, new Binding("FromValue"));
 
             var arrowText = new TextBlock();
             fromToPanel.Children.Add(arrowText);
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             toCombo.Classes.Add("param");
             toCombo.MinWidth = 120;
             toCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("ToChoices"));
-            toCombo.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedTo"));
+            toCombo.Bind(ComboBox.SelectedItemProperty, new Binding("ToValue"));
 
             var boolSwitch = new ToggleSwitch();
             editorPanel.Children.Add(boolSwitch);
@@ -208,8 +208,8 @@ public partial class MainWindow : Window
             Grid.SetColumn(pathText, 0);
             pathText.Classes.Add("mono");
             pathText.Classes.Add("paramValue");
-            pathText.Bind(TextBox.TextProperty, new Binding("Value"));
-            pathText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultValue"));
+            pathText.Bind(TextBox.TextProperty, new Binding("ValueText"));
+            pathText.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultText"));
 
             var browseButton = new Button();
             pathGrid.Children.Add(browseButton);
@@ -218,16 +218,16 @@ public partial class MainWindow : Window
             browseButton.Content = "…";
             browseButton.Margin = new Thickness(4, 0, 0, 0);
             // Browsing is handled by the window, which can show a file picker; the chosen path
-            // reaches the row through Value.
+            // reaches the row through ValueText.
             browseButton.Click += root.ParameterBrowse_Click;
-            browseButton.Bind(ToolTip.TipProperty, Localized("Strings.Browse"));
+            browseButton.Bind(ToolTip.TipProperty, Localized("Text.BrowseFile"));
 
             var textValue = new TextBox();
             editorPanel.Children.Add(textValue);
             textValue.Classes.Add("mono");
             textValue.Classes.Add("paramValue");
-            textValue.Bind(TextBox.TextProperty, new Binding("Value"));
-            textValue.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultValue"));
+            textValue.Bind(TextBox.TextProperty, new Binding("ValueText"));
+            textValue.Bind(TextBox.PlaceholderTextProperty, new Binding("DefaultText"));
             textValue.Bind(Visual.IsVisibleProperty, KindIs(FilterParameterKind.Text));
 
             var resetButton = new Button();
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
             // Reset is disabled while the parameter is not set, because there is nothing to reset
             // then.
             resetButton.Bind(InputElement.IsEnabledProperty, new Binding("IsSet"));
-            resetButton.Bind(ToolTip.TipProperty, Localized("Strings.Reset"));
+            resetButton.Bind(ToolTip.TipProperty, Localized("Text.ResetHint"));
 
             var descGrid = new Grid
             {
@@ -261,17 +261,17 @@ public partial class MainWindow : Window
             Grid.SetColumn(defaultText, 0);
             defaultText.Classes.Add("paramDesc");
             defaultText.Margin = new Thickness(0, 0, 10, 0);
-            // The "Default" label is hidden when DefaultValue is null or empty, so no bare
+            // The "Default" label is hidden when DefaultText is null or empty, so no bare
             // "Default" prefix is shown.
-            defaultText.Bind(Visual.IsVisibleProperty, new Binding("DefaultValue") { Converter = StringConverters.IsNotNullOrEmpty });
+            defaultText.Bind(Visual.IsVisibleProperty, new Binding("DefaultText") { Converter = StringConverters.IsNotNullOrEmpty });
             // Produces text such as "Default 0.5": the localized label, a space, then the value.
             defaultText.Bind(TextBlock.TextProperty, new MultiBinding
             {
                 StringFormat = "{0} {1}",
                 Bindings =
                 {
-                    Localized("Strings.Default"),
-                    new Binding("DefaultValue"),
+                    Localized("Text.DefaultLabel"),
+                    new Binding("DefaultText"),
                 },
             });
 
@@ -288,9 +288,9 @@ public partial class MainWindow : Window
             Grid.SetColumn(errorText, 1);
             Grid.SetColumnSpan(errorText, 2);
             errorText.Classes.Add("paramError");
-            errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
-            // The error line shows only while Error is not null.
-            errorText.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
+            errorText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
+            // The error line shows only while ValidationMessage is not null.
+            errorText.Bind(Visual.IsVisibleProperty, new Binding("ValidationMessage") { Converter = ObjectConverters.IsNotNull });
 
             // The unsupported note shares row 2 and the same columns with the error text. When
             // both are visible they overlap in the same cell.
@@ -300,8 +300,8 @@ public partial class MainWindow : Window
             Grid.SetColumn(unsupportedText, 1);
             Grid.SetColumnSpan(unsupportedText, 2);
             unsupportedText.Classes.Add("paramError");
-            unsupportedText.Bind(TextBlock.TextProperty, Localized("Strings.Unsupported"));
-            unsupportedText.Bind(Visual.IsVisibleProperty, new Binding("IsUnsupported"));
+            unsupportedText.Bind(TextBlock.TextProperty, Localized("Text.InactiveParameter"));
+            unsupportedText.Bind(Visual.IsVisibleProperty, new Binding("IsInactive"));
 
             return grid;
         }

@@ -20,15 +20,15 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Paths resolve against each item's DataContext, which needs IsActive, Label and
+        /// Paths resolve against each item's DataContext, which needs IsSelected, Text and
         /// SelectCommand.
         /// </summary>
         public static Control BuildSegmentButton()
         {
             var button = new Button();
             button.Classes.Add("seg");
-            button.BindClass("active", new Binding("IsActive"), null);
-            button.Bind(ContentControl.ContentProperty, new Binding("Label"));
+            button.BindClass("active", new Binding("IsSelected"), null);
+            button.Bind(ContentControl.ContentProperty, new Binding("Text"));
             button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
             return button;
         }

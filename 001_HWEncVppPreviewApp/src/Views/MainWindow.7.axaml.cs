@@ -20,11 +20,11 @@ public partial class MainWindow : Window
         new((_, _) => BuildFilterRow());
 
     /// <summary>
-    /// Setting Source makes the path resolve on Localizer.Instance's Strings instead of the row's
+    /// Setting Source makes the path resolve on Localizer.Instance's Text instead of the row's
     /// DataContext.
     /// </summary>
     private static Binding LocalizedBinding(string key) =>
-        new Binding("Strings." + key) { Source = Localizer.Instance };
+        new Binding("Text." + key) { Source = Localizer.Instance };
 
     private static Control BuildFilterRow()
     {
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 6, 0),
             VerticalAlignment = VerticalAlignment.Center,
             [!ToggleButton.IsCheckedProperty] = new Binding("IsEnabled"),
-            [!ToolTip.TipProperty] = LocalizedBinding("EnableFilterTip"),
+            [!ToolTip.TipProperty] = LocalizedBinding("EnableDisable"),
         };
         Grid.SetColumn(enabledCheck, 0);
         // Spanning both rows centres the checkbox against the header and summary together. The
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     Classes = { "filterName", "subtle" },
-                    [!TextBlock.TextProperty] = LocalizedBinding("UnnamedFilter"),
+                    [!TextBlock.TextProperty] = LocalizedBinding("EmptyLine"),
                     [!Visual.IsVisibleProperty] =
                         new Binding("DisplayName") { Converter = StringConverters.IsNullOrEmpty },
                 },
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                 {
                     Classes = { "subtle" },
                     FontSize = 11,
-                    [!TextBlock.TextProperty] = new Binding("Key"),
+                    [!TextBlock.TextProperty] = new Binding("OptionName"),
                 },
             },
         };
@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         Grid.SetRow(header, 0);
         grid.Children.Add(header);
 
-        // The three overlapping texts give one visible result. With ShowSummary on, the row shows
+        // The three overlapping texts give one visible result. With IsFormAvailable on, the row shows
         // Summary, or the default-settings text when Summary is empty. With it off, the row shows
-        // the full Arguments. Both modes keep Arguments as the tooltip.
+        // the full Text. Both modes keep Text as the tooltip.
         var summary = new Panel
         {
             Children =
@@ -91,19 +91,19 @@ public partial class MainWindow : Window
                 {
                     Classes = { "filterSummary" },
                     [!TextBlock.TextProperty] = new Binding("Summary"),
-                    [!Visual.IsVisibleProperty] = new Binding("ShowSummary"),
-                    [!ToolTip.TipProperty] = new Binding("Arguments"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsFormAvailable"),
+                    [!ToolTip.TipProperty] = new Binding("Text"),
                 },
                 new TextBlock
                 {
                     Classes = { "filterSummary" },
-                    [!TextBlock.TextProperty] = LocalizedBinding("DefaultSettings"),
+                    [!TextBlock.TextProperty] = LocalizedBinding("Defaults"),
                     [!Visual.IsVisibleProperty] = new MultiBinding
                     {
                         Converter = BoolConverters.And,
                         Bindings =
                         {
-                            new Binding("ShowSummary"),
+                            new Binding("IsFormAvailable"),
                             new Binding("Summary") { Converter = StringConverters.IsNullOrEmpty },
                         },
                     },
@@ -111,9 +111,9 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     Classes = { "filterSummary" },
-                    [!TextBlock.TextProperty] = new Binding("Arguments"),
-                    [!Visual.IsVisibleProperty] = new Binding("!ShowSummary"),
-                    [!ToolTip.TipProperty] = new Binding("Arguments"),
+                    [!TextBlock.TextProperty] = new Binding("Text"),
+                    [!Visual.IsVisibleProperty] = new Binding("!IsFormAvailable"),
+                    [!ToolTip.TipProperty] = new Binding("Text"),
                 },
             },
         };
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             Classes = { "icon", "flat" },
             Content = "✕",
             Margin = new Thickness(2, 0, 0, 0),
-            [!Button.CommandProperty] = new Binding("DataContext.RemoveFilterCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.RemoveFilterLineCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                 },
             },
             [!Button.CommandParameterProperty] = new Binding(),
-            [!ToolTip.TipProperty] = LocalizedBinding("RemoveFilterTip"),
+            [!ToolTip.TipProperty] = LocalizedBinding("DeleteFilter"),
         };
         Grid.SetColumn(removeButton, 2);
         Grid.SetRowSpan(removeButton, 2);

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         var title = new TextBlock();
         title.Classes.Add("header");
         title.SetValue(TextBlock.FontFamilyProperty, this.FindResource("MonoFont"));
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         header.Children.Add(title);
 
         var subtitle = new TextBlock
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             FontSize = 11,
         };
         subtitle.Classes.Add("subtle");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("CategoryName"));
         header.Children.Add(subtitle);
 
         var filterLine = new TextBox
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         Grid.SetRow(filterLine, 1);
         filterLine.Classes.Add("mono");
         filterLine.Classes.Add("filterLine");
-        filterLine.Bind(TextBox.TextProperty, new Binding("FilterText"));
+        filterLine.Bind(TextBox.TextProperty, new Binding("Text"));
         // Direct plus Bubble covers events raised on the box itself and those bubbling up from its
         // inner parts; events already marked handled do not reach these handlers.
         filterLine.AddHandler(GotFocusEvent, FilterLine_GotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
             Margin = new Thickness(2, 4, 2, 4),
         };
         unavailable.Classes.Add("subtle");
-        unavailable.Bind(TextBlock.TextProperty, new Binding("UnavailableText"));
+        unavailable.Bind(TextBlock.TextProperty, new Binding("FormUnavailableReason"));
         // Shown only while the filter is unavailable, the opposite of the parameter lists below.
-        unavailable.Bind(Visual.IsVisibleProperty, new Binding("!IsAvailable"));
+        unavailable.Bind(Visual.IsVisibleProperty, new Binding("!IsFormAvailable"));
         body.Children.Add(unavailable);
 
         var noMatch = new TextBlock
@@ -94,16 +94,16 @@ public partial class MainWindow : Window
         };
         noMatch.Classes.Add("subtle");
         // Source points at the localizer, so this binding ignores the page's DataContext.
-        noMatch.Bind(TextBlock.TextProperty, new Binding("Strings.NoMatchingParameters") { Source = Localizer.Instance });
-        // Shown only when the filter is available and MatchingParameters.Count is 0, because
+        noMatch.Bind(TextBlock.TextProperty, new Binding("Text.NoParameters") { Source = Localizer.Instance });
+        // Shown only when the filter is available and Parameters.Count is 0, because
         // negating the count makes 0 true.
         noMatch.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("IsAvailable"),
-                new Binding("!MatchingParameters.Count"),
+                new Binding("IsFormAvailable"),
+                new Binding("!Parameters.Count"),
             },
         });
         body.Children.Add(noMatch);
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         mainParameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("MainParameters"));
         // The template is looked up once, when the page is built.
         mainParameters.SetValue(ItemsControl.ItemTemplateProperty, this.FindResource("ParameterTemplate"));
-        mainParameters.Bind(Visual.IsVisibleProperty, new Binding("IsAvailable"));
+        mainParameters.Bind(Visual.IsVisibleProperty, new Binding("IsFormAvailable"));
         body.Children.Add(mainParameters);
 
         var others = new Expander
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("IsAvailable"),
+                new Binding("IsFormAvailable"),
                 new Binding("!!OtherParameterCount"),
             },
         });
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         others.Header = othersHeader;
 
         var othersLabel = new TextBlock();
-        othersLabel.Bind(TextBlock.TextProperty, new Binding("Strings.OtherParameters") { Source = Localizer.Instance });
+        othersLabel.Bind(TextBlock.TextProperty, new Binding("Text.OtherParameters") { Source = Localizer.Instance });
         othersHeader.Children.Add(othersLabel);
 
         var othersCount = new TextBlock();
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 8, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        help.Bind(HeaderedContentControl.HeaderProperty, new Binding("Strings.RawHelp") { Source = Localizer.Instance });
+        help.Bind(HeaderedContentControl.HeaderProperty, new Binding("Text.FullHelp") { Source = Localizer.Instance });
         body.Children.Add(help);
 
         var helpText = new SelectableTextBlock

@@ -26,11 +26,11 @@ public partial class MainWindow : Window
         // 有効/無効チェック
         var enabled = new CheckBox
         {
-            [!ToggleButton.IsCheckedProperty] = new Binding("Enabled"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("IsEnabled"),
             MinWidth = 0,
             Margin = new Thickness(0, 0, 4, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            [!ToolTip.TipProperty] = new Binding("Strings.FilterLineEnabledToolTip") { Source = Localizer.Instance },
+            [!ToolTip.TipProperty] = new Binding("Text.EnableDisable") { Source = Localizer.Instance },
         };
         grid.Children.Add(enabled);
         Grid.SetColumn(enabled, 0);
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
             },
             [!Button.CommandParameterProperty] = new Binding(),
-            [!ToolTip.TipProperty] = new Binding("Strings.RemoveFilterLineToolTip") { Source = Localizer.Instance },
+            [!ToolTip.TipProperty] = new Binding("Text.DeleteLine") { Source = Localizer.Instance },
         };
         // The row's own DataContext is the line item, so the command is looked up on the window's
         // DataContext instead, and the empty binding passes that item as the parameter to pick
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         remove.Classes.Add("icon");
         remove.Classes.Add("flat");
 
-        // The grid sets no DataContext, so the Enabled and Text bindings resolve against whatever
+        // The grid sets no DataContext, so the IsEnabled and Text bindings resolve against whatever
         // item the host assigns.
         return grid;
     }
