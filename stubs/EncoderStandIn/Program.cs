@@ -252,6 +252,8 @@ internal sealed class Source : IDisposable
     private readonly FileStream _file;
     private readonly List<long> _frames = [];
     public int Width, Height, FpsNum = 25, FpsDen = 1, SarNum = 1, SarDen = 1;
+    /// <summary>The input's X tags (colour matrix, range, transfer...), handed on to the output header.</summary>
+    public string Tags = "";
     public readonly int FrameBytes;
 
     public Source(string path)
@@ -269,6 +271,7 @@ internal sealed class Source : IDisposable
                 case 'H': Height = int.Parse(v, CultureInfo.InvariantCulture); break;
                 case 'F': (FpsNum, FpsDen) = Ratio(v); break;
                 case 'A': (SarNum, SarDen) = Ratio(v); break;
+                case 'X': Tags += " " + tag; break;
                 case 'C' when v is not ("420" or "420jpeg" or "420mpeg2" or "420paldv"):
                     _file.Dispose();
                     throw new StandInException($"unsupported y4m colour space C{v} (8-bit 4:2:0 only)");
@@ -403,7 +406,7 @@ internal sealed class Server
         {
             var job = Job.Parse(command.Argv);
             using var source = job.Open(Console.Error);
-            Write($"YUV4MPEG2 W{source.Width} H{source.Height} F{source.FpsNum}:{source.FpsDen} Ip A{source.SarNum}:{source.SarDen} C420jpeg\n");
+            Write($"YUV4MPEG2 W{source.Width} H{source.Height} F{source.FpsNum}:{source.FpsDen} Ip A{source.SarNum}:{source.SarDen} C420jpeg{source.Tags}\n");
             var duration = F(1.0 * source.FpsDen / source.FpsNum);
             int? first = null;
             var written = 0;

@@ -160,6 +160,10 @@ public sealed class AppWindowTests
         await CloseAsync(window);
     });
 
+    internal static Task RunPublic(Func<Task> t) => Run(t);
+    internal static Task<(MainWindow, MainWindowViewModel)> StartPublic(string h) => StartAsync(h);
+    internal static Task OpenPublic(MainWindow w, MainWindowViewModel m, string i) => OpenAsync(w, m, i);
+    internal static Task ClosePublic(Window w) => CloseAsync(w);
     /// <summary>
     /// Runs the test on the UI thread and waits for all of it.
     /// </summary>

@@ -26,8 +26,9 @@ public partial class MainWindow : Window
 
         // A line added just now has no row until the next layout pass.
         UpdateLayout();
+        // The list mode's page, hidden in text mode, holds a box for the same line.
         var box = this.GetVisualDescendants().OfType<TextBox>()
-            .FirstOrDefault(x => IsFilterLine(x) && x.DataContext == line);
+            .FirstOrDefault(x => IsFilterLine(x) && x.IsEffectivelyVisible && x.DataContext == line);
         box?.Focus(NavigationMethod.Unspecified);
     }
 
