@@ -2,12 +2,15 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using HWEncVppPreview.App.Controls;
+using HWEncVppPreview.App.Services;
 using HWEncVppPreview.App.ViewModels;
 using HWEncVppPreview.App.Views;
 using Xunit;
@@ -160,10 +163,98 @@ public sealed class AppWindowTests
         await CloseAsync(window);
     });
 
-    internal static Task RunPublic(Func<Task> t) => Run(t);
-    internal static Task<(MainWindow, MainWindowViewModel)> StartPublic(string h) => StartAsync(h);
-    internal static Task OpenPublic(MainWindow w, MainWindowViewModel m, string i) => OpenAsync(w, m, i);
-    internal static Task ClosePublic(Window w) => CloseAsync(w);
+    [Fact]
+    public Task Catalog_adds_the_chosen_filter_as_a_line() => Run(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        var search = await ShownAsync<TextBox>(window, box => box.FindAncestorOfType<FilterCatalogView>() is { Name: "InlineCatalog" });
+        search.Focus();
+        search.Text = "twe";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.Equal("--vpp-tweak", Assert.Single(model.FilterLines).Text);
+        Assert.True(model.FilterCatalog.Single(item => item.OptionName == "--vpp-tweak").IsInUse);
+        await CloseAsync(window);
+    });
+
+    [Fact]
+    public Task Form_edit_rewrites_the_filter_line() => Run(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        model.AddFilterCommand.Execute("--vpp-tweak");
+        var box = await ShownAsync<TextBox>(window, box => box.DataContext is FilterParameterViewModel { Name: "brightness" });
+        box.Text = "0.5";
+        Assert.Equal("--vpp-tweak brightness=0.5", model.FilterLines[0].Text);
+        await CloseAsync(window);
+    });
+
+    [Fact]
+    public Task Completion_offers_the_help_options_and_applies_one() => Run(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        // A filter's page, left built when the text mode hides it, holds a box for the selected line too.
+        model.AddFilterCommand.Execute("--vpp-smooth");
+        await ShownAsync<TextBox>(window, box => box.Classes.Contains("filterLine"));
+        model.IsTextListMode = true;
+        var addLine = await ShownAsync<Button>(window, button => button.Command == model.AddFilterLineCommand);
+        var at = addLine.TranslatePoint(Middle(addLine), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        await Until(() => window.FindControl<Popup>("CompletionPopup")!.IsOpen, "completion on the new line");
+        var list = window.FindControl<ListBox>("CompletionList")!;
+        Assert.Equal(["--vpp-smooth", "--vpp-tweak"], ((List<CompletionEntry>)list.ItemsSource!).Select(entry => entry.Text));
+
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+        Assert.Equal("--vpp-tweak ", model.FilterLines[1].Text);
+        Assert.Equal(["brightness", "contrast"], ((List<CompletionEntry>)list.ItemsSource!).Select(entry => entry.Text));
+        await CloseAsync(window);
+    });
+
+    [Fact]
+    public Task Nudge_steps_the_number_at_the_caret_within_its_range() => Run(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        model.IsTextListMode = true;
+        model.FilterLines.Add(new FilterLineViewModel { Text = "--vpp-tweak brightness=0.9" });
+        var box = await ShownAsync<TextBox>(window, box => box.Classes.Contains("filterLine"));
+        box.Focus();
+        box.CaretIndex = box.Text!.Length;
+        for (var i = 0; i < 2; i++)
+            window.KeyPress(Key.Up, RawInputModifiers.Control, PhysicalKey.ArrowUp, null);
+        Assert.Equal("--vpp-tweak brightness=1.0", model.FilterLines[0].Text);
+        await CloseAsync(window);
+    });
+
+    [Fact]
+    public Task Saved_filters_load_back_as_the_same_lines() => Run(async () =>
+    {
+        var file = Path.Combine(TestMedia.NewDirectory(), "filters.txt");
+        await using var model = new MainWindowViewModel(new FileServices(file));
+        model.FilterLines.Add(new FilterLineViewModel { Text = Tweak });
+        model.FilterLines.Add(new FilterLineViewModel { Text = "--vpp-smooth strength=5", IsEnabled = false });
+        model.SaveFiltersCommand.Execute(null);
+        await model.WaitForIdleAsync();
+        model.FilterLines.Clear();
+        model.LoadFiltersCommand.Execute(null);
+        await model.WaitForIdleAsync();
+        Assert.Equal([(Tweak, true), ("--vpp-smooth strength=5", false)], model.FilterLines.Select(line => (line.Text, line.IsEnabled)));
+    });
+
+    [Fact]
+    public Task Language_picker_changes_the_shown_text_at_once() => Run(async () =>
+    {
+        var (window, model) = await StartAsync(TestMedia.NewDirectory());
+        var picker = await ShownAsync<ComboBox>(window, _ => true);
+        var addFilter = window.FindControl<Button>("AddFilterButton")!;
+        picker.SelectedIndex = 2;
+        Assert.Equal("+ Add filter", addFilter.Content);
+        picker.SelectedIndex = 1;
+        Assert.Equal("ja", model.Language);
+        Assert.Equal("＋ フィルタを追加", addFilter.Content);
+        picker.SelectedIndex = 0;
+        await CloseAsync(window);
+    });
+
     /// <summary>
     /// Runs the test on the UI thread and waits for all of it.
     /// </summary>
@@ -211,6 +302,31 @@ public sealed class AppWindowTests
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
+    }
+
+    /// <summary>
+    /// Waits for a shown control of the type that matches, laid out in the window.
+    /// </summary>
+    private static async Task<T> ShownAsync<T>(Window window, Func<T, bool> match) where T : Control
+    {
+        T? found = null;
+        await Until(() => (found = window.GetVisualDescendants().OfType<T>()
+            .FirstOrDefault(control => control.IsEffectivelyVisible && match(control))) is not null, "a " + typeof(T).Name);
+        window.UpdateLayout();
+        return found!;
+    }
+
+    /// <summary>
+    /// The file pickers answer with one file.
+    /// </summary>
+    private sealed class FileServices(string file) : IViewModelServices
+    {
+        public string SettingsPath => file + ".json";
+        public Task<string?> BrowseEncoderAsync() => Task.FromResult<string?>(null);
+        public Task<string?> BrowseInputAsync() => Task.FromResult<string?>(null);
+        public Task<string?> ChooseSaveFiltersAsync() => Task.FromResult<string?>(file);
+        public Task<string?> ChooseLoadFiltersAsync() => Task.FromResult<string?>(file);
+        public Task CopyTextAsync(string text) => Task.CompletedTask;
     }
 
     private static ZoomPanViewer Viewer(Window window, string name) => window.FindControl<ZoomPanViewer>(name)!;

@@ -250,10 +250,12 @@ public sealed class FilterLineViewModel : ViewModelBase
 
     /// <summary>
     /// Returns the new caret position, or null when there is no number at the caret to change.
+    /// A parameter's value keeps within the range its help gives.
     /// </summary>
     public int? Nudge(int caret, int direction, bool coarse)
     {
-        var result = NumberNudge.TryNudge(Text, caret, direction, coarse);
+        var range = _schema is null ? null : FilterCompletion.ValueAt(Text, caret, _schema)?.Parameter.Range;
+        var result = NumberNudge.TryNudge(Text, caret, direction, coarse, range);
         if (result is null) return null;
         Text = result.Text;
         return result.Caret;
