@@ -251,8 +251,8 @@ public sealed class InputProbe : IAsyncDisposable
             cancellation.Token.ThrowIfCancellationRequested();
             lock (_sync)
             {
-                // Prefers a non-null duration from any cached probe of the same encoder, file and
-                // arguments, whatever their capabilities.
+                // Prefers a non-null duration from any cached probe of the same encoder, file,
+                // arguments and script-directory setting, whatever their other capabilities.
                 if (_cache.FirstOrDefault(pair => SameInput(pair.Key, key) && pair.Value.Duration is not null).Value is
                     { } cachedProbe)
                     return cachedProbe.Duration;
@@ -617,6 +617,5 @@ public sealed class InputProbe : IAsyncDisposable
             VpyAssumeScriptDir: key.Capabilities?.VpyAssumeScriptDir ?? false)
     };
 
-    private static bool SameInput(ProbeKey a, ProbeKey b) =>
-        a.EncoderPath == b.EncoderPath && a.InputFile == b.InputFile && a.InputArgs == b.InputArgs;
+    private static bool SameInput(ProbeKey a, ProbeKey b) => DurationKey(a) == DurationKey(b);
 }

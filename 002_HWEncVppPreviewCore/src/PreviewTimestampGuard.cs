@@ -37,6 +37,7 @@ internal sealed class PreviewTimestampGuard
         if (frame.Xts is { } timestamp)
         {
             invalid = !double.IsFinite(timestamp);
+            if (invalid) Reason = "要求内Xtsが不正です";
             if (_previousTimestamp is { } previous)
             {
                 var increment = timestamp - previous;

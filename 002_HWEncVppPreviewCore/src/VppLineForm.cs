@@ -76,7 +76,10 @@ public static class FilterCompletion
         var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in line.Segments)
             if (!ReferenceEquals(part, segment) && part.Equal >= 0)
-                existing.Add(text[FilterLineSyntax.SkipSpace(text, part.Start, part.Equal)..FilterLineSyntax.TrimSpace(text, part.Start, part.Equal)]);
+            {
+                var nameStart = FilterLineSyntax.SkipSpace(text, part.Start, part.Equal);
+                existing.Add(text[nameStart..FilterLineSyntax.TrimSpace(text, nameStart, part.Equal)]);
+            }
 
         return Context(CompletionKind.ParameterName, start, nameEnd, nameTypedPart) with { UsedParameters = existing };
 

@@ -5,6 +5,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -127,6 +128,15 @@ public sealed class AppWindowTests
         Assert.False(main.IsEffectivelyVisible);
         Assert.True(Gray(frame, before, Middle(before)) < Gray(frame, after, Middle(after)) - 40);
 
+        // Fit, by its button or by the 0 key, fits the shown after pane after Ctrl+0's 1:1.
+        window.KeyPress(Key.D0, RawInputModifiers.Control, PhysicalKey.Digit0, null);
+        Assert.False(after.Zoom.IsFit);
+        window.FindControl<Button>("ZoomFitButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(after.Zoom.IsFit);
+        window.KeyPress(Key.D0, RawInputModifiers.Control, PhysicalKey.Digit0, null);
+        window.KeyPress(Key.D0, RawInputModifiers.None, PhysicalKey.Digit0, null);
+        Assert.True(after.Zoom.IsFit);
+
         // Single while Space is held: the before image in place of the after.
         model.SetCompareModeCommand.Execute(PreviewCompareMode.Single);
         window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, null);
@@ -184,6 +194,12 @@ public sealed class AppWindowTests
         var box = await ShownAsync<TextBox>(window, box => box.DataContext is FilterParameterViewModel { Name: "brightness" });
         box.Text = "0.5";
         Assert.Equal("--vpp-tweak brightness=0.5", model.FilterLines[0].Text);
+
+        // A word-only parameter is picked from a list of its words.
+        model.AddFilterCommand.Execute("--vpp-smooth");
+        var quality = await ShownAsync<ComboBox>(window, combo => combo.DataContext is FilterParameterViewModel { Name: "quality" });
+        quality.SelectedItem = "high";
+        Assert.Equal("--vpp-smooth quality=high", model.FilterLines[1].Text);
         await CloseAsync(window);
     });
 

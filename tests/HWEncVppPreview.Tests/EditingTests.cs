@@ -32,6 +32,8 @@ public class EditingTests
         // Names already used are not offered again.
         var names = FilterCompletion.GetContext("--vpp-smooth strength=5,", 24, Schema)!;
         Assert.Equal(["fast", "quality"], FilterCompletion.GetItems(names, CompletionOrder.Alphabetical).Select(item => item.Text));
+        var blankName = FilterCompletion.GetContext("--vpp-smooth strength=5, =1,", 28, Schema)!;
+        Assert.Equal(["fast", "quality"], FilterCompletion.GetItems(blankName, CompletionOrder.Alphabetical).Select(item => item.Text));
 
         // A listed value stays open with the values offered next; numbers and bools get their default.
         var quality = Complete("--vpp-smooth strength=5,q", "quality");

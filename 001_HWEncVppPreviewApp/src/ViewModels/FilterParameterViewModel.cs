@@ -34,7 +34,7 @@ public sealed partial class FilterParameterViewModel : ViewModelBase
             : numberType && valueKinds.Any(type => type is not "int" and not "float") ? FilterParameterKind.NumberOrChoice
             : numberType && Minimum is not null && Maximum is not null ? FilterParameterKind.Slider
             : numberType ? FilterParameterKind.Number
-            : schema.Values.Count > 0 ? FilterParameterKind.NumberOrChoice
+            : schema.Values.Count > 0 ? FilterParameterKind.Choice
             : valueKinds.Contains("path") ? FilterParameterKind.Path
             : FilterParameterKind.Text;
         // Bool fields always offer "true" and "false" after any schema words, without duplicates.

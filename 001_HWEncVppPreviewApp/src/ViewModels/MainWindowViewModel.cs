@@ -736,7 +736,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
             string implementation = match.Groups[1].Value;
             if (implementation.Equals("rkmppenc", StringComparison.OrdinalIgnoreCase))
                 implementation = "rkmppenc";
-            else if (implementation.EndsWith("C", StringComparison.OrdinalIgnoreCase)) implementation = implementation[..^1];
+            else if (implementation.EndsWith("EncC", StringComparison.OrdinalIgnoreCase)) implementation = implementation[..^1];
             return implementation + " " + match.Groups[2].Value;
         }
         // Unrecognized text is cut to 48 characters.

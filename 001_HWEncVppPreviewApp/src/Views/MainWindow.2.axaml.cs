@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 
     private void ZoomFitButton_Click(object? sender, RoutedEventArgs e)
     {
-        MainViewer.ZoomToFit();
+        ActiveViewer.ZoomToFit();
     }
 
     private void ZoomActualButton_Click(object? sender, RoutedEventArgs e)

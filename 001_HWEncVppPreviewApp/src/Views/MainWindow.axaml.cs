@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         TimeBox.KeyDown += TimeBox_KeyDown;
 
         AddHandler(KeyUpEvent, Window_KeyUp, RoutingStrategies.Bubble);
-        ZoomFitButton.Click += (_, _) => MainViewer.ZoomToFit();
+        ZoomFitButton.Click += (_, _) => ActiveViewer.ZoomToFit();
         ZoomActualButton.Click += (_, _) => ZoomToActualPixels();
         MainViewer.PropertyChanged += (_, e) =>
         {
@@ -291,14 +291,14 @@ public partial class MainWindow : Window
             case Key.NumPad3: vm.SetCompareModeCommand.Execute(PreviewCompareMode.SideBySide); break;
             case Key.D0:
             case Key.NumPad0:
-                // Ctrl+0 means actual pixels; plain 0 fits the main viewer.
+                // Ctrl+0 means actual pixels; plain 0 fits the shown viewer.
                 if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
                 {
                     ZoomToActualPixels();
                 }
                 else
                 {
-                    MainViewer.ZoomToFit();
+                    ActiveViewer.ZoomToFit();
                 }
 
                 break;
