@@ -88,14 +88,14 @@ public static class ZoomMath
     public static ZoomState ZoomAt(ZoomState state, Size viewport, Size content, Point cursor,
         double factor, double pixelsPerDip = 1)
     {
-        var scalePerDip = PixelsPerDip(pixelsPerDip);
-        var fit = FitScale(viewport, content) * scalePerDip;
-        var current = EffectiveScale(state, viewport, content, scalePerDip);
+        var devicePixelsPerDip = PixelsPerDip(pixelsPerDip);
+        var fit = FitScale(viewport, content) * devicePixelsPerDip;
+        var current = EffectiveScale(state, viewport, content, devicePixelsPerDip);
         // The lower bound reaches the fit scale even below 0.25, so zooming out can always return
         // to fit size.
-        var scale = Math.Clamp(current * scalePerDip * factor, Math.Min(MinScale, fit), MaxScale);
-        var effectiveScale = scale / scalePerDip;
-        var rect = ContentRect(state, viewport, content, scalePerDip);
+        var scale = Math.Clamp(current * devicePixelsPerDip * factor, Math.Min(MinScale, fit), MaxScale);
+        var effectiveScale = scale / devicePixelsPerDip;
+        var rect = ContentRect(state, viewport, content, devicePixelsPerDip);
         // Image point under the cursor, taken with the old scale before the centre moves.
         var anchor = new Point((cursor.X - rect.X) / current, (cursor.Y - rect.Y) / current);
         var center = new Point(
@@ -116,12 +116,12 @@ public static class ZoomMath
     /// <summary>ドラッグ量だけ表示位置を動かす。</summary>
     public static ZoomState Pan(ZoomState state, Size viewport, Size content, Vector delta, double pixelsPerDip = 1)
     {
-        var scalePerDip = PixelsPerDip(pixelsPerDip);
-        var scale = EffectiveScale(state, viewport, content, scalePerDip);
-        var current = ContentRect(state, viewport, content, scalePerDip);
-        var center = new Point((viewport.Width / 2 - current.X) / scale, (viewport.Height / 2 - current.Y) / scale);
+        var devicePixelsPerDip = PixelsPerDip(pixelsPerDip);
+        var scale = EffectiveScale(state, viewport, content, devicePixelsPerDip);
+        var rect = ContentRect(state, viewport, content, devicePixelsPerDip);
+        var center = new Point((viewport.Width / 2 - rect.X) / scale, (viewport.Height / 2 - rect.Y) / scale);
         // The result is never fit: the current fit scale becomes an explicit one.
-        return new ZoomState(false, scale * scalePerDip, new Point(center.X - delta.X / scale, center.Y - delta.Y / scale));
+        return new ZoomState(false, scale * devicePixelsPerDip, new Point(center.X - delta.X / scale, center.Y - delta.Y / scale));
     }
 
     public static string Format(ZoomState state, Size viewport, Size content, double pixelsPerDip = 1)

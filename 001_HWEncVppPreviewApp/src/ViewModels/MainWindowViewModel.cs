@@ -211,15 +211,15 @@ public sealed class MainWindowViewModel : ViewModelBase, IAsyncDisposable, IEnco
     static WriteableBitmap CreateBitmap(Y4mFrame frame, byte[] data, long traceId = 0)
     {
         if (PerfTrace.Enabled) PerfTrace.Write("vm.bitmap.start", new { traceId, xts = frame.Xts });
-        var h = frame.Header;
+        var header = frame.Header;
         // Opaque BGRA at 96 DPI, so one pixel maps to one device-independent unit.
-        var bitmap = new WriteableBitmap(new(h.Width, h.Height), new(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque);
+        var bitmap = new WriteableBitmap(new(header.Width, header.Height), new(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque);
         try
         {
             using var locked = bitmap.Lock();
             // Rows are copied one at a time because the bitmap stride (RowBytes) may exceed
             // Width*4, while the source is tightly packed.
-            for (int y = 0; y < h.Height; y++) Marshal.Copy(data, y * h.Width * 4, locked.Address + y * locked.RowBytes, h.Width * 4);
+            for (int y = 0; y < header.Height; y++) Marshal.Copy(data, y * header.Width * 4, locked.Address + y * locked.RowBytes, header.Width * 4);
             if (PerfTrace.Enabled) PerfTrace.Write("vm.bitmap.end", new { traceId, xts = frame.Xts });
             return bitmap;
         }

@@ -36,21 +36,21 @@ public partial class MainWindow : Window
         Grid.SetColumn(enabled, 0);
 
         // オプション入力
-        var text = new TextBox
+        var filterLine = new TextBox
         {
             [!TextBox.TextProperty] = new Binding("Text"),
             PlaceholderText = "--vpp-",
         };
-        grid.Children.Add(text);
-        Grid.SetColumn(text, 1);
-        text.Classes.Add("mono");
-        text.Classes.Add("filterLine");
+        grid.Children.Add(filterLine);
+        Grid.SetColumn(filterLine, 1);
+        filterLine.Classes.Add("mono");
+        filterLine.Classes.Add("filterLine");
         // Direct plus Bubble lets these handlers see events raised on the TextBox itself and those
         // bubbling up from its inner template parts.
-        text.AddHandler(InputElement.GotFocusEvent, FilterLine_GotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        text.AddHandler((RoutedEvent)InputElement.LostFocusEvent, new EventHandler<RoutedEventArgs>(FilterLine_LostFocus), RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        text.AddHandler(InputElement.PointerWheelChangedEvent, FilterLine_PointerWheelChanged, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        text.AddHandler(InputElement.KeyDownEvent, FilterLine_KeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        filterLine.AddHandler(InputElement.GotFocusEvent, FilterLine_GotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        filterLine.AddHandler((RoutedEvent)InputElement.LostFocusEvent, new EventHandler<RoutedEventArgs>(FilterLine_LostFocus), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        filterLine.AddHandler(InputElement.PointerWheelChangedEvent, FilterLine_PointerWheelChanged, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        filterLine.AddHandler(InputElement.KeyDownEvent, FilterLine_KeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         // 行削除
         var remove = new Button

@@ -88,16 +88,16 @@ public partial class MainWindow : Window
         unavailable.Bind(Visual.IsVisibleProperty, new Binding("!IsFormAvailable"));
         body.Children.Add(unavailable);
 
-        var noMatch = new TextBlock
+        var noParameters = new TextBlock
         {
             Margin = new Thickness(2, 4, 2, 4),
         };
-        noMatch.Classes.Add("subtle");
+        noParameters.Classes.Add("subtle");
         // Source points at the localizer, so this binding ignores the page's DataContext.
-        noMatch.Bind(TextBlock.TextProperty, new Binding("Text.NoParameters") { Source = Localizer.Instance });
+        noParameters.Bind(TextBlock.TextProperty, new Binding("Text.NoParameters") { Source = Localizer.Instance });
         // Shown only when the filter is available and Parameters.Count is 0, because
         // negating the count makes 0 true.
-        noMatch.Bind(Visual.IsVisibleProperty, new MultiBinding
+        noParameters.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
             Bindings =
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                 new Binding("!Parameters.Count"),
             },
         });
-        body.Children.Add(noMatch);
+        body.Children.Add(noParameters);
 
         var mainParameters = new ItemsControl();
         mainParameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("MainParameters"));

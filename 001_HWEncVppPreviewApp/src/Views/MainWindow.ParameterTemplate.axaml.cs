@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         /// 2 the error notes. All bindings are relative to the row's data context, so the same tree
         /// serves every parameter.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // The root window is fetched from the service provider so that editor events (number
             // choice, browse) can be wired to handlers on MainWindow rather than on the view

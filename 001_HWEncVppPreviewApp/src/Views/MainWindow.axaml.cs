@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         // The code-built templates. The parameter template finds the window through its provider,
         // and must be a resource before the filter page is built.
         Resources["ParameterTemplate"] = new FuncDataTemplate<FilterParameterViewModel>(
-            (_, _) => (Control)ParameterTemplateBuilder.Build_2(new RootObjectProvider(this)));
+            (_, _) => (Control)ParameterTemplateBuilder.Build(new RootObjectProvider(this)));
         FilterList.ItemTemplate = FilterRowTemplate;
         FilterLineList.ItemTemplate = new FuncDataTemplate<FilterLineViewModel>((_, _) => BuildFilterLineRow());
         FilterPage.ContentTemplate = new FuncDataTemplate<FilterLineViewModel>((_, _) => BuildFilterPage());
