@@ -182,7 +182,7 @@ public partial class MainWindow : Window
 
         if (!press.IsScrubbing)
         {
-            if (Math.Abs(delta.X) >= 4 && Math.Abs(delta.X) >= Math.Abs(delta.Y))
+            if (Math.Abs(delta.X) >= DragDecisionPixels && Math.Abs(delta.X) >= Math.Abs(delta.Y))
             {
                 _press = null;      // a horizontal drag stays a normal text selection
                 // Once the pointer has moved 4 px, mostly sideways, the press is dropped for good,
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
             // Scrubbing starts only after 4 px of vertical travel and only on a value whose
             // parameter type contains "int" or "float"; until then nothing is handled, so clicks
             // and caret placement behave as usual.
-            if (Math.Abs(delta.Y) < 4 || !IsNumeric(press.Span)) return;
+            if (Math.Abs(delta.Y) < DragDecisionPixels || !IsNumeric(press.Span)) return;
             press.IsScrubbing = true;
             press.Box.Cursor = new Cursor(StandardCursorType.SizeNorthSouth);
             CloseCompletion();
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         e.Handled = true;
         // One step per 8 px, upward positive and truncated toward zero: -17 px gives 2 steps, +7
         // px gives 0. The value is reapplied only when the step count changes.
-        var steps = (int)Math.Truncate(-delta.Y / 8);
+        var steps = (int)Math.Truncate(-delta.Y / ScrubStepPixels);
         if (steps == press.AppliedSteps) return;
         press.AppliedSteps = steps;
 

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         // Direct plus Bubble lets these handlers see events raised on the TextBox itself and those
         // bubbling up from its inner template parts.
         filterLine.AddHandler(InputElement.GotFocusEvent, FilterLine_GotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        filterLine.AddHandler((RoutedEvent)InputElement.LostFocusEvent, new EventHandler<RoutedEventArgs>(FilterLine_LostFocus), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        filterLine.AddHandler(InputElement.LostFocusEvent, FilterLine_LostFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         filterLine.AddHandler(InputElement.PointerWheelChangedEvent, FilterLine_PointerWheelChanged, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         filterLine.AddHandler(InputElement.KeyDownEvent, FilterLine_KeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 

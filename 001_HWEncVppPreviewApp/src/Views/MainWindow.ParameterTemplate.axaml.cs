@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             // The item panel and item template come from the segment builders, so the choice
             // buttons sit inside the segmented group next to the Number button.
             choiceItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)SegmentTemplates.BuildItemsPanel());
-            choiceItems.ItemTemplate = new FuncDataTemplate<ChoiceOptionViewModel>((_, _) => (Control?)SegmentTemplates.BuildSegmentButton());
+            choiceItems.ItemTemplate = new FuncDataTemplate<ChoiceOptionViewModel>((_, _) => SegmentTemplates.BuildSegmentButton());
 
             var numberButton = new Button();
             segPanel.Children.Add(numberButton);

@@ -22,7 +22,7 @@ namespace HWEncVppPreview.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Pointer travel per scrub step when a filter value is dragged sideways.
+    /// Pointer travel per scrub step when a filter value is dragged up or down.
     /// </summary>
     private const double ScrubStepPixels = 8;
     /// <summary>
