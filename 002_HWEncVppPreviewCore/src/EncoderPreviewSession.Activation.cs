@@ -222,8 +222,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     {
         try
         {
-            var version = await _readTextOverride(encoder, "--version", token).ConfigureAwait(false);
-            var help = await _readTextOverride(encoder, "--help", token).ConfigureAwait(false);
+            var version = await _readText(encoder, "--version", token).ConfigureAwait(false);
+            var help = await _readText(encoder, "--help", token).ConfigureAwait(false);
             var index = new HelpIndex(help);
             var metadata = new EncoderPreviewMetadata(version, help, index, CommandBuilder.CapabilitiesFromHelp(index));
             await PostAsync(() =>

@@ -21,7 +21,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         // A segment with a positive id, or an empty frame list, only needs cached metadata and
         // never takes an owned window.
         if (segment?.SegmentId > 0 || frames.Count == 0) return new CachedSegmentMetadata(frames);
-        if (current is OwnedUncachedWindow exact && exact.ShareIfSame(frames) is { } preservedWindow)
+        if (current is OwnedUncachedWindow currentWindow && currentWindow.ShareIfSame(frames) is { } preservedWindow)
         {
             return preservedWindow;
         }

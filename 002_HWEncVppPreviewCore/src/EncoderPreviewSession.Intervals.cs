@@ -381,7 +381,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
     /// </summary>
     internal PreviewClockMap ClockFor(PreviewRequest request, IReadOnlyList<Y4mFrame> frames) {
         // A plan without a seek is treated as a selection starting at 0.
-        var selection = CommandBuilder.Plan(request).SeekSeconds ?? 0;
+        var seekSeconds = CommandBuilder.Plan(request).SeekSeconds ?? 0;
         var firstTimestamp = frames.FirstOrDefault()?.Xts;
         // The origin is trusted only if the first timestamp is at or after the origin, allowing 1
         // µs of rounding, and no more than 0.5 s earlier than the planned seek.
@@ -389,8 +389,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
             && request.Capabilities.TimestampPassthrough
             && request.TimestampOriginSeconds is { } origin && double.IsFinite(origin)
             && firstTimestamp is { } presentation && double.IsFinite(presentation) && presentation >= origin - 0.000_001
-            && presentation - origin >= selection - 0.5;
-        return new PreviewClockMap(request.TimestampOriginSeconds, selection, trusted);
+            && presentation - origin >= seekSeconds - 0.5;
+        return new PreviewClockMap(request.TimestampOriginSeconds, seekSeconds, trusted);
     }
 
     /// <summary>
@@ -446,13 +446,13 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
         double seconds, PreviewFrameReference? reference = null) {
         // The previous selection must be retained before anything changes. If it cannot be
         // retained, the step is queued again as a seek and nothing is committed.
-        if (!RawFrameLease.TryCapture(frame, "VmNeighborSelection", out var previousLease)) {
+        if (!RawFrameLease.TryCapture(frame, "VmNeighborSelection", out var selectionLease)) {
             if (IsCurrent(context.Generation)) QueuePreview(false, true, context.NeighborDirection,
                 context.Segment?.Clock.TrustedAbsolute == true, false, false,
                 EncoderPreviewSession.NavigationOperation.Seek, false);
             return null;
         }
-        using var retained = previousLease;
+        using var retained = selectionLease;
         if (reference is not null) { AdoptNavigationReference(reference); context.Segment = reference.Segment; }
         // A pending neighbour is cleared only when it belongs to this generation, so a newer
         // pending step is kept.

@@ -434,10 +434,10 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             }
         }
 
-        var before = _context;
-        if (before is not null && before.Generation < generation)
+        var currentContext = _context;
+        if (currentContext is not null && currentContext.Generation < generation)
         {
-            before.Segment = null;
+            currentContext.Segment = null;
         }
 
         Interlocked.Exchange(ref _pendingSegmentUpdate, null)?.Dispose();
@@ -502,10 +502,10 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             context.RetainMetadata = context.Generation < generation;
         }
 
-        var before = _context;
-        if (before is not null)
+        var currentContext = _context;
+        if (currentContext is not null)
         {
-            before.RetainMetadata = before.Generation < generation;
+            currentContext.RetainMetadata = currentContext.Generation < generation;
         }
 
         var beforeExecution = _beforeExecutionContext;
@@ -615,9 +615,8 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             return normalized with { Frames = [] };
         }
 
-        var retainedReference = new PreviewFrameReference(normalized, selected)
-            .RetainFrameOnly().Segment;
-        return retainedReference with
+        return new PreviewFrameReference(normalized, selected)
+            .RetainFrameOnly().Segment with
         {
             Frames = [.. normalized.Frames.Skip(selected).Take(count)]
         };

@@ -27,7 +27,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
     private readonly PreviewTimeouts _timeouts;
     private readonly InputProbe _probe;
     private readonly bool _borrowInputProbe;
-    private readonly Func<string, string, CancellationToken, Task<string>> _readTextOverride;
+    private readonly Func<string, string, CancellationToken, Task<string>> _readText;
     private EncoderInitialization? _encoderInitialization;
     private CancellationTokenSource? _durationCancellation;
     private DurationIdentity? _durationAttempt;
@@ -128,7 +128,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         _usesOwnedRaw = rawOwnershipScope is not null;
         _borrowInputProbe = probe is not null;
         _probe = probe ?? new InputProbe(timeouts, clock);
-        _readTextOverride = readTextOverride ?? ReadProcessTextAsync;
+        _readText = readTextOverride ?? ReadProcessTextAsync;
         _beforeEnabled = beforeEnabled;
         var headless = host as HeadlessHost ?? (host is null ? new HeadlessHost() : null);
         _host = host ?? headless!;
@@ -403,7 +403,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         {
             // Before ignores VPP and is correlated by -generation.
             VppArgs = [], CorrelationId = -generation, Continuous = false,
-            SeekSecondsOverride = null, PreMarginSeconds = 2, PostMarginSeconds = .5
+            SeekSecondsOverride = null, PreMarginSeconds = PreviewRequest.DefaultPreMarginSeconds, PostMarginSeconds = PreviewRequest.DefaultPostMarginSeconds
         };
     internal void QueueConcurrentBefore(PreviewRequest afterRequest, long generation)
     {
@@ -591,12 +591,12 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
         _host.IsBeforeBusy = false;
         // The selection uses the current playhead, not the request target, because the user may
         // have moved on while decoding.
-        var now = RetargetInterval(context.Request, CurrentSeconds);
+        var currentRequest = RetargetInterval(context.Request, CurrentSeconds);
         IDisposable? selectedOwnership = null;
         Y4mFrame? frame = ContainsBeforeFrameTarget(
             _beforeIntervalSegment?.PhysicalRequest ?? context.Request,
-            frames, now.TargetSeconds, _beforeIntervalSegment) ?
-                SelectBeforeFrame(now, frames, out selectedOwnership) : null;
+            frames, currentRequest.TargetSeconds, _beforeIntervalSegment) ?
+                SelectBeforeFrame(currentRequest, frames, out selectedOwnership) : null;
         using (selectedOwnership)
         {
         if (PerfTrace.Enabled)
@@ -618,15 +618,15 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             // Preserve the A image. A completion rescue is retried at most
             // once per input and target.
             if (_beforeRescueRetrySelection is { } retried &&
-                SameBeforeInput(retried, now) &&
-                Math.Abs(retried.TargetSeconds - now.TargetSeconds) <= EarlyBeforeTargetToleranceSeconds)
+                SameBeforeInput(retried, currentRequest) &&
+                Math.Abs(retried.TargetSeconds - currentRequest.TargetSeconds) <= EarlyBeforeTargetToleranceSeconds)
             { BeforeUnavailableForDuration(); return; }
-            _beforeRescueRetrySelection = now;
+            _beforeRescueRetrySelection = currentRequest;
             if (PerfTrace.Enabled) PerfTrace.Write(
                 "vm.before.completion_rescue_retry", new
                 {
                     context.Generation,
-                    now.TargetSeconds, context.Request.CorrelationId,
+                    currentRequest.TargetSeconds, context.Request.CorrelationId,
                     frames.Count, RescueUnavailable = sources?.RescueUnavailable == true,
                     FirstXts = frames.FirstOrDefault()?.Xts
                 });
@@ -634,7 +634,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             // empty while the retry is queued.
             CancelBefore(updatePresentation: false);
             ClearBeforeInterval();
-            QueueBefore(now, Volatile.Read(ref _generation));
+            QueueBefore(currentRequest, Volatile.Read(ref _generation));
             _beforeImmediate?.TrySetResult();
         }
         else
@@ -642,22 +642,22 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable
             // Attempt one wider window at the current target; a repeated
             // target is reported unavailable instead.
             if (_beforeRecoverySelection is { } selected &&
-                SameBeforeInput(selected, now) &&
-                Math.Abs(selected.TargetSeconds - now.TargetSeconds) <= EarlyBeforeTargetToleranceSeconds)
+                SameBeforeInput(selected, currentRequest) &&
+                Math.Abs(selected.TargetSeconds - currentRequest.TargetSeconds) <= EarlyBeforeTargetToleranceSeconds)
             { BeforeUnavailableForDuration(); return; }
             // A wider window is tried only when the segment reports a measurable shortfall and the
             // staged expansion policy can grow it.
             var shortfall = PreviewWindowShortfall.FromSegment(
-                now, _beforeIntervalSegment);
+                currentRequest, _beforeIntervalSegment);
             if (shortfall is null ||
-                !PreviewWindowRecovery.TryExpand(now, shortfall,
+                !PreviewWindowRecovery.TryExpand(currentRequest, shortfall,
                     PreviewWindowRecovery.StagedBefore, out var expanded))
             { BeforeUnavailableForDuration(); return; }
-            _beforeRecoverySelection = now;
+            _beforeRecoverySelection = currentRequest;
             // The marker is set before QueueBefore runs, so that queue does not reset it as a new
             // target. The immediate signal then skips the quiet delay for the retry.
             CancelBefore();
-            QueueBefore(now, Volatile.Read(ref _generation), recoveryRequest: expanded);
+            QueueBefore(currentRequest, Volatile.Read(ref _generation), recoveryRequest: expanded);
             _beforeImmediate?.TrySetResult();
         }
         }
