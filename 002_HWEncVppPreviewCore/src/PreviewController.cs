@@ -125,7 +125,7 @@ public sealed partial class PreviewController : IAsyncDisposable
         }
         // An unbounded cache (capacity 0 or less) is treated as 1 GiB, then capped at 512 MiB
         // below.
-        var capacity = _cache.CapacityBytes > 0 ? _cache.CapacityBytes : 1024L * 1024 * 1024;
+        var capacity = _cache.CapacityBytes > 0 ? _cache.CapacityBytes : PreviewFiniteBudget.CapacityBytes;
         var limit = Math.Min(capacity, MaximumRawRetentionBytes);
         if (!PreviewByteWindow.TryLimit(physical, header, limit, out var limited))
         {
@@ -364,11 +364,11 @@ public sealed partial class PreviewController : IAsyncDisposable
             var limit = Math.Min(budget, room);
             // Six frames is the least worth fetching; below that the overlap tail is first cut to
             // four frames past the guard, e.g. 4/30 s at 30 fps, before giving up.
-            if (limit < header.FrameBytes * 6L)
+            if (limit < (long)header.FrameBytes * PreviewByteWindow.MinimumRetainedFrameCount)
             {
-                if (tail > 4 / fps)
+                if (tail > PreviewByteWindow.ReducedOverlapFrameCount / fps)
                 {
-                    limited = limited with { PostMarginSeconds = ReversePrefetchGuardSeconds + 4 / fps };
+                    limited = limited with { PostMarginSeconds = ReversePrefetchGuardSeconds + PreviewByteWindow.ReducedOverlapFrameCount / fps };
                 }
                 else
                 {
@@ -1117,7 +1117,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 await timer.CancelAsync().ConfigureAwait(false);
             }
             TraceDispose("grace_end", new { cooperative = cooperative.IsCompleted });
-            var active = new[] { _backend, _backgroundBackend }
+            var backends = new[] { _backend, _backgroundBackend }
                 .Distinct(ReferenceEqualityComparer.Instance)
                 .OfType<IPreviewBackend>()
                 .ToArray();
@@ -1133,7 +1133,7 @@ public sealed partial class PreviewController : IAsyncDisposable
             }
             // Backends shut down in parallel; each abort and dispose runs on the thread pool so a
             // synchronous backend cannot stall the others or the deadline.
-            await Task.WhenAll(active.Select((backend, index) => Task.Run(async () =>
+            await Task.WhenAll(backends.Select((backend, index) => Task.Run(async () =>
             {
                 if (pending.Contains(backend))
                 {
@@ -1164,7 +1164,7 @@ public sealed partial class PreviewController : IAsyncDisposable
         }
         finally
         {
-            ((IDisposable)deadline)?.Dispose();
+            deadline.Dispose();
         }
     }
 
@@ -2862,7 +2862,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 _candidateTime = double.NegativeInfinity;
             }
             var tolerance = FrameSelector.Duration(frame, request.Fps) / 2;
-            var candidate = frame.Xts is { } timestamp
+            var isCandidate = frame.Xts is { } timestamp
                 ? timestamp <= _target + tolerance && timestamp > _candidateTime
                 : !_hasTimestamp && index <= Math.Floor(_target * FrameSelector.FrameRate(frame, request.Fps) + 0.5 + 1e-9);
             var inputSeconds = _clock.ToInputSeconds(frame, index - _clock.FrameIndexOffset, request.Fps);
@@ -2886,7 +2886,7 @@ public sealed partial class PreviewController : IAsyncDisposable
             var absoluteTail = !background && _physicalRequest.Capabilities.TimestampPassthrough
                 && request.TimestampOriginSeconds.HasValue;
             var tailEnd = request.TargetSeconds + _physicalRequest.PostMarginSeconds - (absoluteTail ? 0.5 : 0);
-            if (_guardMetadataOnly && budget is not null && absoluteTail && Frames.Count > 0 && !candidate
+            if (_guardMetadataOnly && budget is not null && absoluteTail && Frames.Count > 0 && !isCandidate
                 && inputSeconds > tailEnd + tolerance)
             {
                 UpdateSegment(false);
@@ -2899,7 +2899,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 {
                     // Eviction must keep the candidate: throws once only the candidate (or
                     // nothing) remains.
-                    if (Frames.Count == 0 || (!candidate && _candidate <= 0))
+                    if (Frames.Count == 0 || (!isCandidate && _candidate <= 0))
                     {
                         throw new InvalidOperationException("The preview raw byte budget cannot retain the selected frame and its tail guard.");
                     }
@@ -2912,7 +2912,7 @@ public sealed partial class PreviewController : IAsyncDisposable
                 }
             }
             Frames.Add(frame);
-            if (candidate)
+            if (isCandidate)
             {
                 _candidate = Frames.Count - 1;
                 if (frame.Xts is { } candidateTime)
@@ -3060,7 +3060,7 @@ public sealed partial class PreviewController : IAsyncDisposable
             }
             if (!_hasTimestamp)
             {
-                _candidate = FrameSelector.Select((IReadOnlyList<Y4mFrame>)Frames,
+                _candidate = FrameSelector.Select(Frames,
                     _target - _clock.FrameIndexOffset / FrameSelector.FrameRate(Frames[0], request.Fps), request.Fps);
                 _lastTime = (_receivedFrames - 1) / FrameSelector.FrameRate(Frames[Frames.Count - 1], request.Fps);
             }
