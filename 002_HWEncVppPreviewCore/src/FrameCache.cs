@@ -254,10 +254,10 @@ public sealed class FrameCache
             {
                 return;
             }
-            foreach (var entry in _segments.Values.Where(entry => SameContent(entry.Request, request))
+            foreach (var segmentId in _segments.Values.Where(entry => SameContent(entry.Request, request))
                 .Select(entry => entry.Id).ToArray())
             {
-                RemoveSegmentCore(entry);
+                RemoveSegmentCore(segmentId);
             }
             // Legacy entries match on source alone, ignoring seek and frame count, so every window
             // of this source is dropped.
@@ -280,10 +280,10 @@ public sealed class FrameCache
             {
                 _stitchDisabled.Add(request);
             }
-            foreach (var entry in _segments.Values.Where(entry => SameContent(entry.Request, request))
+            foreach (var segmentId in _segments.Values.Where(entry => SameContent(entry.Request, request))
                 .Select(entry => entry.Id).ToArray())
             {
-                RemoveSegmentCore(entry);
+                RemoveSegmentCore(segmentId);
             }
             foreach (var node in _entries.Where(pair => pair.Key.MatchesSource(request))
                 .Select(pair => pair.Value).ToArray())
@@ -340,9 +340,9 @@ public sealed class FrameCache
                 && _segments.TryGetValue(stitchedMatches[0].SegmentId, out var source))
             {
                 var rejected = RejectStitch(source, "ambiguous_navigation");
-                var current = Snapshot(rejected);
-                return Array.AsReadOnly(Enumerable.Range(0, current.Frames.Count)
-                    .Select(index => new PreviewFrameReference(current, index))
+                var survivor = Snapshot(rejected);
+                return Array.AsReadOnly(Enumerable.Range(0, survivor.Frames.Count)
+                    .Select(index => new PreviewFrameReference(survivor, index))
                     .Where(frame => frame.IsSafe).ToArray());
             }
             return stitchedMatches;
@@ -800,7 +800,7 @@ public sealed class FrameCache
                 RawFrameSetLease.Capture(
                     newSnapshot.Frames.Concat(oldSnapshot.Frames),
                     "StitchComparison"));
-            var newFrames = new List<(
+            var matchedPairs = new List<(
                 PreviewFrameReference New,
                 PreviewFrameReference Old)>();
             var oldFrames = Enumerable.Range(0, oldSnapshot.Frames.Count)
@@ -852,17 +852,17 @@ public sealed class FrameCache
                 if (best is not null)
                 {
                     usedOldFrames.Add(best.FrameIndex);
-                    newFrames.Add((newFrame, best));
+                    matchedPairs.Add((newFrame, best));
                 }
                 // An open segment stops at three matches. Closed segments gather every match, so
                 // the checks sample the whole overlap.
-                if (!closed && newFrames.Count == 3)
+                if (!closed && matchedPairs.Count == 3)
                 {
                     break;
                 }
             }
             int required = closed ? MinimumConnectedSafeFrameCount : 3;
-            if (newFrames.Count < required)
+            if (matchedPairs.Count < required)
             {
                 // Too few matches against a peer that is still recording leaves the entry pending,
                 // with CanStitch false. It is not a rejection.
@@ -871,14 +871,14 @@ public sealed class FrameCache
                     pending = true;
                     continue;
                 }
-                if (closed && newFrames.Count < 2)
+                if (closed && matchedPairs.Count < MinimumConnectedSafeFrameCount)
                 {
                     // Trimming a displayed-before window can leave fewer than two frames in the
                     // overlap. Then the few pairs that remain must match pixel for pixel, and the
                     // peer is not marked validated.
                     if (entry.BeforeWindowTrimmed || previous.BeforeWindowTrimmed)
                     {
-                        foreach (var (currentNew, currentOld) in newFrames)
+                        foreach (var (currentNew, currentOld) in matchedPairs)
                         {
                             if (!currentNew.Frame.RawPixels.AsSpan()
                                 .SequenceEqual(currentOld.Frame.RawPixels))
@@ -891,7 +891,7 @@ public sealed class FrameCache
                                         previous.Id,
                                         entry.Request.CorrelationId,
                                         "pixel_mismatch",
-                                        newFrames.Count,
+                                        matchedPairs.Count,
                                         required,
                                         start,
                                         end,
@@ -912,7 +912,7 @@ public sealed class FrameCache
                             previous.Id,
                             entry.Request.CorrelationId,
                             "insufficient_timestamp_matches",
-                            newFrames.Count,
+                            matchedPairs.Count,
                             required,
                             start,
                             end);
@@ -926,12 +926,12 @@ public sealed class FrameCache
             }
             // With exactly two matches both are compared. Otherwise the first, middle and last
             // pairs are. For example, with 9 matches the offsets are 0, 4 and 8.
-            int[] checks = newFrames.Count == MinimumConnectedSafeFrameCount
+            int[] checks = matchedPairs.Count == MinimumConnectedSafeFrameCount
                 ? [0, 1]
-                : [0, newFrames.Count / 2, newFrames.Count - 1];
+                : [0, matchedPairs.Count / 2, matchedPairs.Count - 1];
             foreach (int offset in checks)
             {
-                var (currentNew, currentOld) = newFrames[offset];
+                var (currentNew, currentOld) = matchedPairs[offset];
                 if (!currentNew.Frame.RawPixels.AsSpan().SequenceEqual(currentOld.Frame.RawPixels))
                 {
                     if (PerfTrace.Enabled)
@@ -942,7 +942,7 @@ public sealed class FrameCache
                             previous.Id,
                             entry.Request.CorrelationId,
                             "pixel_mismatch",
-                            newFrames.Count,
+                            matchedPairs.Count,
                             required,
                             start,
                             end,
@@ -1069,14 +1069,12 @@ public sealed class FrameCache
                         Snapshot(entry),
                         _currentSeconds,
                         entry.Request.Fps);
-                    var clock = entry.Clock;
-                    var lastFrames = entry.Frames;
-                    double end = clock.ToInputSeconds(
-                            lastFrames[lastFrames.Count - 1],
+                    double end = entry.Clock.ToInputSeconds(
+                            entry.Frames[^1],
                             entry.Frames.Count - 1,
                             entry.Request.Fps)
                         + FrameSelector.Duration(
-                            lastFrames[lastFrames.Count - 1],
+                            entry.Frames[^1],
                             entry.Request.Fps);
                     // The pinned segment's oldest frame is dropped only when the cursor frame is
                     // not the first, or the cursor is at or past the end. The frame being shown is
@@ -1630,7 +1628,7 @@ public sealed class FrameCache
         foreach (var peer in new[] { left, right }.OfType<SegmentEntry>().DistinctBy(peer => peer.Id))
         {
             var matches = ReversePeerMatches(entry, peer);
-            if (matches.Count < 2)
+            if (matches.Count < MinimumConnectedSafeFrameCount)
             {
                 return null;
             }
@@ -1725,12 +1723,12 @@ public sealed class FrameCache
         HashSet<long>? protectedSegments,
         bool minimumWindow = false)
     {
-        if (_displayedBeforeSegmentId is not { } floorId)
+        if (_displayedBeforeSegmentId is not { } displayedBeforeId)
         {
             return null;
         }
         var entry = EvictableSegments(protectedSegment, protectedSegments, includeDisplayedBefore: true)
-            .FirstOrDefault(candidate => candidate.Id == floorId);
+            .FirstOrDefault(candidate => candidate.Id == displayedBeforeId);
         if (entry is null)
         {
             return null;
