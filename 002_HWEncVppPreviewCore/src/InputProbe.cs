@@ -259,16 +259,16 @@ public sealed class InputProbe : IAsyncDisposable
                 if (_durationCache.TryGetValue(key, out var cachedDuration)) return cachedDuration;
             }
 
-            var arguments2 = new[]
+            var metadataRunArguments = new[]
                 {
                 "-i", inputFile, "--log-level", "input=debug", "--frames", "1",
                 "-c", "raw", "-o", "-"
             };
-            var arguments3 = CommandBuilder.BuildReaderArguments(
+            var processArguments = CommandBuilder.BuildReaderArguments(
                     inputFile,
                     arguments,
                     capabilities ?? new(),
-                    false).Concat(arguments).Concat(arguments2);
+                    false).Concat(arguments).Concat(metadataRunArguments);
             IDurationProcess? process = null;
             var processId = 0;
             Task<string>? stderrTask = null;
@@ -300,8 +300,8 @@ public sealed class InputProbe : IAsyncDisposable
                 {
                     cancellation.Token.ThrowIfCancellationRequested();
                     process = _startDurationProcess is null
-                        ? new DurationProcess(ProcessSupport.Start(encoderPath, arguments3, _configureStartInfo))
-                        : _startDurationProcess(encoderPath, arguments3);
+                        ? new DurationProcess(ProcessSupport.Start(encoderPath, processArguments, _configureStartInfo))
+                        : _startDurationProcess(encoderPath, processArguments);
                     processId = process.Id;
                     var readers = new List<Task>();
                     try
@@ -490,8 +490,8 @@ public sealed class InputProbe : IAsyncDisposable
         // while still inside the lock without running any cleanup there.
         await Task.CompletedTask.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         var deadline = new CleanupDeadline(_clock, _stopTimeout);
-        var cancellation = _lifetime.CancelAsync();
-        var backend = Task.Run(async () => await _backend.DisposeAsync().ConfigureAwait(false));
+        var lifetimeCancel = _lifetime.CancelAsync();
+        var backendDispose = Task.Run(async () => await _backend.DisposeAsync().ConfigureAwait(false));
         KeyValuePair<IDurationProcess, Task>[] active;
         lock (_sync)
         {
@@ -499,16 +499,16 @@ public sealed class InputProbe : IAsyncDisposable
             _durationProcesses.Clear();
         }
         var reaps = active.Select(pair => StopDurationProcessAsync(pair.Key, pair.Value, deadline.Remaining)).ToArray();
-        await JoinIgnoringFailureAsync(cancellation, deadline, "probe.cancel").ConfigureAwait(false);
-        await JoinIgnoringFailureAsync(backend, deadline, "probe.backend_dispose").ConfigureAwait(false);
+        await JoinIgnoringFailureAsync(lifetimeCancel, deadline, "probe.cancel").ConfigureAwait(false);
+        await JoinIgnoringFailureAsync(backendDispose, deadline, "probe.backend_dispose").ConfigureAwait(false);
         await JoinIgnoringFailureAsync(Task.WhenAll(reaps), deadline, "probe.duration_reap").ConfigureAwait(false);
         // Caches are cleared only after any probe that holds a gate has left, so a probe that is
         // finishing does not fill a cache after it was cleared.
-        var imageGate = ClearAfterGateAsync(_gate, () => _cache.Clear());
+        var probeGate = ClearAfterGateAsync(_gate, () => _cache.Clear());
         var durationGate = ClearAfterGateAsync(_durationGate, () => _durationCache.Clear());
-        await JoinIgnoringFailureAsync(imageGate, deadline, "probe.image_gate").ConfigureAwait(false);
+        await JoinIgnoringFailureAsync(probeGate, deadline, "probe.image_gate").ConfigureAwait(false);
         await JoinIgnoringFailureAsync(durationGate, deadline, "probe.duration_gate").ConfigureAwait(false);
-        var tasks = Task.WhenAll([cancellation, backend, imageGate, durationGate, .. reaps]);
+        var tasks = Task.WhenAll([lifetimeCancel, backendDispose, probeGate, durationGate, .. reaps]);
         ProcessSupport.Observe(tasks);
         // _lifetime is disposed only after every cleanup task has finished, because those tasks
         // may still use its token.

@@ -239,8 +239,8 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
                 if (PerfTrace.Enabled) PerfTrace.Write("server.error", new { stage = "run", request_id = id, error = exception.ToString() });
                 await DropSessionAsync(session).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
-                var failed = await session.ReadLogAsync(log).ConfigureAwait(false);
-                throw new PreviewBackendException(EncoderErrorDetails.Append(CoreText.ServerRequestFailed, failed), failed, exception);
+                var failedLog = await session.ReadLogAsync(log).ConfigureAwait(false);
+                throw new PreviewBackendException(EncoderErrorDetails.Append(CoreText.ServerRequestFailed, failedLog), failedLog, exception);
             }
             var text = await session.ReadLogAsync(log).ConfigureAwait(false);
             session.CompletedRequests++;
@@ -293,10 +293,10 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
         RawOwnershipScope? rawScope = null,
         long rawRunId = 0)
     {
-        var begin = false;
+        var hasBegun = false;
         var frames = 0;
         long bytes = 0;
-        double? firstFrame = null, lastFrame = null;
+        double? firstFrameMs = null, lastFrameMs = null;
         var readStart = PerfTrace.Enabled ? Stopwatch.GetTimestamp() : 0;
         while (true)
         {
@@ -328,25 +328,25 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
                 {
                     // Only the first begin with this request's id opens the request; any other
                     // event before it, or a second begin, falls to the mismatch case.
-                    case PreviewBegin begun when !begin && begun.Id == id:
+                    case PreviewBegin beginEvent when !hasBegun && beginEvent.Id == id:
                         if (PerfTrace.Enabled) PerfTrace.Write("server.begin", new { correlation_id = correlationId, request_id = id });
-                        begin = true;
+                        hasBegun = true;
                         break;
-                    case PreviewHeader header when begin:
+                    case PreviewHeader header when hasBegun:
                         if (PerfTrace.Enabled) PerfTrace.Write("server.header", new { correlation_id = correlationId, request_id = id, width = header.Header.Width, height = header.Header.Height, fps = header.Header.Fps, bytes = header.Header.FrameBytes });
                         // After cancellation events are still read to keep the protocol in step,
                         // but nothing more is handed to the sink.
                         if (!token.IsCancellationRequested) sink.OnHeader(header.Header);
                         break;
-                    case PreviewFrame frame when begin:
+                    case PreviewFrame frame when hasBegun:
                     {
                         if (PerfTrace.Enabled)
                         {
                             frames++;
                             bytes += frame.Frame.RawByteLength;
-                            lastFrame = Stopwatch.GetElapsedTime(readStart).TotalMilliseconds;
-                            PerfTrace.Write("server.frame", new { correlation_id = correlationId, request_id = id, index = frames - 1, pts = frame.Frame.Xts, bytes = frame.Frame.RawPixels.Length, read_elapsed_ms = lastFrame });
-                            if (firstFrame is null) { firstFrame = lastFrame; PerfTrace.Write("server.first_frame", new { correlation_id = correlationId, request_id = id, pts = frame.Frame.Xts, elapsed_ms = firstFrame }); }
+                            lastFrameMs = Stopwatch.GetElapsedTime(readStart).TotalMilliseconds;
+                            PerfTrace.Write("server.frame", new { correlation_id = correlationId, request_id = id, index = frames - 1, pts = frame.Frame.Xts, bytes = frame.Frame.RawPixels.Length, read_elapsed_ms = lastFrameMs });
+                            if (firstFrameMs is null) { firstFrameMs = lastFrameMs; PerfTrace.Write("server.first_frame", new { correlation_id = correlationId, request_id = id, pts = frame.Frame.Xts, elapsed_ms = firstFrameMs }); }
                         }
                         if (!token.IsCancellationRequested)
                         {
@@ -356,8 +356,8 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
                         }
                         break;
                     }
-                    case PreviewEnd end when begin && end.Id == id:
-                        if (PerfTrace.Enabled) PerfTrace.Write("server.end", new { correlation_id = correlationId, request_id = id, rc = end.Rc, frames, bytes, first_frame_ms = firstFrame, last_frame_ms = lastFrame, elapsed_ms = Stopwatch.GetElapsedTime(readStart).TotalMilliseconds, cancelled = token.IsCancellationRequested });
+                    case PreviewEnd end when hasBegun && end.Id == id:
+                        if (PerfTrace.Enabled) PerfTrace.Write("server.end", new { correlation_id = correlationId, request_id = id, rc = end.Rc, frames, bytes, first_frame_ms = firstFrameMs, last_frame_ms = lastFrameMs, elapsed_ms = Stopwatch.GetElapsedTime(readStart).TotalMilliseconds, cancelled = token.IsCancellationRequested });
                         return end;
                     default:
                         throw new PreviewProtocolException(CoreText.ServerEventMismatch);
@@ -396,11 +396,11 @@ public sealed partial class ServerBackend : IPreviewBackend, IAsyncDisposable, I
         // Published before the handshake so Abort and Dispose can see and stop a process that is
         // still starting.
         lock (_sync) _session = session;
-        var reader = Task.Run(session.Reader.ReadEvent);
-        session.LastRead = reader;
+        var readyRead = Task.Run(session.Reader.ReadEvent);
+        session.LastRead = readyRead;
         try
         {
-            var ready = await reader.WaitAsync(_readyTimeout, _timeProvider, token).ConfigureAwait(false) as PreviewReady;
+            var ready = await readyRead.WaitAsync(_readyTimeout, _timeProvider, token).ConfigureAwait(false) as PreviewReady;
             // Only protocol version "1" is accepted; a missing ready event, a timeout or any other
             // version is reported as unsupported.
             if (ready is null || !ready.Values.TryGetValue("version", out var version) || version != "1")
