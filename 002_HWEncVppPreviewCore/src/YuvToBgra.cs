@@ -21,9 +21,9 @@ public static class YuvToBgra
         {
             // True for even coordinates; those lie left of their chroma sample's centre, so they
             // blend from the previous sample.
-            bool odd = (coordinate & 1) == 0;
-            if (odd) first--;
-            fraction = odd ? 0.75 : 0.25;
+            bool even = (coordinate & 1) == 0;
+            if (even) first--;
+            fraction = even ? 0.75 : 0.25;
         }
         else
             fraction = (coordinate & 1) == 0 ? 0 : 0.5;
@@ -81,9 +81,9 @@ public static class YuvToBgra
 
     internal static void ConvertInto(RawFrameLease frame, byte[] output, HdrDisplaySettings? settings = null)
     {
-        using RawFrameLease native = frame.Retain("Conversion");
+        using RawFrameLease retained = frame.Retain("Conversion");
         ArgumentNullException.ThrowIfNull(output);
-        _ = ConvertCore(native.Frame, settings, output);
+        _ = ConvertCore(retained.Frame, settings, output);
     }
 
     private static byte[] ConvertCore(
@@ -205,7 +205,7 @@ public static class YuvToBgra
         byte[] data, byte[]? result)
     {
         int row = y * width;
-        int rgbaRow = row * 4;
+        int bgraRow = row * 4;
         for (int x = 0; x < width; x++)
         {
             double luma = (Sample(data, row + x, sampleBytes) - black) * yFactor;
@@ -217,7 +217,7 @@ public static class YuvToBgra
                 // the luma sample count.
                 v = Sample(data, lumaSamples * 2 + row + x, sampleBytes) - neutral;
             }
-            int offset = rgbaRow + x * 4;
+            int offset = bgraRow + x * 4;
             // Bytes are written in B, G, R, A order with alpha always opaque.
             result![offset] = Clip(luma + blueCb * u);
             result[offset + 1] = Clip(luma - greenCb * u - greenCr * v);
@@ -234,7 +234,7 @@ public static class YuvToBgra
     {
         int row = y * width;
         int chromaRow = y * chromaWidth;
-        int rgbaRow = row * 4;
+        int bgraRow = row * 4;
         for (int x = 0; x < width; x++)
         {
             Axis(x, centered, chromaWidth, out int left, out int right, out double fraction);
@@ -245,7 +245,7 @@ public static class YuvToBgra
             double u = firstU + (Sample(data, lumaSamples + chromaRow + right, sampleBytes) - firstU) * fraction - neutral;
             double v = firstV + (Sample(data, lumaSamples + chromaSamples + chromaRow + right, sampleBytes) - firstV) * fraction - neutral;
             double luma = (Sample(data, row + x, sampleBytes) - black) * yFactor;
-            int offset = rgbaRow + x * 4;
+            int offset = bgraRow + x * 4;
             result![offset] = Clip(luma + blueCb * u);
             result[offset + 1] = Clip(luma - greenCb * u - greenCr * v);
             result[offset + 2] = Clip(luma + redCr * v);
@@ -279,14 +279,14 @@ public static class YuvToBgra
         double redCr, double blueCb, double greenCb, double greenCr,
         byte[] data, float[] expanded, byte[]? result)
     {
-        int rows0 = y, rows1 = y;
+        int chromaRowIndex0 = y, chromaRowIndex1 = y;
         double vertical = 0;
         // Only 4:2:0 interpolates between rows. Otherwise both rows equal y with weight 0.
-        if (chroma == Y4mChroma.C420) Axis(y, centeredY, chromaHeight, out rows0, out rows1, out vertical);
-        int chromaRow0 = rows0 * width;
-        int chromaRow1 = rows1 * width;
+        if (chroma == Y4mChroma.C420) Axis(y, centeredY, chromaHeight, out chromaRowIndex0, out chromaRowIndex1, out vertical);
+        int chromaRow0 = chromaRowIndex0 * width;
+        int chromaRow1 = chromaRowIndex1 * width;
         int row = y * width;
-        int rgbaRow = row * 4;
+        int bgraRow = row * 4;
         for (int x = 0; x < width; x++)
         {
             double u = expanded[chromaRow0 + x];
@@ -294,7 +294,7 @@ public static class YuvToBgra
             u += (expanded[chromaRow1 + x] - u) * vertical;
             v += (expanded[expandedSamples + chromaRow1 + x] - v) * vertical;
             double luma = (Sample(data, row + x, sampleBytes) - black) * yFactor;
-            int offset = rgbaRow + x * 4;
+            int offset = bgraRow + x * 4;
             result![offset] = Clip(luma + blueCb * u);
             result[offset + 1] = Clip(luma - greenCb * u - greenCr * v);
             result[offset + 2] = Clip(luma + redCr * v);
@@ -353,7 +353,7 @@ public static class YuvToBgra
         double peak = settings.PeakNits / settings.ReferenceWhiteNits;
         var parameters = new HdrParameters(
             hlg, bt2020, 1 / referenceWhite, (float)peak,
-            (float)(4 - 1 / (peak - 0.75)),
+            (float)(4 - 1 / (peak - HdrToneMapping.Knee)),
             2 * (1 - redLuma) * cf, 2 * (1 - blueLuma) * cf,
             2 * blueLuma * (1 - blueLuma) / greenLuma * cf,
             2 * redLuma * (1 - redLuma) / greenLuma * cf);
@@ -400,7 +400,7 @@ public static class YuvToBgra
     private static void HdrRow(
         int y, int width, int luma, int bytes, float black, float yf,
         HdrParameters p, byte[] input, byte[] output, float[]? expanded,
-        int expandedSize, int row0, int row1, float phase, int cw,
+        int expandedSize, int row0, int row1, float phase, int chromaWidth,
         int chroma, int neutral, bool sub422, bool centered, bool mono = false)
     {
         int row = y * width;
@@ -422,12 +422,12 @@ public static class YuvToBgra
             }
             else if (sub422)
             {
-                Axis(x, centered, cw, out int left, out int right, out double fraction);
-                int muRow = y * cw;
-                float firstU = Sample(input, luma + muRow + left, bytes);
-                float firstV = Sample(input, luma + chroma + muRow + left, bytes);
-                u = firstU + (Sample(input, luma + muRow + right, bytes) - firstU) * (float)fraction - neutral;
-                v = firstV + (Sample(input, luma + chroma + muRow + right, bytes) - firstV) * (float)fraction - neutral;
+                Axis(x, centered, chromaWidth, out int left, out int right, out double fraction);
+                int chromaRow = y * chromaWidth;
+                float firstU = Sample(input, luma + chromaRow + left, bytes);
+                float firstV = Sample(input, luma + chroma + chromaRow + left, bytes);
+                u = firstU + (Sample(input, luma + chromaRow + right, bytes) - firstU) * (float)fraction - neutral;
+                v = firstV + (Sample(input, luma + chroma + chromaRow + right, bytes) - firstV) * (float)fraction - neutral;
             }
             else
             {
@@ -448,10 +448,10 @@ public static class YuvToBgra
             float maximum = MathF.Max(red, MathF.Max(green, blue));
             // Channels are scaled by one common factor so hue is kept. Values at or above the peak
             // map straight to 1; 0.75 and below pass through unchanged.
-            if (maximum > 0.75f)
+            if (maximum > (float)HdrToneMapping.Knee)
             {
-                float distance = maximum - 0.75f;
-                float scale = (maximum >= p.Peak ? 1 : 0.75f + distance / (1 + p.Shoulder * distance)) / maximum;
+                float distance = maximum - (float)HdrToneMapping.Knee;
+                float scale = (maximum >= p.Peak ? 1 : (float)HdrToneMapping.Knee + distance / (1 + p.Shoulder * distance)) / maximum;
                 red *= scale;
                 green *= scale;
                 blue *= scale;
@@ -488,7 +488,7 @@ public static class YuvToBgra
         var zero = Vector256<float>.Zero;
         var one = Vector256.Create(1f);
         var half = Vector256.Create(0.5f);
-        var threshold = Vector256.Create(0.75f);
+        var threshold = Vector256.Create((float)HdrToneMapping.Knee);
         var luminanceScale = Vector256.Create(yf);
         var blackLevel = Vector256.Create(black);
         var verticalPhase = Vector256.Create(phase);
@@ -527,12 +527,12 @@ public static class YuvToBgra
                     verticalPhase));
                 // Transfer lookups clamp the signal to 0..1, so chroma overshoot below black or
                 // above white saturates.
-                var red = LookupVector(transferPointer, 16384,
+                var red = LookupVector(transferPointer, HdrToneMapping.TransferLookupSize,
                     Avx.Add(signal, Avx.Multiply(redCr, v)));
-                var green = LookupVector(transferPointer, 16384,
+                var green = LookupVector(transferPointer, HdrToneMapping.TransferLookupSize,
                     Avx.Subtract(Avx.Subtract(signal, Avx.Multiply(greenCb, u)),
                         Avx.Multiply(greenCr, v)));
-                var blue = LookupVector(transferPointer, 16384,
+                var blue = LookupVector(transferPointer, HdrToneMapping.TransferLookupSize,
                     Avx.Add(signal, Avx.Multiply(blueCb, u)));
                 var gain = inverseWhite;
                 if (p.Hlg)
@@ -543,7 +543,7 @@ public static class YuvToBgra
                         Avx.Multiply(blue, Vector256.Create(0.0593f)));
                     // The OOTF table is indexed by the square root of clamped luminance, giving
                     // more table resolution near black.
-                    gain = Avx.Multiply(gain, LookupVector(ootfPointer, 16384,
+                    gain = Avx.Multiply(gain, LookupVector(ootfPointer, HdrToneMapping.TransferLookupSize,
                         Avx.Sqrt(Avx.Min(one, Avx.Max(zero, luminance)))));
                 }
                 red = Avx.Multiply(red, gain);
@@ -583,11 +583,11 @@ public static class YuvToBgra
                 }
                 // Gamma lookups also index by square root. The input is clamped to 0..1 first, so
                 // out-of-gamut values become 0 or full.
-                red = LookupVector(gammaPointer, 8192,
+                red = LookupVector(gammaPointer, HdrToneMapping.GammaLookupSize,
                     Avx.Sqrt(Avx.Min(one, Avx.Max(zero, red))));
-                green = LookupVector(gammaPointer, 8192,
+                green = LookupVector(gammaPointer, HdrToneMapping.GammaLookupSize,
                     Avx.Sqrt(Avx.Min(one, Avx.Max(zero, green))));
-                blue = LookupVector(gammaPointer, 8192,
+                blue = LookupVector(gammaPointer, HdrToneMapping.GammaLookupSize,
                     Avx.Sqrt(Avx.Min(one, Avx.Max(zero, blue))));
                 // Adding 0.5 and truncating rounds to nearest for the non-negative table outputs.
                 var r = Avx.ConvertToVector256Int32WithTruncation(Avx.Add(red, half));
