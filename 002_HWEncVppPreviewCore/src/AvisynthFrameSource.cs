@@ -4,9 +4,9 @@ public sealed class AvisynthFrameSource:IFrameNumberSource
 {
   private readonly nint _library,_avisynth;
   private readonly DeleteContext _delete;
-  private readonly GetError _error;
-  private readonly GetFrameNative _frame;
-  private readonly GetProps _props;
+  private readonly GetError _getError;
+  private readonly GetFrameNative _getFrame;
+  private readonly GetProps _getProps;
   private readonly Close _close;
   private nint _context,_preview;
   private bool _disposed;
@@ -16,12 +16,12 @@ public sealed class AvisynthFrameSource:IFrameNumberSource
   /// Loads the native filter library from the given directory and opens the script; any failure
   /// after a native handle exists is unwound in reverse order by the catch block before rethrowing.
   /// </summary>
-  public AvisynthFrameSource(string directory,string avsPath){ArgumentException.ThrowIfNullOrWhiteSpace(directory);ArgumentException.ThrowIfNullOrWhiteSpace(avsPath);var name=Path.Combine(Path.GetFullPath(directory),OperatingSystem.IsWindows()?"Amatsukaze.dll":"libAmatsukaze.so");
+  public AvisynthFrameSource(string directory,string avsPath){ArgumentException.ThrowIfNullOrWhiteSpace(directory);ArgumentException.ThrowIfNullOrWhiteSpace(avsPath);var libraryPath=Path.Combine(Path.GetFullPath(directory),OperatingSystem.IsWindows()?"Amatsukaze.dll":"libAmatsukaze.so");
     // On Windows AviSynth.dll is loaded explicitly from the same directory before the filter
     // library; the catch and Dispose free it only if this load succeeded.
     try{if(OperatingSystem.IsWindows()){_avisynth=NativeLibrary.Load(Path.Combine(Path.GetFullPath(directory),"AviSynth.dll"));}
-      _library=NativeLibrary.Load(name);
-      var create=Export<CreateContext>("AMTContext_Create");_delete=Export<DeleteContext>("ATMContext_Delete");_error=Export<GetError>("AMTContext_GetError");var open=Export<Open>("FilterPreview_Open");_frame=Export<GetFrameNative>("FilterPreview_GetFrame");_props=Export<GetProps>("FilterPreview_GetKFMProps");_close=Export<Close>("FilterPreview_Close");
+      _library=NativeLibrary.Load(libraryPath);
+      var create=Export<CreateContext>("AMTContext_Create");_delete=Export<DeleteContext>("ATMContext_Delete");_getError=Export<GetError>("AMTContext_GetError");var open=Export<Open>("FilterPreview_Open");_getFrame=Export<GetFrameNative>("FilterPreview_GetFrame");_getProps=Export<GetProps>("FilterPreview_GetKFMProps");_close=Export<Close>("FilterPreview_Close");
       _context=create();if(_context==0)throw new InvalidOperationException("AMTContextの作成に失敗しました。");
       // The path is marshalled as UTF-16 on Windows and UTF-8 elsewhere, and the buffer is freed
       // in the finally whether or not open succeeds.
@@ -39,18 +39,18 @@ public sealed class AvisynthFrameSource:IFrameNumberSource
       // can still release native resources.
       _=header.FrameBytes;Info=new(native.NumFrames,header);
     }catch{if(_preview!=0)_close?.Invoke(_preview);if(_context!=0)_delete?.Invoke(_context);if(_library!=0)NativeLibrary.Free(_library);if(_avisynth!=0)NativeLibrary.Free(_avisynth);throw;}}
-  private Exception Error(string prefix){return new InvalidOperationException(prefix+": "+Marshal.PtrToStringUTF8(_error(_context)));}
+  private Exception Error(string prefix){return new InvalidOperationException(prefix+": "+Marshal.PtrToStringUTF8(_getError(_context)));}
   private void Check(int position){ObjectDisposedException.ThrowIf(_disposed,this);ArgumentOutOfRangeException.ThrowIfNegative(position);if(position>=Info.NumFrames)throw new ArgumentOutOfRangeException(nameof(position));}
   /// <summary>
   /// A return below zero is an error, zero means the frame has no properties (null), and a positive
   /// value requires type and duration each in 1 to 4.
   /// </summary>
-  public KfmFrameProperties? GetProperties(int position){lock(_gate){Check(position);var r=_props(_preview,position,out int type,out int duration);if(r<0)throw Error("KFM属性を取得できませんでした");if(r==0)return null;if(type is<1 or>4||duration is<1 or>4)throw new InvalidDataException("KFM属性が不正です。");return new KfmFrameProperties(type,duration);}}
+  public KfmFrameProperties? GetProperties(int position){lock(_gate){Check(position);var r=_getProps(_preview,position,out int type,out int duration);if(r<0)throw Error("KFM属性を取得できませんでした");if(r==0)return null;if(type is<1 or>4||duration is<1 or>4)throw new InvalidDataException("KFM属性が不正です。");return new KfmFrameProperties(type,duration);}}
   /// <summary>
   /// All native calls happen under one lock, so frames and properties are fetched one at a time and
   /// never race with Dispose.
   /// </summary>
-  public Y4mFrame GetFrame(int position){lock(_gate){Check(position);var planes=new nint[3];var pitches=new int[3];if(_frame(_preview,position,planes,pitches)==0)throw Error("フレームを取得できませんでした");
+  public Y4mFrame GetFrame(int position){lock(_gate){Check(position);var planes=new nint[3];var pitches=new int[3];if(_getFrame(_preview,position,planes,pitches)==0)throw Error("フレームを取得できませんでした");
       var header=Info.Header;var (uw,uh)=header.ChromaPlaneSize;int pixel=header.BytesPerSample;var rowBytes=checked((int[])[header.Width*pixel,uw*pixel,uw*pixel]);var rows=(int[])[header.Height,uh,uh];var data=new byte[header.FrameBytes];int offset=0;
       // Rows are copied one by one so that pitch padding is dropped and the output is tightly
       // packed, plane after plane; a negative pitch walks rows upward from the plane pointer.

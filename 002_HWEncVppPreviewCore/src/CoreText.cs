@@ -62,39 +62,39 @@ public static class CoreText
     /// Arguments are formatted with the invariant culture, so numbers look the same whatever the
     /// system locale is.
     /// </summary>
-    public static string PlaneDataLengthInvalid(object value0, object value1) =>
+    public static string PlaneDataLengthInvalid(object expectedBytes, object actualBytes) =>
         string.Format(CultureInfo.InvariantCulture,
             T("平面データ長が不正です: 期待{0}バイト、実際{1}バイト",
-                "Invalid plane data length: expected {0} bytes, received {1}."), value0, value1);
-    public static string EncoderExited(object value0) =>
+                "Invalid plane data length: expected {0} bytes, received {1}."), expectedBytes, actualBytes);
+    public static string EncoderExited(object exitCode) =>
         string.Format(CultureInfo.InvariantCulture,
-            T("エンコーダがエラー終了しました: {0}", "The encoder exited with an error: {0}"), value0);
-    public static string InputProbeEncoderExited(object value0) =>
+            T("エンコーダがエラー終了しました: {0}", "The encoder exited with an error: {0}"), exitCode);
+    public static string InputProbeEncoderExited(object exitCode) =>
         string.Format(CultureInfo.InvariantCulture,
             T("入力情報の取得でエンコーダがエラー終了しました: {0}",
-                "The encoder exited while reading input information: {0}"), value0);
-    public static string Y4mFrameTruncated(object value0, object value1) =>
+                "The encoder exited while reading input information: {0}"), exitCode);
+    public static string Y4mFrameTruncated(object expectedBytes, object actualBytes) =>
         string.Format(CultureInfo.InvariantCulture,
             T("y4m のフレームが途中で切れています (期待 {0} バイト、実際 {1} バイト)",
-                "The y4m frame is truncated (expected {0} bytes, received {1} bytes)."), value0, value1);
-    public static string Y4mMagicInvalid(object value0) =>
+                "The y4m frame is truncated (expected {0} bytes, received {1} bytes)."), expectedBytes, actualBytes);
+    public static string Y4mMagicInvalid(object line) =>
         string.Format(CultureInfo.InvariantCulture,
             T("y4m ヘッダが YUV4MPEG2 で始まっていません: {0}",
-                "The y4m header does not start with YUV4MPEG2: {0}"), value0);
-    public static string Y4mSizeInvalid(object value0) =>
+                "The y4m header does not start with YUV4MPEG2: {0}"), line);
+    public static string Y4mSizeInvalid(object line) =>
         string.Format(CultureInfo.InvariantCulture,
             T("y4m ヘッダに有効な W / H がありません: {0}",
-                "The y4m header has no valid W / H: {0}"), value0);
-    public static string ColorSpaceUnsupported(object value0) =>
+                "The y4m header has no valid W / H: {0}"), line);
+    public static string ColorSpaceUnsupported(object tag) =>
         string.Format(CultureInfo.InvariantCulture,
-            T("未対応のカラースペース: C{0}", "Unsupported color space: C{0}"), value0);
-    public static string Y4mTagInvalid(object value0) =>
+            T("未対応のカラースペース: C{0}", "Unsupported color space: C{0}"), tag);
+    public static string Y4mTagInvalid(object tag) =>
         string.Format(CultureInfo.InvariantCulture,
-            T("y4m ヘッダのタグが不正です: {0}", "Invalid y4m header tag: {0}"), value0);
-    public static string Y4mFrameExpected(object value0) =>
+            T("y4m ヘッダのタグが不正です: {0}", "Invalid y4m header tag: {0}"), tag);
+    public static string Y4mFrameExpected(object line) =>
         string.Format(CultureInfo.InvariantCulture,
             T("FRAME 行が期待されましたが、別の内容でした: {0}",
-                "Expected a FRAME line, received: {0}"), value0);
+                "Expected a FRAME line, received: {0}"), line);
     public static string DuplicateY4mHeader =>
         T("1つの要求の中で y4m ヘッダが2回来ました", "Received two y4m headers in one request.");
     public static string FrameBeforeY4mHeader =>
@@ -110,20 +110,20 @@ public static class CoreText
             "Received a server event for a different request.");
     public static string EncoderExitedBeforeEnd =>
         T("ENDの前にエンコーダが終了しました", "The encoder exited before END.");
-    public static string ProtocolLineOutsideBegin(object value0) =>
+    public static string ProtocolLineOutsideBegin(object line) =>
         string.Format(CultureInfo.InvariantCulture,
             T("BEGIN の外で想定外の行を受信しました: {0}",
-                "Received an unexpected line outside BEGIN: {0}"), value0);
-    public static string ProtocolLineUnexpected(object value0) =>
+                "Received an unexpected line outside BEGIN: {0}"), line);
+    public static string ProtocolLineUnexpected(object line) =>
         string.Format(CultureInfo.InvariantCulture,
-            T("想定外の行を受信しました: {0}", "Received an unexpected line: {0}"), value0);
-    public static string ProtocolControlUnknown(object value0) =>
+            T("想定外の行を受信しました: {0}", "Received an unexpected line: {0}"), line);
+    public static string ProtocolControlUnknown(object line) =>
         string.Format(CultureInfo.InvariantCulture,
-            T("不明な制御行: {0}", "Unknown control line: {0}"), value0);
-    public static string ProtocolNumberInvalid(object value0, object value1) =>
+            T("不明な制御行: {0}", "Unknown control line: {0}"), line);
+    public static string ProtocolNumberInvalid(object key, object line) =>
         string.Format(CultureInfo.InvariantCulture,
             T("{0}= が無い、または数値ではありません: {1}",
-                "Missing or invalid number for {0}=: {1}"), value0, value1);
+                "Missing or invalid number for {0}=: {1}"), key, line);
     public static string ServerReadyUnavailable =>
         T("対応するREADYを受信できませんでした", "No compatible READY response was received.");
     public static string ServerHandshakeFailed =>

@@ -19,7 +19,7 @@ internal static class EncoderErrorDetails
     /// </summary>
     public static string Append(string message, string standardError)
     {
-        string? firstFragment = null;
+        string? lastFragment = null;
         string? errorFragment = null;
         using var lines = new StringReader(standardError);
         string? line;
@@ -29,7 +29,7 @@ internal static class EncoderErrorDetails
             var text = AnsiSequence.Replace(line, "").Trim();
             // Preview protocol lines are skipped so they never appear as error detail.
             if (text.Length == 0 || text.StartsWith("RGYPREVIEW ", StringComparison.Ordinal)) continue;
-            firstFragment = text;
+            lastFragment = text;
 
             // unavailable、失敗、not found などが実際の原因。
             // 終了コード行は常に最後に出るが例外メッセージではないため、単語で判定する。
@@ -37,7 +37,7 @@ internal static class EncoderErrorDetails
                 text.EndsWith(" finished with error!", StringComparison.OrdinalIgnoreCase)) continue;
             errorFragment = text;
         }
-        var detail = errorFragment ?? firstFragment;
+        var detail = errorFragment ?? lastFragment;
         if (detail == null) return message;
         // The cut falls at 240 characters, or at 239 when that boundary would split a surrogate
         // pair; an ellipsis marks the cut.

@@ -35,13 +35,13 @@ public static class FilterLineEditor
             // A lone empty segment means no arguments were written, which is allowed; an empty
             // segment among others still fails on its missing equals sign.
             if (start == end && logical.Segments.Count == 1) continue;
-            if (part.Equal < start) return Unavailable(CoreText.FormParameterInvalid);
-            var key = text[start..FilterLineSyntax.TrimSpace(text, start, part.Equal)];
+            if (part.EqualsIndex < start) return Unavailable(CoreText.FormParameterInvalid);
+            var key = text[start..FilterLineSyntax.TrimSpace(text, start, part.EqualsIndex)];
             // Quoted arguments are unescaped by hand because Tokenize would treat the inner quotes
             // as token delimiters.
             var argumentTokens = logical.ArgumentQuoted
-                ? new[] { text[FilterLineSyntax.SkipSpace(text, part.Equal + 1, end)..end].Replace("\"\"", "\"") }
-                : FilterLineSyntax.Tokenize(text[FilterLineSyntax.SkipSpace(text, part.Equal + 1, end)..end], false);
+                ? new[] { text[FilterLineSyntax.SkipSpace(text, part.EqualsIndex + 1, end)..end].Replace("\"\"", "\"") }
+                : FilterLineSyntax.Tokenize(text[FilterLineSyntax.SkipSpace(text, part.EqualsIndex + 1, end)..end], false);
             var value = argumentTokens.Count == 0 ? "" : argumentTokens[0];
             // A value that tokenizes to several words or contains a comma cannot be round-tripped
             // by SetValue, so the whole line is reported unavailable.
@@ -74,8 +74,8 @@ public static class FilterLineEditor
             return text;
         var logical = FilterLineSyntax.ReadLine(text, 0, schema);
         var parts = logical.Segments.Where(part => FilterLineSyntax.SkipSpace(text, part.Start, part.End) < part.End).ToArray();
-        var index = Array.FindIndex(parts, part => part.Equal >= 0 &&
-            text[FilterLineSyntax.SkipSpace(text, part.Start, part.Equal)..FilterLineSyntax.TrimSpace(text, part.Start, part.Equal)]
+        var index = Array.FindIndex(parts, part => part.EqualsIndex >= 0 &&
+            text[FilterLineSyntax.SkipSpace(text, part.Start, part.EqualsIndex)..FilterLineSyntax.TrimSpace(text, part.Start, part.EqualsIndex)]
                 .Equals(name, StringComparison.OrdinalIgnoreCase));
         if (index >= 0)
         {
@@ -92,7 +92,7 @@ public static class FilterLineEditor
                 var end = index == 0 ? part.End + 1 : part.End;
                 return text[..start] + text[end..];
             }
-            var valueStart = FilterLineSyntax.SkipSpace(text, part.Equal + 1, part.End);
+            var valueStart = FilterLineSyntax.SkipSpace(text, part.EqualsIndex + 1, part.End);
             var valueEnd = FilterLineSyntax.TrimSpace(text, valueStart, part.End);
             return text[..valueStart] +
                 (logical.ArgumentQuoted ? value.Replace("\"", "\"\"") : Quote(value)) + text[valueEnd..];
@@ -160,7 +160,7 @@ public static class FilterLineEditor
 /// <summary>Token and logical-line scanning without changing unsupported surface syntax.</summary>
 internal static class FilterLineSyntax
 {
-    internal sealed record Segment(int Start, int End, int Equal);
+    internal sealed record Segment(int Start, int End, int EqualsIndex);
     internal sealed record Line(int Start, int End, int OptionStart, int OptionEnd, HelpOptionSchema? Option,
         IReadOnlyList<Segment> Segments, bool ArgumentQuoted = false);
 
@@ -188,7 +188,7 @@ internal static class FilterLineSyntax
         // them and SetValue can write values with only doubled inner quotes.
         var segmentEnd = quoted ? argumentEnd - 1 : end;
         var partStart = quoted ? argumentStart + 1 : optionEnd;
-        var equal = -1;
+        var equalsIndex = -1;
         var inQuote = false;
         for (var index = partStart; index < segmentEnd; index++)
         {
@@ -201,16 +201,16 @@ internal static class FilterLineSyntax
             }
             if (!inQuote)
             {
-                if (text[index] == '=' && equal < 0) equal = index;
+                if (text[index] == '=' && equalsIndex < 0) equalsIndex = index;
                 if (text[index] == ',')
                 {
-                    parts.Add(new Segment(partStart, index, equal));
+                    parts.Add(new Segment(partStart, index, equalsIndex));
                     partStart = index + 1;
-                    equal = -1;
+                    equalsIndex = -1;
                 }
             }
         }
-        parts.Add(new Segment(partStart, segmentEnd, equal));
+        parts.Add(new Segment(partStart, segmentEnd, equalsIndex));
         return new Line(start, end, optionStart, optionEnd, option, parts, quoted);
     }
 

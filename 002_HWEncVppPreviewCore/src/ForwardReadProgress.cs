@@ -70,13 +70,13 @@ internal sealed class ForwardReadProgress
         _blockInput = input;
         _blockFrames = 0;
     }
-    internal bool TryEstimate(TimeProvider clock, double center, double restartSeconds,
+    internal bool TryEstimate(TimeProvider clock, double targetSeconds, double restartSeconds,
         out double etaSeconds, out double rate, out double age, out double maxGap)
     {
         etaSeconds = rate = age = double.NaN;
         maxGap = _maxGap;
         // Needs both rate slots filled, and the target must lie ahead of the last frame.
-        if (!Reading || !_hasFrame || _completedBlocks < _recentRates.Length || !(center > _lastInput) ||
+        if (!Reading || !_hasFrame || _completedBlocks < _recentRates.Length || !(targetSeconds > _lastInput) ||
             restartSeconds <= 0 || !double.IsFinite(restartSeconds))
             return false;
         var duration = clock.GetElapsedTime(_firstAt, _lastAt).TotalSeconds;
@@ -94,7 +94,7 @@ internal sealed class ForwardReadProgress
         if (rate <= 0 || !double.IsFinite(rate) || age > _maxBlockSeconds)
             return false;
         // Adds the widest gap seen, e.g. age 0.1, distance 2, gap 0.5, rate 5 gives 0.6 s.
-        etaSeconds = age + (center - _lastInput + _maxGap) / rate;
+        etaSeconds = age + (targetSeconds - _lastInput + _maxGap) / rate;
         // Continuing must beat half the restart time, leaving margin for estimate error.
         return etaSeconds < restartSeconds / 2;
     }

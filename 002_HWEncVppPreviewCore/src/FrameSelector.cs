@@ -26,10 +26,10 @@ public static class FrameSelector
         return fps > 0 ? 1.0 / fps : 0;
     }
 
-    public static int Select(IReadOnlyList<Y4mFrame> frames, double preMargin, double requestedFps)
+    public static int Select(IReadOnlyList<Y4mFrame> frames, double targetSeconds, double requestedFps)
     {
         double fallback = frames.Count > 0 ? FrameRate(frames[0], requestedFps) : requestedFps;
-        return Select(frames.Select(frame => new FrameTiming(frame.Xts, Duration(frame, requestedFps))).ToArray(), preMargin, fallback);
+        return Select(frames.Select(frame => new FrameTiming(frame.Xts, Duration(frame, requestedFps))).ToArray(), targetSeconds, fallback);
     }
 
     public static int Select(PreviewSegmentSnapshot segment, double inputSeconds, double requestedFps)
@@ -177,15 +177,15 @@ public static class FrameSelector
         return result;
     }
 
-    public static int Select(IReadOnlyList<FrameTiming> frames, double preMargin, double fps)
+    public static int Select(IReadOnlyList<FrameTiming> frames, double targetSeconds, double fps)
     {
         double cadence = fps > 0 ? 1.0 / fps : 0;
         if (frames.All(f => f.Xts is null))
         {
             if (fps <= 0) return -1;
-            // With no timestamps the frame nearest the margin is taken by rounding, e.g. 0.5 s at
+            // With no timestamps the frame nearest the target is taken by rounding, e.g. 0.5 s at
             // 30 fps gives index 15.
-            int index = (int)Math.Floor((preMargin * fps) + 0.5 + 1e-9);
+            int index = (int)Math.Floor((targetSeconds * fps) + 0.5 + 1e-9);
             return index >= 0 && index < frames.Count ? index : -1;
         }
 
@@ -195,9 +195,9 @@ public static class FrameSelector
         {
             if (frames[i].Xts is not { } start) continue;
             double frameDuration = frames[i].Xdur ?? cadence;
-            // A frame counts if it starts no later than half its duration past the margin, and the
+            // A frame counts if it starts no later than half its duration past the target, and the
             // latest such start wins.
-            double safeHalfOpen = preMargin + frameDuration / 2;
+            double safeHalfOpen = targetSeconds + frameDuration / 2;
             if (start <= safeHalfOpen && start > bestStart)
             {
                 best = i;

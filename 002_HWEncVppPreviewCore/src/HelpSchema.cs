@@ -186,16 +186,16 @@ public sealed class HelpSchema
 
         // A header of the form "[<param..." means the option takes parameters rather than a direct
         // value, so the option's own field gets an empty declaration.
-        var direct = parameter.StartsWith("[<param", StringComparison.Ordinal);
-        if (!direct && parameter.StartsWith("[<", StringComparison.Ordinal) && parameter.EndsWith(">]", StringComparison.Ordinal))
+        var takesParameters = parameter.StartsWith("[<param", StringComparison.Ordinal);
+        if (!takesParameters && parameter.StartsWith("[<", StringComparison.Ordinal) && parameter.EndsWith(">]", StringComparison.Ordinal))
             parameter = parameter[1..^1];
         // Text from "[,<param" onwards describes repeatable parameters and is cut off, leaving
         // only the value declaration.
-        var separator2 = parameter.IndexOf("[,<param", StringComparison.Ordinal);
-        if (separator2 >= 0)
-            parameter = parameter[..separator2];
+        var repeatStart = parameter.IndexOf("[,<param", StringComparison.Ordinal);
+        if (repeatStart >= 0)
+            parameter = parameter[..repeatStart];
 
-        var field = new Field(fallback.Name, direct ? string.Empty : parameter, description);
+        var field = new Field(fallback.Name, takesParameters ? string.Empty : parameter, description);
         var fields = new Dictionary<string, Field>(StringComparer.Ordinal);
         var duplicate = new HashSet<string>(StringComparer.Ordinal);
         Field? active = field;
@@ -282,22 +282,22 @@ public sealed class HelpSchema
             ? parameter with { Condition = ReadCondition(value, values) }
             : parameter).ToArray();
         var mainParameters = ReadMainParameters(lines, values);
-        var value2 = ReadValue(field);
-        return value2 is null
+        var optionValue = ReadValue(field);
+        return optionValue is null
             ? fallback with { Parameters = Array.AsReadOnly(values), MainParameters = mainParameters }
             : new HelpOptionSchema
             {
                 Name = fallback.Name,
                 IsNameOnly = false,
                 Category = category,
-                Description = value2.Description,
-                Type = value2.Type,
-                IsStructured = value2.IsStructured,
-                IsFromTo = value2.IsFromTo,
-                DefaultValue = value2.DefaultValue,
-                IsDerivedDefault = value2.IsDerivedDefault,
-                Range = value2.Range,
-                Values = value2.Values,
+                Description = optionValue.Description,
+                Type = optionValue.Type,
+                IsStructured = optionValue.IsStructured,
+                IsFromTo = optionValue.IsFromTo,
+                DefaultValue = optionValue.DefaultValue,
+                IsDerivedDefault = optionValue.IsDerivedDefault,
+                Range = optionValue.Range,
+                Values = optionValue.Values,
                 Parameters = Array.AsReadOnly(values),
                 MainParameters = mainParameters
             };
@@ -356,7 +356,7 @@ public sealed class HelpSchema
                     return null;
                 var minimum = NullIfEmpty(parts[0]);
                 var maximum = NullIfEmpty(parts[1]);
-                if ((minimum is not null && !Number(minimum)) || (maximum is not null && !Number(maximum)) || (minimum is not null && maximum is not null && double.Parse(minimum, CultureInfo.InvariantCulture) > double.Parse(maximum, CultureInfo.InvariantCulture)))
+                if ((minimum is not null && !IsFiniteNumber(minimum)) || (maximum is not null && !IsFiniteNumber(maximum)) || (minimum is not null && maximum is not null && double.Parse(minimum, CultureInfo.InvariantCulture) > double.Parse(maximum, CultureInfo.InvariantCulture)))
                     return null;
                 range = new HelpValueRange(minimum, maximum);
             }
@@ -400,7 +400,7 @@ public sealed class HelpSchema
                 if (defaultValue is not null && (!values.Contains(defaultValue, StringComparer.Ordinal) && !parts.Any(part => part switch
                 {
                     "int" => long.TryParse(defaultValue, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _),
-                    "float" => Number(defaultValue),
+                    "float" => IsFiniteNumber(defaultValue),
                     "bool" => defaultValue is "true" or "false" or "on" or "off" or "0" or "1",
                     "string" => values.Count == 0,
                     "path" => true,
@@ -427,7 +427,7 @@ public sealed class HelpSchema
 
     private static string? NullIfEmpty(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
-    private static bool Number(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value);
+    private static bool IsFiniteNumber(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value);
 
     private sealed class Field(string name, string declaration, string description)
     {

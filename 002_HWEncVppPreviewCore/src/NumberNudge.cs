@@ -141,14 +141,14 @@ public static class NumberNudge
 
                 // Counts the fraction digits the clamped value needs. A bound of 0.125 applied to
                 // "1.0" gives "0.125", not "0.1".
-                var servicedDigits = 0;
+                var neededDigits = 0;
                 var scaled = next;
                 while (scaled != decimal.Truncate(scaled))
                 {
                     scaled *= 10;
-                    servicedDigits++;
+                    neededDigits++;
                 }
-                digits = Math.Max(digits, servicedDigits);
+                digits = Math.Max(digits, neededDigits);
                 var replacement = next.ToString("F" + digits.ToString(), CultureInfo.InvariantCulture);
                 // 整数部の桁数（先頭のゼロ）を元の数値に合わせる。
                 var originalIntegerDigits = (point < 0 ? literal.Length : point)

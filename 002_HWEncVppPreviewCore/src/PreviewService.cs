@@ -28,27 +28,27 @@ internal static class PreviewByteWindow
             return true;
 
         // Guard one full-size top-field decode while retaining bounded preroll.
-        var guarded = capacityBytes / frameBytes;
-        var threeFrameMargin = Math.Max(0, physical.PostMarginSeconds - TailGuardSeconds);
+        var framesInBudget = capacityBytes / frameBytes;
+        var tailMarginSeconds = Math.Max(0, physical.PostMarginSeconds - TailGuardSeconds);
         var seek = CommandBuilder.Plan(physical).SeekSeconds ?? 0;
         var fixedPreroll = Math.Max(
             0,
             physical.TargetSeconds - seek - (seek > 0 ? physical.WarmupSeconds : 0));
         // Seconds of frames that fit in the budget, keeping one frame slot spare; e.g. 1 GiB / 3
         // MB per frame = 357 frames, minus one is 356, which at 24 fps is about 14.8 s.
-        var window = (guarded - 1) / fps;
+        var window = (framesInBudget - 1) / fps;
         // If the preroll plus the post margin overflow the window, the margin beyond the tail
         // guard is cut to four frames, e.g. 4/24 s, and the request carries the shorter margin.
-        if (fixedPreroll + threeFrameMargin > window)
+        if (fixedPreroll + tailMarginSeconds > window)
         {
-            threeFrameMargin = ReducedOverlapFrameCount / fps;
+            tailMarginSeconds = ReducedOverlapFrameCount / fps;
             physical = physical with
             {
-                PostMarginSeconds = TailGuardSeconds + threeFrameMargin
+                PostMarginSeconds = TailGuardSeconds + tailMarginSeconds
             };
         }
 
-        var retained = window - threeFrameMargin;
+        var retained = window - tailMarginSeconds;
         // Zero or negative means no frame after the target fits, so the request cannot be limited
         // and the caller gets false.
         if (retained <= 0)
@@ -63,12 +63,12 @@ internal static class PreviewByteWindow
 
         // Moves the seek forward so that only the warmup plus the retained seconds are decoded
         // before the target; this is clamped at zero for targets near the start.
-        var requestedPreroll = Math.Max(
+        var limitedSeekSeconds = Math.Max(
             0,
             physical.TargetSeconds - physical.WarmupSeconds - retained);
         limited = physical with
         {
-            SeekSecondsOverride = requestedPreroll,
+            SeekSecondsOverride = limitedSeekSeconds,
             PreMarginSeconds = physical.WarmupSeconds + retained
         };
         return true;
@@ -191,7 +191,7 @@ internal static class PreviewForwardReadBudget
         // Reading ahead stops once the frames past the demand point hold a quarter of the
         // capacity.
         var limit = capacity / 4;
-        var timeNeeds = segment?.Clock.TrustedAbsolute == false ||
+        var timeNeedsRead = segment?.Clock.TrustedAbsolute == false ||
             last < demand + MinimumAheadFrames / 2.0;
         var ahead = 0L;
         var aheadFrames = 0;
@@ -215,14 +215,14 @@ internal static class PreviewForwardReadBudget
             }
         // The byte limit stops reading only with trusted absolute timing and at least four frames
         // ahead, so a few large frames never stall the read.
-        var bytesNeed = capacity > 0 && absoluteTiming &&
+        var byteLimitReached = capacity > 0 && absoluteTiming &&
             aheadFrames >= MinimumAheadFrames && ahead >= limit;
         return new(
-            timeNeeds && !bytesNeed,
+            timeNeedsRead && !byteLimitReached,
             ahead,
             aheadFrames,
             limit,
-            !timeNeeds ? "time" : bytesNeed ? "bytes" : "reading");
+            !timeNeedsRead ? "time" : byteLimitReached ? "bytes" : "reading");
     }
 
     internal readonly record struct State(

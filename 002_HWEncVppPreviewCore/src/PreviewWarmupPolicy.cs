@@ -38,19 +38,19 @@ public static class PreviewWarmupPolicy
         // A background request that still needs warmup keeps its own margins and seek.
         if (background && !foregroundWarmupMatchesPhysical)
             return request with { WarmupSeconds = warmup };
-        // Example: PreMargin 5 gives trainingMargin 3; PreMargin 1.5 gives 1, because the floor is
+        // Example: PreMargin 5 gives reducedPreMargin 3; PreMargin 1.5 gives 1, because the floor is
         // 1 second.
-        var trainingMargin = Math.Max(1.0, request.PreMarginSeconds - DefaultWarmupSeconds);
-        var postRollMargin = foregroundWarmupMatchesPhysical
-            ? trainingMargin
+        var reducedPreMargin = Math.Max(1.0, request.PreMarginSeconds - DefaultWarmupSeconds);
+        var seekLeadSeconds = foregroundWarmupMatchesPhysical
+            ? reducedPreMargin
             : Math.Max(1.0 + warmup, request.PreMarginSeconds);
         return request with
         {
             WarmupSeconds = warmup,
             PreMarginSeconds = foregroundWarmupMatchesPhysical
-                ? trainingMargin
+                ? reducedPreMargin
                 : request.PreMarginSeconds,
-            SeekSecondsOverride = Math.Max(0, request.TargetSeconds - postRollMargin)
+            SeekSecondsOverride = Math.Max(0, request.TargetSeconds - seekLeadSeconds)
         };
     }
 

@@ -46,14 +46,14 @@ public static class FilterCompletion
         var end = FilterLineSyntax.TrimSpace(text, start, segment.End);
         var clampedCaret = Math.Clamp(caret, start, end);
 
-        if (segment.Equal >= 0 && clampedCaret > segment.Equal)
+        if (segment.EqualsIndex >= 0 && clampedCaret > segment.EqualsIndex)
         {
-            var key = text[start..FilterLineSyntax.TrimSpace(text, start, segment.Equal)];
+            var key = text[start..FilterLineSyntax.TrimSpace(text, start, segment.EqualsIndex)];
             var parameter = line.Option.Parameters.FirstOrDefault(value => value.Name.Equals(key, StringComparison.OrdinalIgnoreCase));
             if (parameter is null)
                 return null;
 
-            var valueStart = FilterLineSyntax.SkipSpace(text, segment.Equal + 1, end);
+            var valueStart = FilterLineSyntax.SkipSpace(text, segment.EqualsIndex + 1, end);
             // The prefix and range come from the trimmed value after '=', and the caret is clamped
             // into that range so a caret in trailing space still yields a prefix.
             return ValueContext(text, clampedCaret, valueStart, end, (a, b, prefix) => Context(CompletionKind.ParameterValue, a, b, prefix, parameter));
@@ -61,10 +61,10 @@ public static class FilterCompletion
 
         // A segment with no '=' that comes first is the option's own short value when the option
         // has a type, so it completes values rather than parameter names.
-        if (segment.Equal < 0 && ReferenceEquals(segment, line.Segments[0]) && line.Option.Type is not null)
+        if (segment.EqualsIndex < 0 && ReferenceEquals(segment, line.Segments[0]) && line.Option.Type is not null)
             return ValueContext(text, clampedCaret, start, end, (a, b, prefix) => Context(CompletionKind.ParameterValue, a, b, prefix, line.Option));
 
-        var nameEnd = segment.Equal >= 0 ? FilterLineSyntax.TrimSpace(text, start, segment.Equal) : end;
+        var nameEnd = segment.EqualsIndex >= 0 ? FilterLineSyntax.TrimSpace(text, start, segment.EqualsIndex) : end;
         var nameTypedPart = text[start..Math.Clamp(clampedCaret, start, nameEnd)];
         // Only letters, digits, '_' and '-' can form a parameter name. Any other character means
         // the caret is inside something that is not a name, so there is nothing to offer.
@@ -75,10 +75,10 @@ public static class FilterCompletion
         // segment under the caret is excluded, so its own name can be retyped.
         var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in line.Segments)
-            if (!ReferenceEquals(part, segment) && part.Equal >= 0)
+            if (!ReferenceEquals(part, segment) && part.EqualsIndex >= 0)
             {
-                var nameStart = FilterLineSyntax.SkipSpace(text, part.Start, part.Equal);
-                existing.Add(text[nameStart..FilterLineSyntax.TrimSpace(text, nameStart, part.Equal)]);
+                var nameStart = FilterLineSyntax.SkipSpace(text, part.Start, part.EqualsIndex);
+                existing.Add(text[nameStart..FilterLineSyntax.TrimSpace(text, nameStart, part.EqualsIndex)]);
             }
 
         return Context(CompletionKind.ParameterName, start, nameEnd, nameTypedPart) with { UsedParameters = existing };
@@ -203,11 +203,11 @@ public static class FilterCompletion
             var start = FilterLineSyntax.SkipSpace(text, segment.Start, segment.End);
             var end = FilterLineSyntax.TrimSpace(text, start, segment.End);
             HelpValueSchema? parameter;
-            if (segment.Equal >= 0)
+            if (segment.EqualsIndex >= 0)
             {
-                var key = text[start..FilterLineSyntax.TrimSpace(text, start, segment.Equal)];
+                var key = text[start..FilterLineSyntax.TrimSpace(text, start, segment.EqualsIndex)];
                 parameter = line.Option.Parameters.FirstOrDefault(value => value.Name.Equals(key, StringComparison.OrdinalIgnoreCase));
-                start = FilterLineSyntax.SkipSpace(text, segment.Equal + 1, end);
+                start = FilterLineSyntax.SkipSpace(text, segment.EqualsIndex + 1, end);
             }
             else
             {
