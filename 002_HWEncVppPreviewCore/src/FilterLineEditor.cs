@@ -150,7 +150,7 @@ public static class FilterLineEditor
         var dot = mantissa.IndexOf('.');
         // Digits after the dot minus the exponent give the places, e.g. "1.25e-3" is 2+3=5 and
         // "1.5e2" is 1-2, clamped to 0; the clamp also keeps an extreme exponent from overflowing.
-        return (int)Math.Clamp((long)(dot < 0 ? 0 : mantissa.Length - dot - 1) - (long)scale, 0L, 324L);
+        return (int)Math.Clamp((long)(dot < 0 ? 0 : mantissa.Length - dot - 1) - scale, 0L, 324L);
     }
     private static bool HasNewline(string? value) => value?.IndexOfAny(['\r', '\n']) >= 0;
     private static string Quote(string value) => value.Length == 0 || value.Any(character => char.IsWhiteSpace(character) || character == '"')

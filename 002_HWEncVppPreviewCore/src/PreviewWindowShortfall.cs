@@ -27,10 +27,10 @@ public sealed record PreviewWindowShortfall(
         var last = segment.Clock.ToInputSeconds(frames[^1], frames.Count - 1, request.Fps);
         var index = FrameSelector.Select(frames, segment.Clock.ToFrameSeconds(target), request.Fps);
         var activeXts = index < 0 ? first : segment.Clock.ToInputSeconds(frames[index], index, request.Fps);
-        // The head is short if input ended before the safe start (2e-6 tolerance), if the target
+        // The head is short if input ended before the safe start (safe-range tolerance), if the target
         // is before the safe start, or if the first frame begins more than half a frame after the
         // target.
-        var head = segment.ReachedInputEnd && last < segment.SafeStartSeconds - 2e-6 ||
+        var head = segment.ReachedInputEnd && last < segment.SafeStartSeconds - PreviewSafeRange.ToleranceSeconds ||
             !PreviewSafeRange.Contains(target, segment.SafeStartSeconds, double.PositiveInfinity) ||
             index < 0 && first > target + FrameSelector.Duration(frames[0], request.Fps) / 2;
         // When input ended and the head is short, the tail is not reported as well; a known input
