@@ -444,7 +444,7 @@ public sealed partial class EncoderPreviewSession : IAsyncDisposable {
 
     private PreviewRequest? CommitNeighborSelection(Y4mFrame frame, RequestContext context, PreviewRequest request,
         double seconds, PreviewFrameReference? reference = null) {
-        // The previous selection must be retained before anything changes. If it cannot be
+        // The selected frame must be retained before anything changes. If it cannot be
         // retained, the step is queued again as a seek and nothing is committed.
         if (!RawFrameLease.TryCapture(frame, "VmNeighborSelection", out var selectionLease)) {
             if (IsCurrent(context.Generation)) QueuePreview(false, true, context.NeighborDirection,
